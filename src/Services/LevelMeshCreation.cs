@@ -119,8 +119,10 @@ public static class LevelMeshCreation
     }
 }
 
-public sealed record MusicSequenceChoice(string Symbol, int Id, string FilePath)
+/// <summary>A buildable decomp SEQ_ ID paired with the source whose bank indexes its sound files.</summary>
+public sealed record MusicSequenceChoice(string Symbol, int Id, string? FilePath)
 { public override string ToString() => $"{Id:X2}: {Symbol}"; }
 
-public sealed record LevelMusicBinding(string Label, string Path, string Function, int Area, string Expression)
+/// <summary>A music command linked to either the selected area or a built-in cutscene event sequence.</summary>
+public sealed record LevelMusicBinding(string Label, string Path, string? Function, int Area, string? Expression)
 { public override string ToString() => Label; }

@@ -5,12 +5,6 @@ using System.Text.RegularExpressions;
 
 namespace Sm64DecompLevelViewer.Services;
 
-/// <summary>A buildable decomp SEQ_ ID paired with the source whose bank indexes its sound files.</summary>
-public sealed record MusicSequenceChoice(string Symbol, int Id, string File);
-
-/// <summary>A music command linked to either the selected area or a built-in cutscene event sequence.</summary>
-public sealed record LevelMusicBinding(string Name, string Path, string? Function, int Area, string? Expression);
-
 /// <summary>Reads and safely rewrites level-script background-music commands.</summary>
 public sealed class LevelMusicService
 {

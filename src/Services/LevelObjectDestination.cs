@@ -17,7 +17,7 @@ public static class LevelObjectDestination
         string? dest = type == ObjectSourceType.Special ? collisionPath : null;
         // A standard object is written to the level's script.c.
         // Never choose the first object of a type in another area — that writes to the wrong room.
-        if (type == ObjectSourceType.Standard && levelDirectory is not null)
+        if (type == ObjectSourceType.Normal && levelDirectory is not null)
             dest = Path.Combine(levelDirectory, "script.c");
         if (type == ObjectSourceType.Macro && levelDirectory is not null)
             dest = Path.Combine(levelDirectory, "areas", area.ToString(), "macro.inc.c");

@@ -71,7 +71,7 @@ public sealed class LevelObjectModelRules
     /// <summary>Informational compatibility notice when an existing pair is not a confirmed runtime
     /// binding. Unlike a new placement, already-placed decomp content must remain selectable.</summary>
     public string? ExistingModelWarning(LevelObject obj) =>
-        obj.SourceType == ObjectSourceType.Standard
+        obj.SourceType == ObjectSourceType.Normal
             ? _compatibility.Value.ModelWarning(obj.Behavior, obj.ModelName)
             : null;
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using OpenTK.Mathematics;
-using Sm64DecompLevelViewer.Import;
 using Sm64DecompLevelViewer.Models;
 
 namespace Sm64DecompLevelViewer.Services;

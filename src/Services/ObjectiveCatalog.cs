@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
-using Sm64DecompLevelViewer.Import;
 using Sm64DecompLevelViewer.Models;
 
 namespace Sm64DecompLevelViewer.Services;

@@ -57,7 +57,7 @@ public static class ProjectObjectIndex
                         obj.AreaIndex = areaIndex;
                         var entry = new ProjectObjectEntry(level, obj, new(level.LevelPath, areaIndex, obj.SourceFile, call.Start, call.End - call.Start, obj.SourceType, call.Text(source.Text), source.Hash));
                         // Position of the X argument: 2 for macro placements, 1 otherwise.
-                        int first = obj.SourceType == ObjectSourceType.Regular ? 1 : obj.SourceType == ObjectSourceType.Macro ? 2 : 1;
+                        int first = obj.SourceType == ObjectSourceType.Normal ? 1 : obj.SourceType == ObjectSourceType.Macro ? 2 : 1;
                         // Coordinates count as resolved only when all three are bare integer
                         // literals, such as "-1200" or "0x40", not expressions or names.
                         entry.CoordinatesResolved = Enumerable.Range(first, 3).All(i => Regex.IsMatch(call.Argument(source.Text, i), "^-?(?:[0-9]+|0[xX][0-9a-fA-F]+)$"));

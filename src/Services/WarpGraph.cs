@@ -2,7 +2,7 @@ using System.IO;
 
 namespace Sm64DecompLevelViewer.Services;
 public sealed record WarpGraphArea(string Key, string Level, string Area, string LevelPath);
-public sealed record WarpGraphConnection(WarpGraphArea Source, WarpGraphArea Destination, WarpScriptDocument.Node Node, string Warning)
+public sealed record WarpGraphConnection(WarpGraphArea Source, WarpGraphArea? Destination, WarpScriptDocument.Node Node, string Warning)
 { public string Label => $"{Source.Level}/{Source.Area} [{Node.Id}] → {Node.DestLevel}/{Node.DestArea} [{Node.DestNode}]"; }
 public sealed record WarpGraphData(List<WarpGraphArea> Areas, List<WarpGraphConnection> Connections, List<string> Errors);
 public static class WarpGraph {
@@ -38,9 +38,8 @@ public static class WarpGraph {
             // it. Entries are separated by "; ".
             if (pair.Value.Document.Nodes.Count(n => WarpScriptDocument.NodeKey(n.SourceArea) == WarpScriptDocument.NodeKey(node.SourceArea) && WarpScriptDocument.NodeKey(n.Id) == WarpScriptDocument.NodeKey(node.Id)) > 1)
                 warning = warning + (warning.Length > 0 ? "; " : "") + "Duplicate source warp id";
-            // Dest can be null here whenever a destination warning was set, so consumers should
-            // check Warning before using Destination.
-            data.Connections.Add(new WarpGraphConnection(source, dest!, node, warning));
+            // Dest is null whenever a destination warning was set.
+            data.Connections.Add(new WarpGraphConnection(source, dest, node, warning));
         }
         return data;
     }

@@ -1,4 +1,3 @@
-using System.Windows;
 using Sm64DecompLevelViewer.Models;
 
 namespace Sm64DecompLevelViewer.Services.Levels;

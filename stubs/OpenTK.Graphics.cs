@@ -1,0 +1,137 @@
+// Stand-in for OpenTK.Graphics.OpenGL4 and OpenTK.Windowing (OpenTK 4 is not served here): a plain
+// replacement with only the members this program calls. No GL context exists, so nothing is drawn:
+// Gen*/Create* hand out fresh non-zero handles, status queries report success, info logs are
+// empty, and every other call does nothing. Enum values are the OpenGL constants.
+#nullable enable
+using System;
+using System.Threading;
+using OpenTK.Mathematics;
+using OpenTK.Windowing.Common;
+
+namespace OpenTK.Graphics.OpenGL4
+{
+    public enum BufferTarget { ArrayBuffer = 0x8892 }
+    public enum BufferUsageHint { DynamicDraw = 0x88E8 }
+    public enum EnableCap { DepthTest = 0x0B71 }
+    public enum GetProgramParameterName { LinkStatus = 0x8B82 }
+    public enum PrimitiveType { Triangles = 0x0004 }
+    public enum ShaderParameter { CompileStatus = 0x8B81 }
+    public enum ShaderType { FragmentShader = 0x8B30, VertexShader = 0x8B31 }
+    public enum TextureTarget { Texture2D = 0x0DE1 }
+    public enum TextureUnit { Texture0 = 0x84C0 }
+    public enum VertexAttribPointerType { Float = 0x1406 }
+
+    public static class GL
+    {
+        private static int _lastHandle;
+
+        private static int NextHandle() => Interlocked.Increment(ref _lastHandle);
+
+        public static int GenBuffer() => NextHandle();
+        public static int GenVertexArray() => NextHandle();
+        public static int CreateShader(ShaderType type) => NextHandle();
+        public static int CreateProgram() => NextHandle();
+
+        public static void GetShader(int shader, ShaderParameter parameter, out int value) => value = 1;
+        public static void GetProgram(int program, GetProgramParameterName parameter, out int value) => value = 1;
+        public static string GetShaderInfoLog(int shader) => "";
+        public static string GetProgramInfoLog(int program) => "";
+        /// <summary>Always -1, GL's "no such uniform", which the Uniform* calls ignore.</summary>
+        public static int GetUniformLocation(int program, string name) => -1;
+
+        public static void ShaderSource(int shader, string source) { }
+        public static void CompileShader(int shader) { }
+        public static void AttachShader(int program, int shader) { }
+        public static void LinkProgram(int program) { }
+        public static void UseProgram(int program) { }
+        public static void DeleteShader(int shader) { }
+        public static void DeleteProgram(int program) { }
+
+        public static void BindBuffer(BufferTarget target, int buffer) { }
+        public static void BufferData<T>(BufferTarget target, int size, T[] data, BufferUsageHint usage) where T : struct { }
+        public static void DeleteBuffer(int buffer) { }
+        public static void BindVertexArray(int array) { }
+        public static void DeleteVertexArray(int array) { }
+        public static void VertexAttribPointer(int index, int size, VertexAttribPointerType type, bool normalized, int stride, int offset) { }
+        public static void EnableVertexAttribArray(int index) { }
+
+        public static void ActiveTexture(TextureUnit unit) { }
+        public static void BindTexture(TextureTarget target, int texture) { }
+
+        public static void Uniform1(int location, int value) { }
+        public static void Uniform1(int location, float value) { }
+        public static void Uniform2(int location, Vector2 value) { }
+        public static void Uniform3(int location, Vector3 value) { }
+        public static void UniformMatrix4(int location, bool transpose, ref Matrix4 matrix) { }
+
+        public static void Enable(EnableCap cap) { }
+        public static void Disable(EnableCap cap) { }
+        public static void DepthMask(bool flag) { }
+        public static void DrawArrays(PrimitiveType mode, int first, int count) { }
+    }
+}
+
+namespace OpenTK.Windowing.Common
+{
+    public readonly struct FrameEventArgs(double time)
+    {
+        /// <summary>Seconds since the previous frame.</summary>
+        public double Time { get; } = time;
+    }
+
+    public readonly struct ResizeEventArgs(int width, int height)
+    {
+        public int Width { get; } = width;
+        public int Height { get; } = height;
+    }
+}
+
+namespace OpenTK.Windowing.Desktop
+{
+    public sealed class GameWindowSettings
+    {
+        public static GameWindowSettings Default => new();
+    }
+
+    public sealed class NativeWindowSettings
+    {
+        public string Title { get; set; } = "";
+        public Vector2i ClientSize { get; set; } = new(640, 360);
+    }
+
+    /// <summary>
+    /// A window that never opens: Run returns at once and no frame events are raised, though a
+    /// subclass may still call the On* methods itself.
+    /// </summary>
+    public class GameWindow : IDisposable
+    {
+        public GameWindow(GameWindowSettings gameWindowSettings, NativeWindowSettings nativeWindowSettings)
+        {
+            Title = nativeWindowSettings.Title;
+            ClientSize = nativeWindowSettings.ClientSize;
+        }
+
+        public string Title { get; set; }
+        public Vector2i ClientSize { get; set; }
+        public Vector2i Size { get => ClientSize; set => ClientSize = value; }
+        public bool IsVisible { get; set; }
+        /// <summary>Native window handle for reparenting; there is no native window, so zero.</summary>
+        public IntPtr Handle => IntPtr.Zero;
+
+        public event Action? Load;
+        public event Action<FrameEventArgs>? RenderFrame;
+        public event Action<FrameEventArgs>? UpdateFrame;
+        public event Action<ResizeEventArgs>? Resize;
+
+        protected virtual void OnLoad() => Load?.Invoke();
+        protected virtual void OnRenderFrame(FrameEventArgs args) => RenderFrame?.Invoke(args);
+        protected virtual void OnUpdateFrame(FrameEventArgs args) => UpdateFrame?.Invoke(args);
+        protected virtual void OnResize(ResizeEventArgs args) => Resize?.Invoke(args);
+
+        public void Run() { }
+        public void Close() { }
+        public void MakeCurrent() { }
+        public void SwapBuffers() { }
+        public virtual void Dispose() { }
+    }
+}
