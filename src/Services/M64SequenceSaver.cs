@@ -565,7 +565,7 @@ internal sealed class M64SequenceSaver
             {
                 if (position >= data.Length)
                     throw new InvalidOperationException("Truncated channel delay.");
-                var duration = data[position++];
+                int duration = data[position++];
                 if ((duration & 0x80) != 0)
                 {
                     if (position >= data.Length)

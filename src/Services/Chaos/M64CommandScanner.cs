@@ -80,7 +80,7 @@ internal sealed class M64CommandScanner
     private void AddValue(int offset, State state, M64ValueKind kind)
     {
         M64Value value = new(offset, kind, state.Channel, state.Bank, state.Instrument, false,
-            kind == M64ValueKind.Velocity && state.Large);
+            (kind is M64ValueKind.Velocity or M64ValueKind.NoteDuration) && state.Large);
         if (_values.TryGetValue(offset, out M64Value existing)) {
             // An offset reached from two contexts keeps its kind but loses channel, bank and
             // instrument and becomes Shared, so one byte edit is never tied to a single context;
@@ -291,7 +291,7 @@ internal sealed class M64CommandScanner
             AddValue(pos - 1, state, M64ValueKind.Pitch);
             // Short notes carry no duration unless Large is set and the top bits are 01; Large
             // notes add velocity and, except the 0x40 form, gate.
-            if ((cmd & 0xC0) == 0 || state.Large && (cmd & 0xC0) == 0x40) Compressed(ref pos, role);
+            if ((cmd & 0xC0) == 0 || state.Large && (cmd & 0xC0) == 0x40) { AddValue(pos, state, M64ValueKind.NoteDuration); Compressed(ref pos, role); }
             if (state.Large) {
                 Value(ref pos, state, M64ValueKind.Velocity, role);
                 if ((cmd & 0xC0) != 0x40) Value(ref pos, state, M64ValueKind.Gate, role);

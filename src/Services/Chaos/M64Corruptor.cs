@@ -44,7 +44,7 @@ internal sealed class M64Corruptor
         // existing byte and clamps the note to 0..63; a request of 70 stores 63 and a request of
         // -5 stores 0.
         void SetLow(M64Value value, int number) => Put(value, (data[value.Offset] & 192) | Clamp(number, 0, 63));
-        if (alienate) foreach (var v in values) if (Chance()) switch (v.Kind) { case M64ValueKind.Pitch: if (notes.Contains(v)) SetLow(v, _random.Next(64)); break; case M64ValueKind.Instrument: if (v.Bank >= 0 && source[v.Offset] < 127 && programs.TryGetValue(v.Bank, out var arr)) Put(v, arr[_random.Next(arr.Length)]); break; case M64ValueKind.Tempo: Put(v, _random.Next(48, 241)); break; case M64ValueKind.Gate: Put(v, _random.Next(256)); break; case M64ValueKind.Release: Put(v, _random.Next(1, 129)); break; case M64ValueKind.PitchBend: Put(v, _random.Next(256)); break; default: Put(v, _random.Next(10, 128)); break; }
+        if (alienate) { foreach (var v in values) if (Chance()) switch (v.Kind) { case M64ValueKind.NoteDuration: break; case M64ValueKind.Pitch: if (notes.Contains(v)) SetLow(v, _random.Next(64)); break; case M64ValueKind.Instrument: if (v.Bank >= 0 && source[v.Offset] < 127 && programs.TryGetValue(v.Bank, out var arr)) Put(v, arr[_random.Next(arr.Length)]); break; case M64ValueKind.Tempo: Put(v, _random.Next(48, 241)); break; case M64ValueKind.Gate: Put(v, _random.Next(256)); break; case M64ValueKind.Release: Put(v, _random.Next(1, 129)); break; case M64ValueKind.PitchBend: Put(v, _random.Next(256)); break; default: Put(v, _random.Next(10, 128)); break; } }
         else foreach (var mode in modes.OrderBy(m => m is 26 or 29 ? m + 30 : m))
         {
             switch (mode)
@@ -93,7 +93,7 @@ internal sealed class M64Corruptor
                 case 32: foreach (var lane in notes.GroupBy(v => v.Channel)) foreach (var v in lane.Where((_, i) => i % 2 == 1)) if (Chance()) SetLow(v, (data[v.Offset] & 63) + 7); break;
                 case 33: foreach (var lane in notes.GroupBy(v => v.Channel)) { int j = 0; foreach (var v in lane) { if (Chance()) SetLow(v, (data[v.Offset] & 63) + j % 12); j++; } } break;
                 case 34: int[] pentatonic = [0, 2, 4, 7, 9]; foreach (var v in notes) if (Chance()) { int current = data[v.Offset] & 63; SetLow(v, Enumerable.Range(0, 64).Where(n => pentatonic.Contains(n % 12)).MinBy(n => Abs(n - current))); } break;
-                case 35: Mutate(Temporal(M64ValueKind.Pan), v => 127 - Min(127, data[v.Offset])); break;
+                case 35: Mutate(Temporal(M64ValueKind.Pan), v => 127 - Min(127, (int)data[v.Offset])); break;
                 case 36: Mutate(Temporal(M64ValueKind.Tempo), v => Clamp(data[v.Offset] * 2, 48, 240)); break;
                 case 37: Mutate(Temporal(M64ValueKind.Tempo), v => Clamp(data[v.Offset] / 2, 48, 240)); break;
                 case 29:

@@ -25,5 +25,6 @@ internal enum M64ValueKind
     Reverb,
     PitchBend,
     Release,
-    Instrument
+    Instrument,
+    NoteDuration
 }
