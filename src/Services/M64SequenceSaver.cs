@@ -22,6 +22,15 @@ internal sealed class M64SequenceSaver
         _overflowOrigins = new Dictionary<byte, byte>();
     }
 
+    // Set by the parser: the sequence script's tempo operands with the tick each runs at, its
+    // loop jump operand and the first top-level command at each tick, so patch mode writes tempo
+    // and loop edits as well.
+    internal List<(int Offset, int Tick)> TempoOperands { get; init; } = [];
+    internal int LoopJumpOperand { get; init; } = -1;
+    internal Dictionary<int, int> CommandOffsets { get; init; } = [];
+    internal int LoopStartTick { get; set; }
+    internal IReadOnlyList<M64Track> Baseline => _baseline;
+
     internal static M64Track Snapshot(M64Track track)
     {
         return new M64Track
@@ -216,6 +225,19 @@ internal sealed class M64SequenceSaver
                     // Patching appends new data after an exact copy of the source, so original
                     // offsets stay valid and only pointers are rewritten.
                     writer.Write(_source);
+                    foreach (var (offset, tick) in TempoOperands)
+                    {
+                        var bpm = tick == 0 ? tempo : tempoMap.GetTempoAt(tick);
+                        if (bpm < 1 || bpm > 255 || bpm != Math.Truncate(bpm))
+                            throw new InvalidOperationException("This tempo cannot be represented by seq_settempo.");
+                        output.Position = offset;
+                        writer.Write((byte)bpm);
+                        output.Position = output.Length;
+                    }
+                    if (LoopJumpOperand >= 0)
+                        PatchPointer(writer, LoopJumpOperand, CommandOffsets.TryGetValue(LoopStartTick, out var loopTarget)
+                            ? loopTarget
+                            : throw new InvalidOperationException($"The loop start must fall on a sequence command; tick {LoopStartTick} has none."));
                     if (_baseline.Any(old => tracks.All(t => t.ChannelIndex != old.ChannelIndex)))
                         throw new InvalidOperationException(
                             "Removing scripted channels is not supported. The original file was preserved.");
