@@ -7,6 +7,8 @@ public static class WslPatchCommand
     public static (string? Distribution, string Path) Resolve(string path)
     {
         var normalized=path.Replace('\\','/');
+        // Off Windows the shell runs on the same host, so a rooted path is already its own location.
+        if(!OperatingSystem.IsWindows()&&normalized.StartsWith('/'))return (null,normalized);
         // "\\wsl.localhost\Ubuntu\home\sm64" gives distribution "Ubuntu" and path "/home/sm64".
         if(normalized.StartsWith("//wsl.localhost/",StringComparison.OrdinalIgnoreCase)||normalized.StartsWith("//wsl$/",StringComparison.OrdinalIgnoreCase))
         {
