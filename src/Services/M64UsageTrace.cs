@@ -112,6 +112,19 @@ internal sealed class M64UsageTrace
     readonly Dictionary<int, State> _channels = new();
     readonly Dictionary<State, State> _channelResults = new();
 
+    /// <summary>
+    /// Traces from pc as a script of the given kind ("seq", "chan" or "layer"), starting with the
+    /// large-note flag, bank index and instrument given; certain marks whether its notes count as
+    /// confirmed. A start already run is not traced twice.
+    /// </summary>
+    public void Run(int pc, string kind, bool certain, bool large, int bank, int instrument)
+    {
+        var entry = new State(pc, kind, Bank: bank, Instrument: instrument, InstrumentBank: bank, Large: large, Certain: certain);
+        if (!_entries.Add(entry)) return;
+        _pending.Enqueue(entry);
+        while (_pending.TryDequeue(out var state)) Walk(state);
+    }
+
     State Walk(State s)
     {
         var visited = new HashSet<State>();

@@ -25,6 +25,48 @@ namespace Sm64DecompLevelViewer.Services
             _samplesRoot=Path.GetFullPath(Path.Combine(root,"sound","samples"));
             _region=region;
         }
+        /// <summary>
+        /// Reads every sound bank for the region, records which instruments reference which
+        /// samples, traces gameplay notes and sorts the samples they select into used (certain)
+        /// and possible. Failures become analysis gaps instead of exceptions.
+        /// </summary>
+        public static SoundSampleUsageIndex Build(string root,string region)
+        {
+            var index=new SoundSampleUsageIndex(root,region);var define="VERSION_"+region.ToUpperInvariant();
+            try
+            {
+                foreach(var path in Directory.EnumerateFiles(Path.Combine(root,"sound","sound_banks"),"*.json").Order(StringComparer.Ordinal))
+                {
+                    var name=Path.GetFileNameWithoutExtension(path);
+                    try
+                    {
+                        using var doc=JsonDocument.Parse(File.ReadAllText(path));
+                        var bank=Resolve(doc.RootElement,define);index._banks[name]=bank;
+                        var sampleBank=bank.GetProperty("sample_bank").GetString();
+                        foreach(var instrument in bank.GetProperty("instruments").EnumerateObject())
+                        {
+                            if(instrument.Name=="percussion"){int i=0;foreach(var drum in instrument.Value.EnumerateArray())index.AddInstrument(drum,sampleBank,name+".json / percussion["+i+++"]");}
+                            else index.AddInstrument(instrument.Value,sampleBank,name+".json / "+instrument.Name);
+                        }
+                    }
+                    catch(Exception ex) when(ex is IOException or JsonException or InvalidOperationException or KeyNotFoundException){index._errors.Add(name+".json: "+ex.Message);}
+                }
+                index._gameplay=SampleGameplayUsage.Scan(root,region);
+                foreach(var note in index._gameplay.Notes)
+                {
+                    try
+                    {
+                        var sample=index.SampleForNote(note);if(sample==null)continue;
+                        var target=note.Certain?index._used:index._possible;
+                        if(!target.TryGetValue(sample,out var list))target[sample]=list=new();
+                        list.Add(note.Evidence);
+                    }
+                    catch(Exception ex) when(ex is IOException or InvalidOperationException or KeyNotFoundException or IndexOutOfRangeException){index._errors.Add(note.Evidence+": "+ex.Message);}
+                }
+            }
+            catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){index._errors.Add(ex.Message);}
+            return index;
+        }
         public SoundSampleUsage Describe(string samplePath)
         {
             // Keys are sample paths relative to sound/samples, with forward slashes and no
@@ -37,9 +79,8 @@ namespace Sm64DecompLevelViewer.Services
                 region+"notes selecting this sample:\n"+string.Join("\n",used)+"\n\n"+detail+
                 "\n\nsource analysis, not a recorded playthrough. the listed game source requests the sequence or sound, and traced notes select this sample.","#8ED49A");
             var globalIssues=_errors.Concat(_gameplay.GlobalProblems).ToList();
-            // Reference text starts with the bank file name, so the part before ".json" picks the
-            // bank whose incomplete trace applies to this sample. This assumes every reference
-            // contains ".json".
+            // Reference text starts with the bank file name (Build writes it so), and the part
+            // before ".json" picks the bank whose incomplete trace applies to this sample.
             if(refs!=null) foreach(var bank in refs.Select(r=>r[..r.IndexOf(".json",StringComparison.Ordinal)]).Distinct())
                 if(_gameplay.IncompleteBanks.TryGetValue(bank,out var missing)) globalIssues.AddRange(missing);
             if(_possible.TryGetValue(key,out var possible)) return new SoundSampleUsage("unconfirmed",
