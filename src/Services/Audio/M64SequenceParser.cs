@@ -65,7 +65,7 @@ internal class M64SequenceParser
                     for (var c = 0; c < 16; c++) if ((events[i].Mask & 1 << c) != 0) saved.Remove(c);
                     continue;
                 }
-                var next = events.Skip(i + 1).FirstOrDefault(e => e.Start?.Channel == start.Channel).Start?.Tick;
+                var next = events.Skip(i + 1).FirstOrDefault(e => e.Start?.Channel == start.Channel)?.Start?.Tick;
                 var limit = next ?? (SequenceEndTick > 0 ? SequenceEndTick : int.MaxValue);
                 if (!tracks.TryGetValue(start.Channel, out var channel))
                     tracks[start.Channel] = channel = new ChannelRead(start.Channel);

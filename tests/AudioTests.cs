@@ -1,0 +1,180 @@
+using System.Buffers.Binary;
+using System.Text;
+using Sm64DecompLevelViewer.Services;
+using Sm64DecompLevelViewer.Services.Audio;
+using Sm64DecompLevelViewer.Services.Chaos;
+using Xunit;
+
+namespace Sm64DecompLevelViewer.Tests;
+
+public class AudioTests
+{
+    // A us sequence: tempo 120, channel 0 (large notes, bank 0, instrument 0) with one layer of two
+    // notes of 48 ticks (pitches 39 and 43), 96 ticks long, looping back to its channel start.
+    static byte[] Sequence() =>
+    [
+        0xD3, 0x80, 0xD7, 0x00, 0x01, 0xDD, 120,
+        0x90, 0x00, 0x0F, 0xFD, 0x60, 0xFB, 0x00, 0x07,
+        0xC4, 0xC6, 0x00, 0xC1, 0x00, 0xDF, 0x7F, 0x90, 0x00, 0x1C, 0xFD, 0x60, 0xFF,
+        0x27, 0x30, 0x50, 0x40, 0x2B, 0x30, 0x50, 0x40, 0xFF
+    ];
+
+    [Fact]
+    public void EditedSequenceSavesAndLoadsBack()
+    {
+        using var tree = new TestTree();
+        var path = tree.Write("sound/sequences/us/x.m64", Sequence());
+        var service = new M64Service();
+        var tracks = service.LoadM64(path);
+        Assert.Empty(service.LoadWarnings);
+        Assert.Equal(new[] { (0, 48, (byte)39), (48, 48, (byte)43) }, tracks.Single().Notes.Select(n => (n.StartTick, n.DurationTicks, n.Pitch)));
+        Assert.True(service.HasSequenceLoop);
+        Assert.Equal(96, service.SequenceEndTick);
+
+        tracks[0].Notes[0].Pitch = 41;
+        service.Tempo = 100;
+        var result = service.SaveM64(path, tracks);
+        Assert.True(result.Success, result.Error);
+
+        var again = new M64Service();
+        var loaded = again.LoadM64(path);
+        Assert.Empty(again.LoadWarnings);
+        Assert.Equal(new byte[] { 41, 43 }, loaded.Single().Notes.Select(n => n.Pitch));
+        Assert.Equal(100, again.Tempo);
+        Assert.True(again.HasSequenceLoop);
+        Assert.Equal((0, 96), (again.LoopStartTick, again.SequenceEndTick));
+        Assert.True(File.Exists(path + ".bak"));
+    }
+
+    [Fact]
+    public void SaveRefusesFileChangedOnDisk()
+    {
+        using var tree = new TestTree();
+        var path = tree.Write("sound/sequences/us/x.m64", Sequence());
+        var service = new M64Service();
+        var tracks = service.LoadM64(path);
+        var outside = Sequence(); outside[6] = 90;
+        File.WriteAllBytes(path, outside);
+        tracks[0].Notes[0].Pitch = 41;
+        var result = service.SaveM64(path, tracks);
+        Assert.False(result.Success);
+        Assert.Contains("changed outside", result.Error);
+        Assert.Equal(outside, File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public void DiagnosticsReportTruncatedNote()
+    {
+        using var tree = new TestTree();
+        var path = tree.Write("x.m64", Sequence()[..0x1D]);
+        var logs = M64Diagnostics.DiagnoseM64(path);
+        Assert.Contains(logs, l => l.StartsWith("CRITICAL: Malformed Type 0 note duration varint"));
+    }
+
+    [Fact]
+    public void MidiImportGivesNotesAtSequenceTicks()
+    {
+        using var tree = new TestTree();
+        byte[] events =
+        [
+            0x00, 0xFF, 0x51, 0x03, 0x07, 0xA1, 0x20, 0x00, 0xC0, 0x05,
+            0x00, 0x90, 60, 100, 0x60, 0x80, 60, 64,
+            0x00, 0x90, 62, 100, 0x81, 0x40, 0x80, 62, 64, 0x00, 0xFF, 0x2F, 0x00
+        ];
+        var midi = Encoding.ASCII.GetBytes("MThd").Concat(new byte[] { 0, 0, 0, 6, 0, 0, 0, 1, 0, 96 })
+            .Concat(Encoding.ASCII.GetBytes("MTrk")).Concat(new byte[] { 0, 0, 0, (byte)events.Length }).Concat(events).ToArray();
+        var service = new M64Service();
+        var tracks = service.ImportMidi(tree.Write("song.mid", midi));
+        var track = tracks.Single();
+        Assert.Equal(5, track.Instrument);
+        Assert.Equal(new[] { (0, 48, (byte)39), (48, 96, (byte)41) }, track.Notes.Select(n => (n.StartTick, n.DurationTicks, n.Pitch)));
+        Assert.Equal(120, service.Tempo);
+    }
+
+    [Fact]
+    public void StructuredCorruptionChangesNotesAndKeepsSequenceValid()
+    {
+        using var tree = new TestTree();
+        var path = tree.Write("sound/sequences/us/x.m64", Sequence());
+        new M64Corruptor(new Random(1)).CorruptFile(path, [6], 100, alienate: false, accumulate: false);
+        var bytes = File.ReadAllBytes(path);
+        Assert.NotEqual(Sequence(), bytes);
+        M64Integrity.ValidateBuildInputs(tree.Root, "us");
+        var values = M64CommandScanner.Scan(bytes, "us");
+        Assert.Contains(values, v => v.Kind == M64ValueKind.NoteDuration && v.Offset == 0x1D && v.Large);
+        Assert.All(new[] { 0x1C, 0x20 }, at => Assert.Equal(12, Math.Abs(bytes[at] - Sequence()[at])));
+    }
+
+    // Mono 16-bit AIFF at 32000 Hz with the given extra chunks.
+    static byte[] Aiff(int frames, params (string Id, byte[] Body)[] extra)
+    {
+        var comm = new byte[18];
+        BinaryPrimitives.WriteUInt16BigEndian(comm, 1);
+        BinaryPrimitives.WriteUInt32BigEndian(comm.AsSpan(2), (uint)frames);
+        BinaryPrimitives.WriteUInt16BigEndian(comm.AsSpan(6), 16);
+        BinaryPrimitives.WriteUInt16BigEndian(comm.AsSpan(8), 16383 + 14);
+        BinaryPrimitives.WriteUInt64BigEndian(comm.AsSpan(10), 32000UL << 49);
+        var chunks = new[] { ("COMM", comm), ("SSND", new byte[8 + frames * 2]) }.Concat(extra);
+        var body = chunks.SelectMany(c => Encoding.ASCII.GetBytes(c.Item1).Concat(BitConverter.GetBytes(c.Item2.Length).Reverse()).Concat(c.Item2)).ToArray();
+        return Encoding.ASCII.GetBytes("FORM").Concat(BitConverter.GetBytes(body.Length + 4).Reverse()).Concat(Encoding.ASCII.GetBytes("AIFF")).Concat(body).ToArray();
+    }
+
+    [Fact]
+    public void ReplacingSampleFromWavKeepsItsLoop()
+    {
+        byte[] marks = [0, 2, 0, 1, 0, 0, 0, 2, 0, 0, 0, 2, 0, 0, 0, 6, 0, 0];
+        var inst = new byte[20];
+        inst[9] = 1; inst[11] = 1; inst[13] = 2;
+        var original = Aiff(8, ("MARK", marks), ("INST", inst));
+        var pcm = new byte[16];
+        BinaryPrimitives.WriteInt16LittleEndian(pcm, 1234);
+        byte[] fmt = [1, 0, 1, 0, 0x00, 0x7D, 0, 0, 0x00, 0xFA, 0, 0, 2, 0, 16, 0];
+        var riff = Encoding.ASCII.GetBytes("WAVEfmt ").Concat(BitConverter.GetBytes(16)).Concat(fmt)
+            .Concat(Encoding.ASCII.GetBytes("data")).Concat(BitConverter.GetBytes(16)).Concat(pcm).ToArray();
+        var wav = Encoding.ASCII.GetBytes("RIFF").Concat(BitConverter.GetBytes(riff.Length)).Concat(riff).ToArray();
+
+        var replaced = PcmSampleFile.ReplaceFromWav(original, wav);
+        var range = PcmSampleFile.AudioRange(replaced);
+        Assert.Equal(1234, BinaryPrimitives.ReadInt16BigEndian(replaced.AsSpan(range.PcmStart)));
+        Assert.Equal(new AiffLoop(2, 6, -1, false), AiffLoopReader.Read(replaced, range.Frames));
+    }
+
+    // A us project: sequence 01_test (the sequence above) on bank b, requested by game code;
+    // instrument 0 plays used_sample, instrument 1 names unused_sample, which no note reaches.
+    static TestTree SoundProject()
+    {
+        var tree = new TestTree();
+        tree.Write("sound/sequences.json", """{ "01_test": ["b"] }""");
+        tree.Write("sound/sequences/us/01_test.m64", Sequence());
+        tree.Write("sound/sound_banks/b.json", """
+            { "sample_bank": "bank_a", "envelopes": { "env": [[1, 32000], "hang"] },
+              "instruments": { "inst0": { "envelope": "env", "sound": "used_sample" }, "inst1": { "sound": "unused_sample" } },
+              "instrument_list": ["inst0", "inst1"] }
+            """);
+        tree.Write("sound/samples/bank_a/used_sample.aiff", Aiff(4));
+        tree.Write("include/seq_ids.h", "enum SeqId { SEQ_SOUND_PLAYER, SEQ_TEST, SEQ_COUNT };");
+        tree.Write("src/game/music.c", "void f(void) { play_music(0, SEQ_TEST, 0); }");
+        return tree;
+    }
+
+    [Fact]
+    public void SequenceBanksAreInspectedWithTheirSamples()
+    {
+        using var tree = SoundProject();
+        var bank = Assert.Single(SequenceBankInspection.Banks(tree.Root, tree.Path("sound/sequences/us/01_test.m64")));
+        var rows = new Sm64SoundBank(tree.Root).Inspect(bank, Sm64SoundBank.GetVersionForSequence(tree.Path("sound/sequences/us/01_test.m64")));
+        Assert.Equal(new[] { "used_sample.aiff", "unused_sample.aiff" }, rows.Select(r => r.Sample));
+        Assert.Equal("", rows[0].Warning);
+        Assert.Equal("env [[1,32000],\"hang\"]", rows[0].Envelope);
+        Assert.StartsWith("Missing sample", rows[1].Warning);
+    }
+
+    [Fact]
+    public void UsageIndexSeparatesPlayedAndUnplayedSamples()
+    {
+        using var tree = SoundProject();
+        var index = SoundSampleUsageIndex.Build(tree.Root, "us");
+        Assert.Equal("used (game script trace)", index.Describe(tree.Path("sound/samples/bank_a/used_sample.aiff")).Label);
+        Assert.Equal("unused (no game note path)", index.Describe(tree.Path("sound/samples/bank_a/unused_sample.aiff")).Label);
+    }
+}
