@@ -77,7 +77,8 @@ public sealed class MusicEditorWindow : Window
         samples.SelectionChanged += (_,_) => Guard(DescribeSample);
         Closed += (_,_) => { player.Close(); foreach (string file in tempFiles) try { File.Delete(file); } catch (IOException) { } };
         Guard(Load);
-        Guard(() => samples.ItemsSource = SequenceBankInspection.Banks(root, path).SelectMany(bank => new Sm64SoundBank(root).Inspect(bank, version)).ToList());
+        Sm64SoundBank soundBank = new(root);
+        Guard(() => samples.ItemsSource = SequenceBankInspection.Banks(root, path).SelectMany(bank => soundBank.Inspect(bank, version)).ToList());
         // The usage scan reads the whole source tree, so it runs off the UI thread.
         Loaded += async (_,_) =>
         {
