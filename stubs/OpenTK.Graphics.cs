@@ -20,6 +20,12 @@ namespace OpenTK.Graphics.OpenGL4
     public enum TextureTarget { Texture2D = 0x0DE1 }
     public enum TextureUnit { Texture0 = 0x84C0 }
     public enum VertexAttribPointerType { Float = 0x1406 }
+    public enum PixelInternalFormat { Rgba = 0x1908 }
+    public enum PixelFormat { Rgba = 0x1908 }
+    public enum PixelType { UnsignedByte = 0x1401 }
+    public enum TextureParameterName { TextureMagFilter = 0x2800, TextureMinFilter = 0x2801, TextureWrapS = 0x2802, TextureWrapT = 0x2803 }
+    public enum TextureMinFilter { Nearest = 0x2600, Linear = 0x2601 }
+    public enum TextureWrapMode { Repeat = 0x2901 }
 
     public static class GL
     {
@@ -57,6 +63,10 @@ namespace OpenTK.Graphics.OpenGL4
 
         public static void ActiveTexture(TextureUnit unit) { }
         public static void BindTexture(TextureTarget target, int texture) { }
+        public static int GenTexture() => NextHandle();
+        public static void DeleteTexture(int texture) { }
+        public static void TexImage2D<T>(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int border, PixelFormat format, PixelType type, T[] pixels) where T : struct { }
+        public static void TexParameter(TextureTarget target, TextureParameterName name, int value) { }
 
         public static void Uniform1(int location, int value) { }
         public static void Uniform1(int location, float value) { }

@@ -26,10 +26,14 @@ public class VisualMesh
 
 /// <summary>
 /// One animated joint of a geo layout: its parent, its offset and the display list it draws.
+/// BaseTransform carries the nodes between the parent joint and this one; RestWorldMatrix is the
+/// joint's unanimated world matrix.
 /// </summary>
 public class ParsedJoint
 {
     public int ParentIndex { get; set; } = -1;
     public Vector3 Offset { get; set; }
     public string? DisplayListName { get; set; }
+    public Matrix4 BaseTransform { get; set; } = Matrix4.Identity;
+    public Matrix4 RestWorldMatrix { get; set; } = Matrix4.Identity;
 }

@@ -25,7 +25,7 @@ public static class CollisionSourceWriter
         ValidateRuntimeBudget(path, mesh);
         CollisionSurfacePolicy.ValidateChanges(path, mesh);
         string original = File.ReadAllText(path);
-        string source = ActorSourceReader.Read(path);
+        string source = ActorSourceReader.Read(path, null, true, false, false, original);
         CollisionSourceValidation.Validate(source, path);
         var calls = CSourceCalls.Read(source, name => name.StartsWith("COL_", StringComparison.Ordinal));
         var init = calls.FirstOrDefault(c => c.Name == "COL_INIT") ?? throw new InvalidDataException("COL_INIT is missing.");

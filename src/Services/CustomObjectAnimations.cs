@@ -28,11 +28,11 @@ public static class CustomObjectAnimations {
         }
     }
 
-    public static SourceEditPlan Prepare(string root, string levelDirectory, IEnumerable<Models.LevelObject> objects) {
+    public static SourceEditPlan Prepare(string root, string levelDirectory, IEnumerable<Sm64DecompLevelViewer.Models.LevelObject> objects) {
         var plan = new SourceEditPlan();
         // Deduplicated by model and behavior, because the binding depends only on that pair and
         // not on each placement.
-        var placed = objects.Where(o => !o.IsDeleted && o.SourceType == Models.LevelObjectSource.BehaviorTable && o.ModelName != "MODEL_NONE")
+        var placed = objects.Where(o => !o.IsDeleted && o.SourceType == Sm64DecompLevelViewer.Models.ObjectSourceType.Normal && o.ModelName != "MODEL_NONE")
             .DistinctBy(o => (o.ModelName, o.Behavior)).ToList();
         var registryPath = Path.Combine(root, Registry);
         var registry = plan.Read(registryPath);

@@ -29,7 +29,7 @@ public V PeachWorldPosition => PeachAt(ReferenceCamera.camera,ReferenceCamera.fo
 /// Angle turns one unit into radians.
 /// </summary>
 public void SavePeachPosition(V world){if(!float.IsFinite(world.X+world.Y+world.Z)||world.Length>100000)throw new InvalidDataException("enter a finite peach position within 100000 world units");V delta=world-ReferenceCamera.camera;if(delta.Length<1f)throw new InvalidDataException("peach must be at least one unit from the intro camera");(float pitch,float yaw)reference=Angles(ReferenceCamera.focus-ReferenceCamera.camera),actual=Angles(delta);Dictionary<string,float>values=new(){["oIntroPeachDistToCamera"]=delta.Length,["oIntroPeachPitchFromFocus"]=Wrap((actual.pitch-reference.pitch)/Angle),["oIntroPeachYawFromFocus"]=Wrap((actual.yaw-reference.yaw)/Angle)};string original=File.ReadAllText(peachPath),updated=original;
-string active=ActorSourceReader.Read(peachPath,updatedOverride:original);
+string active=ActorSourceReader.Read(peachPath,preserveOffsets:true,sourceText:original);
 // Splices run from the highest match index down, so each replacement leaves the offsets of the
 // earlier matches still valid. Each field must occur exactly once, otherwise Assignment throws
 // before anything is written.

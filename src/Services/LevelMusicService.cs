@@ -68,7 +68,7 @@ public sealed class LevelMusicService
     {
         var bindings = new List<LevelMusicBinding>();
         var script = Path.Combine(level, "script.c");
-        var text = Read(script); var active = ActorSourceReader.Read(script, expandIncludes:true, text:text);
+        var text = Read(script); var active = ActorSourceReader.Read(script, preserveOffsets:true, sourceText:text);
         var range = AreaBody(active, area);
         var calls = CSourceCalls.Read(active, n=>n=="SET_BACKGROUND_MUSIC").Where(c=>c.Start>=range.Start && c.End<=range.End).ToArray();
         // More than one command in the area is refused because it would be unclear which one the
@@ -86,7 +86,7 @@ public sealed class LevelMusicService
                 // Cutscene bindings are offered only when their source file exists, and only when
                 // their function holds exactly one SEQUENCE_ARGS call.
                 if (!File.Exists(path)) continue;
-                text = Read(path); active = ActorSourceReader.Read(path, expandIncludes:true, text:text);
+                text = Read(path); active = ActorSourceReader.Read(path, preserveOffsets:true, sourceText:text);
                 try
                 {
                     var body = CSourceFunctions.Body(active, function);
@@ -110,7 +110,7 @@ public sealed class LevelMusicService
         if (!Sequences.Contains(sequence)) throw new InvalidDataException("select a sequence defined by this game build");
         // The file is reread so that offsets match what is on disk now; the stored version is used
         // only for the commit check.
-        var text = File.ReadAllText(binding.Path); var active = ActorSourceReader.Read(binding.Path, expandIncludes:true, text:text);
+        var text = File.ReadAllText(binding.Path); var active = ActorSourceReader.Read(binding.Path, preserveOffsets:true, sourceText:text);
         CSourceCall? call;
         if (binding.Function is null)
         {

@@ -133,7 +133,7 @@ public sealed class MeshEditSession
         foreach (var file in sourceFiles ?? Directory.GetFiles(scene.LevelDirectory, "*.c", SearchOption.AllDirectories))
         {
             var bytes = File.ReadAllBytes(file); var preprocessed = Encoding.UTF8.GetString(bytes);
-            var text = ActorSourceReader.Read(file, null, preprocessed: preprocessed);
+            var text = ActorSourceReader.Read(file, null, preserveOffsets: true, sourceText: preprocessed);
             // Non-static texture arrays are redeclared as extern so another file can refer to them
             // by name.
             foreach (Match m in Regex.Matches(text, @"\b(static\s+)?const\s+(Texture|u8|u16|u32|u64)\s+(\w+)\s*\[\]\s*=")) textureDeclarations[m.Groups[3].Value] = (m.Groups[1].Success ? "static " : "extern ") + "const " + m.Groups[2].Value + " " + m.Groups[3].Value + "[];";
@@ -440,7 +440,7 @@ public sealed class MeshEditSession
                 var replacements = new List<(int Start, int End, string Text)>();
                 foreach (var group in list.GroupBy(p => p.Key.List))
                 {
-                    var active = ActorSourceReader.Read(source.Path, null, preprocessed: text);
+                    var active = ActorSourceReader.Read(source.Path, null, preserveOffsets: true, sourceText: text);
                     var open = Regex.Match(active, @"\bGfx\s+" + Regex.Escape(group.Key) + @"\[\]\s*=\s*\{");
                     if (!open.Success) throw new InvalidDataException("display list source changed");
                     int start = open.Index + open.Length, end = active.IndexOf('}', start);

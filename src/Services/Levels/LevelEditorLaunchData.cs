@@ -91,7 +91,7 @@ internal static class LevelEditorLaunchData
                 }
 
                 // Parse collision.inc.c for special objects
-                string colContent = ActorSourceReader.Read(collisionFilePath);
+                string colContent = ActorSourceReader.Read(collisionFilePath, null, true, false, false, null);
                 
                 string Argument(int i, CSourceCall call) => call.Argument(colContent, i);
 
@@ -164,6 +164,7 @@ internal static class LevelEditorLaunchData
                             SourceFile = sourceFile,
                             SourceIndex = sourceIndex,
                             SourceLength = sourceLength,
+                            AreaIndex = areaIndex,
                             SourceType = ObjectSourceType.Special
                         });
                     }
