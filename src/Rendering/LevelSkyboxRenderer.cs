@@ -53,7 +53,7 @@ void main() {
         clamp(0.5 - asin(clamp(ray.y, -1.0, 1.0)) / 3.14159265, 0.002, 0.998));
     color = vec4(texture(panorama, uv).rgb, 1.0);
 }";
-            _program = GeometryRenderer.CompileShaderProgram(vertex, fragment);
+            _program = ShaderPrograms.CompileShaderProgram(vertex, fragment);
             // Core profile needs a bound VAO even when no attributes are read.
             _vao = GL.GenVertexArray();
         }

@@ -81,9 +81,9 @@ public static class LevelMeshCreation
         if (!match.Success) throw new InvalidDataException("This area has no camera geometry node to attach a mesh.");
         string sym = "lannerix_mesh_" + Guid.NewGuid().ToString("N")[..12];
         var mesh = ImportedMeshWriter.Build(modelPath, projectRoot, geometry, sym);
-        string declarations = string.Join("\n", mesh.Lists.Select(list => "extern const Gfx " + list.list + "[];")) + "\n";
+        string declarations = string.Join("\n", mesh.Lists.Select(list => "extern const Gfx " + list.Name + "[];")) + "\n";
         string geoLines = string.Concat(mesh.Lists.Select(list =>
-            $"\n                    GEO_DISPLAY_LIST({list.layer}, {list.list}),"));
+            $"\n                    GEO_DISPLAY_LIST({list.Layer}, {list.Name}),"));
         var assets = new Dictionary<string, byte[]>(mesh.Assets)
         {
             [modelPath] = System.Text.Encoding.UTF8.GetBytes(model + mesh.Source),

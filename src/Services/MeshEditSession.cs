@@ -101,7 +101,7 @@ public sealed class MeshEditSession
             // Repainting with the same surface and parameter reports no change and leaves the
             // dirty flags alone.
             if (selected.SurfaceType == surface && selected.SpecialParam == force) return false;
-            selected.SurfaceType = surface; selected.SpecialParam = force;
+            selected.SurfaceType = surface; selected.SpecialParam = force; selected.RawSpecialParam = null;
             collisionDirty = IsDirty = true;
             return true;
         }

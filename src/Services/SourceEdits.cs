@@ -170,6 +170,9 @@ public static class SourceFileTransaction
         LevelSourceRecovery.Stage(stagedWrites,expectedVersions);
         Apply(stagedWrites,expectedVersions,true);
     }
+    // Lets callers pass target-typed new(){...} dictionaries, which cannot create the read-only
+    // interfaces above.
+    public static void Commit(Dictionary<string,byte[]> writes,Dictionary<string,byte[]?> expected)=>Commit((IReadOnlyDictionary<string,byte[]>)writes,(IReadOnlyDictionary<string,byte[]?>)expected);
 }
 
 public static class SourceRevertCommand
