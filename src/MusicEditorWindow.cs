@@ -24,7 +24,8 @@ public sealed class MusicEditorWindow : Window
     private readonly ListBox channels = new() { Width = 250 };
     private readonly DataGrid notes = new() { IsReadOnly = true, CanUserAddRows = false, SelectionMode = DataGridSelectionMode.Single };
     private readonly DataGrid samples = new() { IsReadOnly = true, CanUserAddRows = false, SelectionMode = DataGridSelectionMode.Single, MaxColumnWidth = 260 };
-    private readonly TextBlock sampleDetails = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6) };
+    // The usage colours are meant for a dark background.
+    private readonly TextBlock sampleDetails = new() { TextWrapping = TextWrapping.Wrap, Padding = new Thickness(6), Background = new SolidColorBrush(Color.FromRgb(30,30,30)), Foreground = Brushes.Gainsboro };
     private readonly TextBox status = new() { IsReadOnly = true, Height = 150, TextWrapping = TextWrapping.Wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     private readonly TextBox tempo, loop, from, pitch, start, duration, velocity, transpose, target;
     private List<M64Track> tracks = [];
@@ -209,7 +210,7 @@ public sealed class MusicEditorWindow : Window
         string text = SoundDetailsHelper.FormatDisplayName(category, entry.SamplePath) + " " + SoundDetailsHelper.GetDescription(category, entry.SamplePath) +
             (entry.Warning.Length > 0 ? "\n" + entry.Warning : "");
         if (File.Exists(entry.SamplePath)) text += "\n" + SoundSampleInfo.Describe(AiffWavTranscoder.SafeReadAllBytes(entry.SamplePath));
-        sampleDetails.Foreground = Brushes.Black;
+        sampleDetails.Foreground = Brushes.Gainsboro;
         if (usage != null && File.Exists(entry.SamplePath))
         {
             SoundSampleUsage found = usage.Describe(entry.SamplePath);
