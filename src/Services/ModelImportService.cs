@@ -3,12 +3,10 @@ using Assimp.Configs;
 using Sm64DecompLevelViewer.Models;
 using StbImageSharp;
 using System.IO;
-using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace Sm64DecompLevelViewer.Services;
 
-public static class ModelImportService
+public static partial class ModelImportService
 {
     public const string FileFilter = "3D models|*.obj;*.glb;*.gltf;*.fbx;*.dae;*.3ds;*.ply;*.stl|Wavefront OBJ|*.obj|glTF / GLB|*.gltf;*.glb|Autodesk FBX|*.fbx|Collada|*.dae|3DS|*.3ds|PLY / STL|*.ply;*.stl";
 
@@ -148,16 +146,5 @@ public static class ModelImportService
             result[i+3] = result[i+3] >= 128 ? (byte)255 : (byte)0;
         }
         material.Pixels = result; material.Width = targetWidth; material.Height = targetHeight;
-    }
-
-    public static byte[] EncodePng(ImportedMaterial material)
-    {
-        var encoder = new PngBitmapEncoder();
-        var bgra = (byte[])material.Pixels!.Clone();
-        // Bgra32 wants blue first, so red and blue swap in a copy, leaving the material's RGBA
-        // untouched.
-        for (int i = 0; i < bgra.Length; i += 4) (bgra[i], bgra[i + 2]) = (bgra[i + 2], bgra[i]);
-        encoder.Frames.Add(BitmapFrame.Create(BitmapSource.Create(material.Width, material.Height, 96, 96, PixelFormats.Bgra32, null, bgra, material.Width * 4)));
-        using var stream = new MemoryStream(); encoder.Save(stream); return stream.ToArray();
     }
 }
