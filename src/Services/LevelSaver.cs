@@ -47,12 +47,13 @@ public sealed class LevelSaver
         try
         {
             LastError = "";
-            var spans = new Dictionary<LevelObject, (int Start, int Length)>(ReferenceEqualityComparer.Instance);
+            var placed = new Dictionary<LevelObject, (int Start, int Length)>(ReferenceEqualityComparer.Instance);
             var saved = new List<(string Path, List<LevelObject> Objects)>();
             foreach (var file in objects.Where(o => !(IsNew(o) && o.IsDeleted)).GroupBy(o => o.SourceFile ?? throw new InvalidDataException("An object has no source file; choose its destination first."), StringComparer.OrdinalIgnoreCase))
             {
                 string path = file.Key, text = plan.Read(path);
                 var list = file.ToList();
+                var spans = new Dictionary<LevelObject, (int Start, int Length)>(ReferenceEqualityComparer.Instance);
                 // Existing records are edited from the last one back, so the offsets of earlier
                 // records stay valid; every tracked span after an edit is shifted by its change.
                 var calls = CSourceCalls.Read(text, ObjectCall);
@@ -77,7 +78,7 @@ public sealed class LevelSaver
                     // After a separating comma the record starts a new line; before a record
                     // or terminator it takes that line's place and indentation.
                     bool afterComma = at > 0 && masked[at - 1] == ',';
-                    string inserted = afterComma ? newline + Indent(text, LineStart(text, at - 1)) + record + "," : record + "," + newline + Indent(text, at);
+                    string inserted = afterComma ? newline + Indent(text, at - 1) + record + "," : record + "," + newline + Indent(text, at);
                     Splice(ref text, at, at, inserted, spans);
                     spans[o] = (at + inserted.LastIndexOf(call, StringComparison.Ordinal), call.Length);
                 }
@@ -88,12 +89,13 @@ public sealed class LevelSaver
                 }
                 plan.Write(path, text);
                 saved.Add((path, list));
+                foreach (var span in spans) placed[span.Key] = span.Value;
             }
             plan.Commit();
             // The written text is the new baseline: offsets, flags and pins follow the saved files.
             foreach (var o in objects)
             {
-                if (spans.TryGetValue(o, out var span)) { o.SourceIndex = span.Start; o.SourceLength = span.Length; o.IsNew = false; }
+                if (placed.TryGetValue(o, out var span)) { o.SourceIndex = span.Start; o.SourceLength = span.Length; o.IsNew = false; }
                 else if (o.IsDeleted) { o.SourceIndex = -1; o.SourceLength = 0; }
             }
             plan = new SourceEditPlan();
@@ -138,10 +140,11 @@ public sealed class LevelSaver
 
     private static int LineStart(string text, int at) => text.LastIndexOf('\n', Math.Max(0, at - 1)) + 1;
 
+    /// <summary>The leading whitespace of the line holding the given offset.</summary>
     private static string Indent(string text, int at)
     {
         int start = LineStart(text, at), i = start;
-        while (i < at && text[i] is ' ' or '\t') i++;
+        while (i < text.Length && text[i] is ' ' or '\t') i++;
         return text[start..i];
     }
 
