@@ -176,7 +176,7 @@ namespace Sm64DecompLevelViewer.Services.Chaos
                 newValuesBuilder.Append("    ");
 
                 string replacement = header + newValuesBuilder.ToString() + footer;
-                string newContent = valuesRegex.Replace(content, match.Result(replacement));
+                string newContent = content.Remove(match.Index, match.Length).Insert(match.Index, replacement);
 
                 File.WriteAllText(filePath, newContent);
             }

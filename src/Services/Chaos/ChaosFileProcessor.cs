@@ -5,10 +5,12 @@ using System.Linq;
 using System.Threading;
 namespace Sm64DecompLevelViewer.Services.Chaos
 {internal sealed class ChaosFileProcessor
-{private readonly Random _random;
+{private readonly string _projectRoot;
+ private readonly Random _random;
  private readonly ChaosQueueState _queue;
-  public ChaosFileProcessor(Random random, ChaosQueueState queue)
+  public ChaosFileProcessor(string projectRoot, Random random, ChaosQueueState queue)
   {
+   _projectRoot = projectRoot;
    _random = random;
    _queue = queue;
   }
@@ -51,6 +53,9 @@ namespace Sm64DecompLevelViewer.Services.Chaos
     // If any file failed, an exception is thrown after the loop, so preparation never reaches
     // commit.
     foreach(var file in filesToCorrupt){token.ThrowIfCancellationRequested();try{var ext=Path.GetExtension(file).ToLowerInvariant();
+     // Routing looks at the project-relative path, so folder names in the staging location do
+     // not decide which corruptor runs.
+     var relative=Path.GetRelativePath(_projectRoot,file).Replace('\\','/');
      // The file counts as part of an accumulating batch only when the queue is running,
      // accumulating, and already lists this path, so earlier edits are built upon instead of
      // restarted.
@@ -64,14 +69,14 @@ namespace Sm64DecompLevelViewer.Services.Chaos
      if(ext==".aiff"){if(!replaceSfx||!sfxReplacements.Any(r=>r.TargetPath==file))soundCorruptor.CorruptBinaryFile(file,options.IntensityFor("samples"),mode);}
      else if(ext==".png"){if(!replaceTextures||!texReplacements.Any(r=>r.TargetPath==file))textureCorruptor.CorruptTexturePixels(file,options.IntensityFor("textures"),textureMode);}
      else if(file.EndsWith("hud.c",StringComparison.OrdinalIgnoreCase))hudCorruptor.CorruptHudFile(file,options.IntensityFor("HUD"),hudMode);
-     else if(file.Contains("anims")&&file.EndsWith(".inc.c",StringComparison.OrdinalIgnoreCase))animCorruptor.CorruptAnimationFile(file,options.IntensityFor("animations"),animMode);
-     else if(file.Contains("goddard"))goddardCorruptor.CorruptGoddardFile(file,options.IntensityFor("Goddard"),goddardMode);
+     else if(relative.StartsWith("assets/anims/",StringComparison.OrdinalIgnoreCase)&&file.EndsWith(".inc.c",StringComparison.OrdinalIgnoreCase))animCorruptor.CorruptAnimationFile(file,options.IntensityFor("animations"),animMode);
+     else if(relative.StartsWith("src/goddard/",StringComparison.OrdinalIgnoreCase))goddardCorruptor.CorruptGoddardFile(file,options.IntensityFor("Goddard"),goddardMode);
      else if(file.EndsWith(".inc.c",StringComparison.OrdinalIgnoreCase)||ext==".c"||ext==".h"){
       // Several corruptors can apply to one source file in turn, each working on the previous
       // one's output.
-      if(randomizeMarioColors&&file.Contains("mario"))marioColorsCorruptor.CorruptMarioColorsFile(file,marioColorsArea,marioColorsMode);
+      if(randomizeMarioColors&&relative.StartsWith("actors/mario/",StringComparison.OrdinalIgnoreCase))marioColorsCorruptor.CorruptMarioColorsFile(file,marioColorsArea,marioColorsMode);
       if(randomizeDl)displayListCorruptor.CorruptDisplayListFile(file,options.IntensityFor("display lists"),dlMode);
-      if(randomizeCollision&&file.Contains("collision"))collisionCorruptor.CorruptCollisionFile(file,options.IntensityFor("collision"),collisionMode);
+      if(randomizeCollision&&Path.GetFileName(file).Contains("collision"))collisionCorruptor.CorruptCollisionFile(file,options.IntensityFor("collision"),collisionMode);
       if(targetModels)sourceCorruptor.CorruptTextSourceFile(file,options.IntensityFor("models"),mode);
      }
     }catch(OperationCanceledException){throw;}catch(Exception ex){errors.Add($"{Path.GetFileName(file)}: {ex.Message}");}

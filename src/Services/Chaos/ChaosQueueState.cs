@@ -6,6 +6,11 @@ namespace Sm64DecompLevelViewer.Services.Chaos;
 
 internal sealed record ChaosProgress(string? Status = null, int? Percent = null);
 
+/// <summary>
+/// A saved preset: the chaos options a user chose, kept as JSON by ChaosPresetStore.
+/// </summary>
+internal sealed record ChaosPreset(ChaosOptions Options);
+
 internal static class ChaosPresetStore
 {
     /// <summary>Read a JSON preset from disk.</summary>
@@ -77,5 +82,5 @@ internal sealed record ChaosRunResult(
 
 internal sealed record ChaosStagedChange(
     string RelativePath,
-    string BeforeHash,
+    string? BeforeHash,
     string AfterHash);

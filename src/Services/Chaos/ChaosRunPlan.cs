@@ -194,7 +194,10 @@ internal sealed class ChaosRunPlan : IDisposable
             }
             token.ThrowIfCancellationRequested();
             WriteReport("completed", committed.Select(c => c.RelativePath)); _finished = true;
-            return new(ChaosRunStatus.Completed, $"completed: {committed.Count} files", Path.Combine(_work, "run.json"));
+            // The report is copied beside the workspace, so it outlives Dispose, which deletes the
+            // workspace.
+            string report = _work + ".json"; File.Copy(Path.Combine(_work, "run.json"), report, true);
+            return new(ChaosRunStatus.Completed, $"completed: {committed.Count} files", report);
         }
         catch (Exception ex)
         {

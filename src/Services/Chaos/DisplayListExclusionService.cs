@@ -47,10 +47,10 @@ internal static class DisplayListExclusionService
         var (plan, result) = Prepare(root, level, seed, includeBranches);
         using (plan)
         {
-            var run = plan.Commit();
+            var run = plan.Commit(default);
             // Any non-success commit status is surfaced with the recovery path so the user can
             // find what was preserved.
-            if (run.Status != ChaosRunStatus.Success) throw new AggregateException(run.Message + "\n" + run.RecoveryPath, new IOException(run.Message));
+            if (run.Status != ChaosRunStatus.Completed) throw new AggregateException(run.Message + "\n" + run.RecoveryPath, new IOException(run.Message));
             return result;
         }
     }
@@ -265,3 +265,8 @@ internal static class DisplayListExclusionService
     }
     private sealed record Change(string Path, byte[] Before, byte[] After);
 }
+
+/// <summary>
+/// Counts from one exclusion pass: display-list calls seen, calls excluded, and files changed.
+/// </summary>
+internal sealed record DisplayListExclusionResult(int TotalCalls, int ExcludedCalls, int ChangedFiles);

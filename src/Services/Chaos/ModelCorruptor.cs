@@ -66,3 +66,53 @@ internal sealed class SoundCorruptor
         ProjectFileDocument.Commit(filePath, original, modified, ".bak");
     }
 }
+
+/// <summary>Randomizes vertex positions in model C sources, the "models" tool.</summary>
+internal sealed class SourceCorruptor
+{
+    private readonly Random _random;
+
+    public SourceCorruptor(Random random)
+    {
+        _random = random;
+    }
+
+    /// <summary>
+    /// Edits the position of Vtx initialisers, {{{ x, y, z }, ...}. The mode numbers follow the
+    /// sample modes: 0 swaps two coordinates, 1 sets random values, 2 XORs random bits, 3 rotates
+    /// the coordinates, 4 collapses the vertex to zero and 5 nudges it slightly. Intensity 100
+    /// gives each vertex a 20 percent chance; results are clamped to s16.
+    /// </summary>
+    internal void CorruptTextSourceFile(string filePath, double intensity, int mode)
+    {
+        try
+        {
+            string backupPath = filePath + ".bak";
+            if (!File.Exists(backupPath)) File.Copy(filePath, backupPath);
+
+            string content = File.ReadAllText(filePath);
+            double rate = intensity / 500.0;
+            var vertex = new System.Text.RegularExpressions.Regex(@"\{\{\{\s*(-?\d+)\s*,\s*(-?\d+)\s*,\s*(-?\d+)\s*\}");
+            content = vertex.Replace(content, m =>
+            {
+                if (_random.NextDouble() >= rate) return m.Value;
+                int x = int.Parse(m.Groups[1].Value), y = int.Parse(m.Groups[2].Value), z = int.Parse(m.Groups[3].Value);
+                switch (mode)
+                {
+                    case 0: (x, z) = (z, x); break;
+                    case 1: x = _random.Next(-2000, 2001); y = _random.Next(-2000, 2001); z = _random.Next(-2000, 2001); break;
+                    case 2: x ^= _random.Next(256); y ^= _random.Next(256); z ^= _random.Next(256); break;
+                    case 3: (x, y, z) = (y, z, x); break;
+                    case 4: x = y = z = 0; break;
+                    case 5: x += _random.Next(-50, 51); y += _random.Next(-50, 51); z += _random.Next(-50, 51); break;
+                }
+                return $"{{{{{{{Math.Clamp(x, -32768, 32767)}, {Math.Clamp(y, -32768, 32767)}, {Math.Clamp(z, -32768, 32767)}}}";
+            });
+            File.WriteAllText(filePath, content);
+        }
+        catch (Exception ex)
+        {
+            throw new IOException($"Error corrupting model source {filePath}: {ex.Message}", ex);
+        }
+    }
+}
