@@ -59,6 +59,11 @@ public static void Open(string root,ProjectObjectEntry entry){ProjectObjectIndex
 foreach(var existing in System.Windows.Application.Current.Windows.OfType<LevelEditorWindow>()){if(existing.NavigateObject(entry.Reference)){existing.Activate();return;}}
 // Collision files are keyed by "Area N". A missing or unreadable collision source throws, which
 // falls through to the message and the source view instead of leaving the user with nothing.
-try{int area=entry.Area;var files=new CollisionParser().FindCollisionFiles(entry.Level.LevelPath);string selected="Area "+area;string collision=files.GetValueOrDefault(selected)??throw new InvalidDataException("No collision source for this area. Use Open source.");var mesh=new CollisionParser().ParseCollisionFile(collision,selected,entry.Level.ShortName)??throw new InvalidDataException("Collision could not be loaded.");var scene=LevelSceneLoader.Load(root,entry.Level.LevelPath,area);
+try{
 // Navigation happens after Show so the new editor is already open when it selects the object.
-var window=new LevelEditorWindow(Services.Levels.LevelEditorLaunchData.LoadObjects(entry.Level,root,selected,collision,area,new MacroObjectParser()),mesh,scene,root,area,new ObjectParser().ParseSupportedModels(entry.Level.LevelPath,root),new SettingsService().LoadSettings(),collision){};window.Show();window.NavigateObject(entry.Reference);}catch(Exception e){System.Windows.MessageBox.Show(e.Message+"\nOpening the source reference instead.","Object navigation");Source(entry);}}}}
+OpenLevel(root,entry.Level,entry.Area).NavigateObject(entry.Reference);}catch(Exception e){System.Windows.MessageBox.Show(e.Message+"\nOpening the source reference instead.","Object navigation");Source(entry);}}
+/// <summary>
+/// Opens and shows a level editor on one area of a level; the main window opens levels this way too.
+/// </summary>
+public static LevelEditorWindow OpenLevel(string root,LevelMetadata level,int area){var files=new CollisionParser().FindCollisionFiles(level.LevelPath);string selected="Area "+area;string collision=files.GetValueOrDefault(selected)??throw new InvalidDataException("No collision source for this area. Use Open source.");var mesh=new CollisionParser().ParseCollisionFile(collision,selected,level.ShortName)??throw new InvalidDataException("Collision could not be loaded.");var scene=LevelSceneLoader.Load(root,level.LevelPath,area);
+var window=new LevelEditorWindow(Services.Levels.LevelEditorLaunchData.LoadObjects(level,root,selected,collision,area,new MacroObjectParser()),mesh,scene,root,area,new ObjectParser().ParseSupportedModels(level.LevelPath,root),new SettingsService().LoadSettings(),collision){};window.Show();return window;}}}

@@ -12,6 +12,7 @@ namespace OpenTK.Graphics.OpenGL4
 {
     public enum BufferTarget { ArrayBuffer = 0x8892 }
     public enum BufferUsageHint { DynamicDraw = 0x88E8 }
+    [Flags] public enum ClearBufferMask { DepthBufferBit = 0x0100, ColorBufferBit = 0x4000 }
     public enum EnableCap { DepthTest = 0x0B71 }
     public enum GetProgramParameterName { LinkStatus = 0x8B82 }
     public enum PrimitiveType { Triangles = 0x0004 }
@@ -68,6 +69,9 @@ namespace OpenTK.Graphics.OpenGL4
         public static void Disable(EnableCap cap) { }
         public static void DepthMask(bool flag) { }
         public static void DrawArrays(PrimitiveType mode, int first, int count) { }
+        public static void ClearColor(float red, float green, float blue, float alpha) { }
+        public static void Clear(ClearBufferMask mask) { }
+        public static void Viewport(int x, int y, int width, int height) { }
     }
 }
 
@@ -83,6 +87,42 @@ namespace OpenTK.Windowing.Common
     {
         public int Width { get; } = width;
         public int Height { get; } = height;
+    }
+
+    public readonly struct MouseButtonEventArgs(OpenTK.Windowing.GraphicsLibraryFramework.MouseButton button)
+    {
+        public OpenTK.Windowing.GraphicsLibraryFramework.MouseButton Button { get; } = button;
+    }
+
+    public readonly struct MouseMoveEventArgs(Vector2 position, Vector2 delta)
+    {
+        public Vector2 Position { get; } = position;
+        public Vector2 Delta { get; } = delta;
+    }
+
+    public readonly struct MouseWheelEventArgs(Vector2 offset)
+    {
+        public Vector2 Offset { get; } = offset;
+        public float OffsetY => Offset.Y;
+    }
+}
+
+namespace OpenTK.Windowing.GraphicsLibraryFramework
+{
+    public enum MouseButton { Left = 0, Right = 1, Middle = 2 }
+    public enum Keys { Space = 32, A = 65, D = 68, E = 69, Q = 81, S = 83, W = 87, LeftShift = 340, LeftControl = 341 }
+
+    /// <summary>No keyboard exists here, so no key is ever down.</summary>
+    public sealed class KeyboardState
+    {
+        public bool IsKeyDown(Keys key) => false;
+    }
+
+    /// <summary>No mouse exists here: no button is down and the position stays at the origin.</summary>
+    public sealed class MouseState
+    {
+        public Vector2 Position { get; set; }
+        public bool IsButtonDown(MouseButton button) => false;
     }
 }
 
@@ -127,6 +167,12 @@ namespace OpenTK.Windowing.Desktop
         protected virtual void OnRenderFrame(FrameEventArgs args) => RenderFrame?.Invoke(args);
         protected virtual void OnUpdateFrame(FrameEventArgs args) => UpdateFrame?.Invoke(args);
         protected virtual void OnResize(ResizeEventArgs args) => Resize?.Invoke(args);
+        protected virtual void OnMouseDown(MouseButtonEventArgs args) { }
+        protected virtual void OnMouseMove(MouseMoveEventArgs args) { }
+        protected virtual void OnMouseWheel(MouseWheelEventArgs args) { }
+
+        public OpenTK.Windowing.GraphicsLibraryFramework.KeyboardState KeyboardState { get; } = new();
+        public OpenTK.Windowing.GraphicsLibraryFramework.MouseState MouseState { get; } = new();
 
         public void Run() { }
         public void Close() { }

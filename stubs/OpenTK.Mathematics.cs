@@ -209,6 +209,24 @@ public struct Matrix4 : IEquatable<Matrix4>
         return new(new Vector4(c, s, 0, 0), new Vector4(-s, c, 0, 0), new Vector4(0, 0, 1, 0), new Vector4(0, 0, 0, 1));
     }
 
+    /// <summary>View matrix looking from eye toward target, as OpenTK builds it for row vectors.</summary>
+    public static Matrix4 LookAt(Vector3 eye, Vector3 target, Vector3 up)
+    {
+        var z = Vector3.Normalize(eye - target);
+        var x = Vector3.Normalize(Vector3.Cross(up, z));
+        var y = Vector3.Normalize(Vector3.Cross(z, x));
+        return new(new Vector4(x.X, y.X, z.X, 0), new Vector4(x.Y, y.Y, z.Y, 0), new Vector4(x.Z, y.Z, z.Z, 0),
+            new Vector4(-Vector3.Dot(x, eye), -Vector3.Dot(y, eye), -Vector3.Dot(z, eye), 1));
+    }
+
+    /// <summary>Perspective projection with a vertical field of view in radians, as OpenTK builds it.</summary>
+    public static Matrix4 CreatePerspectiveFieldOfView(float fovy, float aspect, float near, float far)
+    {
+        float top = near * MathF.Tan(fovy / 2), right = top * aspect;
+        return new(new Vector4(near / right, 0, 0, 0), new Vector4(0, near / top, 0, 0),
+            new Vector4(0, 0, -(far + near) / (far - near), -1), new Vector4(0, 0, -2 * far * near / (far - near), 0));
+    }
+
     public readonly float Determinant => (float)Eliminate(this, out _);
 
     /// <summary>Throws InvalidOperationException when the matrix is singular.</summary>
