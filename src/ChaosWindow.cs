@@ -25,6 +25,7 @@ internal sealed class ChaosWindow : Window
     private readonly CheckBox accumulate = new() { Content = "Accumulate: each queued run builds on the files the last one changed", Margin = new(0, 6, 0, 0) };
     private readonly ListBox runs = new() { Height = 90, Margin = new(0, 6, 0, 0) };
     private readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 6, 0, 0) };
+    private readonly System.Windows.Media.MediaPlayer player = new();
     private Dictionary<string, double> intensities = new();
 
     public ChaosWindow(string projectRoot)
@@ -169,7 +170,7 @@ internal sealed class ChaosWindow : Window
     private void SavePreset()
     {
         var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "Chaos preset (*.json)|*.json" };
-        if (dialog.ShowDialog(this) == true) ChaosPresetStore.Save(dialog.FileName, new ChaosPreset { Options = ReadOptions() });
+        if (dialog.ShowDialog(this) == true) ChaosPresetStore.Save(dialog.FileName, new ChaosPreset(ReadOptions()));
     }
 
     private void LoadPreset()
@@ -190,7 +191,15 @@ internal sealed class ChaosWindow : Window
         string region = Path.GetFileName(Path.GetDirectoryName(dialog.FileName)!);
         var preview = M64ModePreview.Create(File.ReadAllBytes(dialog.FileName), region, [options.M64Modes[0]], options.IntensityFor("M64"), options.Seed, options.MusicSettings, HarmonyBuilder.Apply);
         status.Text = $"{preview.ChangedBytes} bytes changed." + (preview.ModesWithoutTargets.Length > 0 ? " This sequence has nothing for that mode to change." : "");
-        MusicPreview.Play(root, dialog.FileName, preview.Data);
+        var service = new M64Service();
+        var tracks = service.LoadPreview(dialog.FileName, preview.Data);
+        int end = M64PreviewSchedule.GetTransportEndTick(tracks, service.SequenceEndTick, service.HasSequenceLoop);
+        byte[] wav = new M64PreviewRenderer(root).RenderWav(tracks, service.TempoMap, SequenceBankInspection.Banks(root, dialog.FileName), Sm64SoundBank.GetVersionForSequence(dialog.FileName), 0, end);
+        string file = Path.Combine(Path.GetTempPath(), "chaos-music-preview.wav");
+        player.Close();
+        File.WriteAllBytes(file, wav);
+        player.Open(new Uri(file));
+        player.Play();
     }
 
     /// <summary>
@@ -215,7 +224,7 @@ internal sealed class ChaosWindow : Window
             {
                 if (!ChaosControls.Preview(window, plan)) { plan.CancelPreview(); return; }
                 var run = plan.Commit(default);
-                status.Text = run.Message + $"\n{result.Files} files, {result.ExcludedCalls} of {result.TotalCalls} calls excluded.";
+                status.Text = run.Message + $"\n{result.ChangedFiles} files, {result.ExcludedCalls} of {result.TotalCalls} calls excluded.";
             }
         });
         docked.Children.Add(alternatives);

@@ -41,31 +41,31 @@ public sealed class MusicEditorWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         DockPanel outer = new() { Margin = new Thickness(12) }; Content = outer;
         WrapPanel bar = new(); DockPanel.SetDock(bar, Dock.Top); outer.Children.Add(bar);
-        Button(bar, "Save", Save);
-        Button(bar, "Diagnose", () => status.Text = string.Join("\n", service.DiagnoseM64(path)));
-        Button(bar, "Import MIDI...", ImportMidi);
-        Button(bar, "Preview", Preview);
-        Button(bar, "Stop", () => player.Stop());
-        from = Input(bar, "From tick", "0", 70);
-        tempo = Input(bar, "Tempo", "", 50);
-        loop = Input(bar, "Loop start tick", "", 70);
-        Button(bar, "Set tempo and loop", () => { service.Tempo = byte.Parse(tempo.Text); service.LoopStartTick = int.Parse(loop.Text); ShowTiming(); });
+        ProjectToolsUi.Button(bar, "Save", Save);
+        ProjectToolsUi.Button(bar, "Diagnose", () => status.Text = string.Join("\n", service.DiagnoseM64(path)));
+        ProjectToolsUi.Button(bar, "Import MIDI...", ImportMidi);
+        ProjectToolsUi.Button(bar, "Preview", Preview);
+        ProjectToolsUi.Button(bar, "Stop", () => player.Stop());
+        from = ProjectToolsUi.Input(bar, "From tick", "0", 70);
+        tempo = ProjectToolsUi.Input(bar, "Tempo", "", 50);
+        loop = ProjectToolsUi.Input(bar, "Loop start tick", "", 70);
+        ProjectToolsUi.Button(bar, "Set tempo and loop", () => { service.Tempo = byte.Parse(tempo.Text); service.LoopStartTick = int.Parse(loop.Text); ShowTiming(); });
         WrapPanel edit = new(); DockPanel.SetDock(edit, Dock.Top); outer.Children.Add(edit);
-        pitch = Input(edit, "Pitch", "", 45);
-        start = Input(edit, "Start", "", 60);
-        duration = Input(edit, "Duration", "", 50);
-        velocity = Input(edit, "Velocity", "", 45);
-        Button(edit, "Apply to note", ApplyNote);
-        transpose = Input(edit, "Semitones", "12", 40);
-        Button(edit, "Transpose channel", Transpose);
-        target = Input(edit, "To channel", "", 40);
-        Button(edit, "Duplicate Channel", Duplicate);
+        pitch = ProjectToolsUi.Input(edit, "Pitch", "", 45);
+        start = ProjectToolsUi.Input(edit, "Start", "", 60);
+        duration = ProjectToolsUi.Input(edit, "Duration", "", 50);
+        velocity = ProjectToolsUi.Input(edit, "Velocity", "", 45);
+        ProjectToolsUi.Button(edit, "Apply to note", ApplyNote);
+        transpose = ProjectToolsUi.Input(edit, "Semitones", "12", 40);
+        ProjectToolsUi.Button(edit, "Transpose channel", Transpose);
+        target = ProjectToolsUi.Input(edit, "To channel", "", 40);
+        ProjectToolsUi.Button(edit, "Duplicate Channel", Duplicate);
         DockPanel.SetDock(status, Dock.Bottom); outer.Children.Add(status);
         DockPanel.SetDock(channels, Dock.Left); outer.Children.Add(channels);
         DockPanel side = new() { Width = 440 }; DockPanel.SetDock(side, Dock.Right); outer.Children.Add(side);
         WrapPanel sampleBar = new(); DockPanel.SetDock(sampleBar, Dock.Top); side.Children.Add(sampleBar);
-        Button(sampleBar, "Play sample", PlaySample);
-        Button(sampleBar, "Replace from WAV...", ReplaceSample);
+        ProjectToolsUi.Button(sampleBar, "Play sample", PlaySample);
+        ProjectToolsUi.Button(sampleBar, "Replace from WAV...", ReplaceSample);
         ScrollViewer detailsScroll = new() { Content = sampleDetails, MaxHeight = 280 }; DockPanel.SetDock(detailsScroll, Dock.Bottom); side.Children.Add(detailsScroll);
         side.Children.Add(samples);
         outer.Children.Add(notes);
@@ -75,15 +75,15 @@ public sealed class MusicEditorWindow : Window
             if (notes.SelectedItem is not M64Note note) return;
             pitch.Text = note.Pitch.ToString(); start.Text = note.StartTick.ToString(); duration.Text = note.DurationTicks.ToString(); velocity.Text = note.Velocity.ToString();
         };
-        samples.SelectionChanged += (_,_) => Guard(DescribeSample);
+        samples.SelectionChanged += (_,_) => ProjectToolsUi.Guard(DescribeSample);
         Closed += (_,_) => { player.Close(); foreach (string file in tempFiles) try { File.Delete(file); } catch (IOException) { } };
-        Guard(Load);
+        ProjectToolsUi.Guard(Load);
         Sm64SoundBank soundBank = new(root);
-        Guard(() => samples.ItemsSource = SequenceBankInspection.Banks(root, path).SelectMany(bank => soundBank.Inspect(bank, version)).ToList());
+        ProjectToolsUi.Guard(() => samples.ItemsSource = SequenceBankInspection.Banks(root, path).SelectMany(bank => soundBank.Inspect(bank, version)).ToList());
         // The usage scan reads the whole source tree, so it runs off the UI thread.
         Loaded += async (_,_) =>
         {
-            try { usage = await Task.Run(() => SoundSampleUsageIndex.Build(root, version)); Guard(DescribeSample); }
+            try { usage = await Task.Run(() => SoundSampleUsageIndex.Build(root, version)); ProjectToolsUi.Guard(DescribeSample); }
             catch (Exception ex) { sampleDetails.Text = "Sample usage unavailable: " + ex.Message; }
         };
     }
@@ -91,22 +91,6 @@ public sealed class MusicEditorWindow : Window
     /// <summary>
     /// A button whose action shows any exception in a message box titled with the button text.
     /// </summary>
-    private static Button Button(Panel parent, string text, Action action)
-    {
-        Button button = new() { Content = text, Margin = new Thickness(3), Padding = new Thickness(9,5,9,5) };
-        button.Click += (_,_) => Guard(action, text);
-        parent.Children.Add(button); return button;
-    }
-
-    private static TextBox Input(Panel parent, string label, string value, int width)
-    {
-        parent.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6) });
-        TextBox box = new() { Text = value, Width = width, Margin = new Thickness(3), VerticalContentAlignment = VerticalAlignment.Center };
-        parent.Children.Add(box); return box;
-    }
-
-    private static void Guard(Action action, string title = "Music editor") { try { action(); } catch (Exception ex) { MessageBox.Show(ex.Message, title); } }
-
     private M64Track SelectedTrack => (channels.SelectedItem as ListBoxItem)?.Tag as M64Track ?? throw new InvalidOperationException("Select a channel first.");
 
     private void Load()
