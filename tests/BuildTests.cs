@@ -158,4 +158,25 @@ public sealed class BuildTests
         process.WaitForExit();
         return process.ExitCode;
     }
+
+    [Fact]
+    public void PatchFileIsCheckedThenAppliedThroughWsl()
+    {
+        using var tree = new TestTree();
+        tree.Write("src/game/mario.c", "void init(void) {\n    lives = 4;\n}\n");
+        Process.Start("git", ["init", "-q", tree.Root])!.WaitForExit();
+        string patch = tree.Write("lives.patch", "--- a/src/game/mario.c\n+++ b/src/game/mario.c\n@@ -1,3 +1,3 @@\n void init(void) {\n-    lives = 4;\n+    lives = 99;\n }\n");
+        int Run(bool check)
+        {
+            using var process = Process.Start(WslPatchCommand.Create(tree.Root, patch, true, check))!;
+            process.StandardOutput.ReadToEnd(); process.StandardError.ReadToEnd(); process.WaitForExit();
+            return process.ExitCode;
+        }
+
+        Assert.Equal(0, Run(check: true));
+        Assert.Contains("lives = 4;", tree.Read("src/game/mario.c"));
+        Assert.Equal(0, Run(check: false));
+        Assert.Contains("lives = 99;", tree.Read("src/game/mario.c"));
+        Assert.NotEqual(0, Run(check: true));
+    }
 }

@@ -24,6 +24,32 @@ public class ProjectTests
     }
 
     [Fact]
+    public void WarpGraphFindsTheEdgesBetweenLevelsAndReportsAMissingDestination()
+    {
+        using var tree = new TestTree();
+        tree.Write("include/level_defines.h",
+            "DEFINE_LEVEL(_(\"BOB\"), LEVEL_BOB, COURSE_BOB, bob, generic, 1, 1, 1, 1, 1)\n" +
+            "DEFINE_LEVEL(_(\"WF\"), LEVEL_WF, COURSE_WF, wf, generic, 1, 1, 1, 1, 1)\n" +
+            "DEFINE_LEVEL(_(\"JRB\"), LEVEL_JRB, COURSE_JRB, jrb, generic, 1, 1, 1, 1, 1)\n");
+        tree.Write("levels/bob/script.c",
+            "const LevelScript level_bob_entry[] = {\n    AREA(1, bob_geo),\n        WARP_NODE(0x0A, LEVEL_WF, 1, 0x0B, WARP_NO_CHECKPOINT),\n" +
+            "        WARP_NODE(0x0C, LEVEL_JRB, 1, 0x0A, WARP_NO_CHECKPOINT),\n    END_AREA(),\n};\n");
+        tree.Write("levels/wf/script.c",
+            "const LevelScript level_wf_entry[] = {\n    AREA(1, wf_geo),\n        WARP_NODE(0x0B, LEVEL_BOB, 1, 0x0A, WARP_NO_CHECKPOINT),\n    END_AREA(),\n};\n");
+
+        var graph = WarpGraph.Load(tree.Root);
+
+        Assert.Empty(graph.Errors);
+        var bobToWf = graph.Connections.Single(c => c.Source.Level == "bob" && c.Node.DestLevel == "LEVEL_WF");
+        var wfToBob = graph.Connections.Single(c => c.Source.Level == "wf");
+        Assert.Equal(("wf", ""), (bobToWf.Destination?.Level, bobToWf.Warning));
+        Assert.Equal(("bob", ""), (wfToBob.Destination?.Level, wfToBob.Warning));
+        var missing = graph.Connections.Single(c => c.Node.DestLevel == "LEVEL_JRB");
+        Assert.Null(missing.Destination);
+        Assert.Equal("Destination script is missing or unreadable", missing.Warning);
+    }
+
+    [Fact]
     public void DialogTextIsEditedAndSavedKeepingItsMacros()
     {
         using var tree = new TestTree();
