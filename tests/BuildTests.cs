@@ -88,6 +88,22 @@ public sealed class BuildTests
     }
 
     [Fact]
+    public void CorruptorRomKeepsTheMakefileRomNameAndListsItsAssetRanges()
+    {
+        using var tree = new TestTree();
+        tree.Write("Makefile", "VERSION ?= us\nBUILD_DIR := build/$(VERSION)\nMIO0TOOL := cp\nROM := $(BUILD_DIR)/game.$(VERSION).z64\nall: $(ROM)\n$(ROM):\n" +
+            "\tmkdir -p $(BUILD_DIR)\n\tprintf data > $(BUILD_DIR)/a.bin\n\t$(MIO0TOOL) $(BUILD_DIR)/a.bin $(BUILD_DIR)/a.mio0\n\tcp $(BUILD_DIR)/a.mio0 $@\n" +
+            "\tprintf '0x00000000 _aSegmentRomStart = .\\n0x00000020 _aSegmentRomEnd = .\\n' > $(BUILD_DIR)/game.$(VERSION).map\n");
+        var settings = Normalized(tree);
+        settings.BuildCorruptorRom = true;
+        var (success, log) = Build(tree, settings);
+        Assert.True(success, log);
+        Assert.Equal("data", tree.Read("build/us/game.us.z64"));
+        Assert.StartsWith("MIO0", tree.Read("build/us/game.us.corruptor.z64"));
+        Assert.EndsWith("a 0x00000014 0x00000018 0x4\n", tree.Read("build/us/game.us.corruptor.ranges.txt"));
+    }
+
+    [Fact]
     public void LiteralMio0DecodesBackToItsInput()
     {
         using var tree = new TestTree();

@@ -175,7 +175,8 @@ internal sealed class BuildWorkflow {
         string buildDir = "build/lannerix-corruptor-" + _settings.BuildVersion + "-" + variant;
         string emitterPath = BuildProcessFactory.WslLocation(emitter).Item2;
         string reportScript = BuildProcessFactory.WslLocation(reporter).Item2;
-        string map = buildDir + "/sm64." + _settings.BuildVersion + ".map";
+        // The ROM and map keep the Makefile's file names inside the separate build folder.
+        string map = buildDir + "/" + Path.GetFileNameWithoutExtension(originalRom) + ".map";
         // A separate BUILD_DIR keeps the normal build output untouched, and COMPARE=0 turns off
         // comparison with the reference image.
         string sequence = $"{BuildCommandFactory.CreateMakeArguments(profile, _settings)} " +
@@ -188,7 +189,7 @@ internal sealed class BuildWorkflow {
         if (code != 0) throw new InvalidOperationException("Corruptor ROM build failed; the normal ROM is still available.");
 
         string builtRom = Path.Combine(_projectRoot, buildDir.Replace('/', Path.DirectorySeparatorChar),
-            "sm64." + _settings.BuildVersion + ".z64");
+            Path.GetFileName(originalRom));
         string final = Path.Combine(Path.GetDirectoryName(originalRom)!,
             Path.GetFileNameWithoutExtension(originalRom) + ".corruptor.z64");
         string report = Path.ChangeExtension(final, ".ranges.txt");
