@@ -17,10 +17,7 @@ public static class GameCodeBlocks
     {
         var matches = SourceBlocks.Functions(source).Where(f => f.Name == function).ToList();
         if (matches.Count != 1) throw new InvalidDataException("Select a unique function definition; duplicate regional definitions need manual source editing");
-        // Comments and literals are blanked with spaces of the same length, so every offset in the
-        // masked text is the same position in the source.
-        string masked = Regex.Replace(CSourceCalls.MaskComments(source), "\"(?:\\\\.|[^\"\\\\])*\"|'(?:\\\\.|[^'\\\\])*'", m => new string(' ', m.Length));
-        return new Reader(source, masked).List(matches[0].BodyStart, matches[0].BodyEnd);
+        return new Reader(source, GameCodeEditSession.Mask(source)).List(matches[0].BodyStart, matches[0].BodyEnd);
     }
 
     sealed class Reader(string source, string masked)

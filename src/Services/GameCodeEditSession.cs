@@ -13,7 +13,7 @@ public sealed class GameCodeEditSession
  /// Comments are masked first, then string and character literals are blanked with spaces of the
  /// same length, so every index in the masked text still matches the same position in Source.
  /// </summary>
- static string Mask(string text)=>Regex.Replace(CSourceCalls.MaskComments(text),"\"(?:\\\\.|[^\"\\\\])*\"|'(?:\\\\.|[^'\\\\])*'",match=>new string(' ',match.Length));
+ internal static string Mask(string text)=>Regex.Replace(CSourceCalls.MaskComments(text),"\"(?:\\\\.|[^\"\\\\])*\"|'(?:\\\\.|[^'\\\\])*'",match=>new string(' ',match.Length));
  public GameCodeEditSession(string source,string function){Source=source;Function=function;Blocks=GameCodeBlocks.Read(source,function);target=SourceBlocks.Functions(source).Single(f=>f.Name==function);masked=Mask(source);}
  (IReadOnlyList<GameCodeBlock> Siblings,GameCodeBlock? Parent)Find(GameCodeBlock block) { (IReadOnlyList<GameCodeBlock> Siblings,GameCodeBlock? Parent)? Walk(IReadOnlyList<GameCodeBlock> list,GameCodeBlock? parent){if(list.Any(b=>(object)b==(object)block))return(list,parent);foreach(var child in list){var r=Walk(child.Children,child);if(r!=null)return r;}return null;} return Walk(Blocks,null)??throw new InvalidDataException("The selected block is stale. Refresh the game-code view."); }
  int Token(GameCodeBlock block){int p=block.Start;while(p<block.End&&char.IsWhiteSpace(masked[p]))p++;return p;}
