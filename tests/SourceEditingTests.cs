@@ -110,4 +110,18 @@ public class SourceEditingTests
         Assert.Throws<InvalidDataException>(() => GameCodeBlocks.Read("void f(void) {\n    else a = 1;\n}\n", "f"));
         Assert.Throws<InvalidDataException>(() => GameCodeBlocks.Read(source, "missing"));
     }
+
+    [Fact]
+    public void BuiltInPatchIsStagedOnceAndThenSeenAsApplied()
+    {
+        using var tree = new TestTree();
+        tree.Write("src/game/main.c", "// gDebugLevelSelect = FALSE;\ns8 gDebugLevelSelect = FALSE;\n");
+        var plan = BuiltInPatchCatalog.Prepare(tree.Root, ["stage-select", "stage-select"]);
+        Assert.Contains("+ s8 gDebugLevelSelect = TRUE;", plan.Preview(tree.Root));
+        plan.Commit();
+        Assert.Equal("// gDebugLevelSelect = FALSE;\ns8 gDebugLevelSelect = TRUE;\n", tree.Read("src/game/main.c"));
+        Assert.Empty(BuiltInPatchCatalog.Prepare(tree.Root, ["stage-select"]).Writes);
+        Assert.Throws<FileNotFoundException>(() => BuiltInPatchCatalog.Prepare(tree.Root, ["lives"]));
+        Assert.Throws<InvalidDataException>(() => BuiltInPatchCatalog.Prepare(tree.Root, ["unknown"]));
+    }
 }
