@@ -29,13 +29,8 @@ public class AppSettings
 /// </summary>
 public class SettingsService
 {
-    private readonly string _path;
-
-    public SettingsService(string? path = null)
-    {
-        _path = path ?? System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sm64DecompLevelViewer", "settings.json");
-    }
+    private readonly string _path = System.IO.Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Sm64DecompLevelViewer", "settings.json");
 
     /// <summary>
     /// A missing or unreadable file gives the defaults.
