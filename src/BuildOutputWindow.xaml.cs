@@ -74,7 +74,7 @@ namespace Sm64DecompLevelViewer
         }
 
         // Legacy constructor for backward compatibility
-        public BuildOutputWindow(string projectRoot, bool isRevertMode) : this(projectRoot, null, true)
+        public BuildOutputWindow(string projectRoot, bool isRevertMode) : this(projectRoot, null, isRevertMode)
         {
         }
 
