@@ -192,4 +192,27 @@ public class LevelLoadingTests
         var objects = LevelEditorLaunchData.LoadObjects(level, tree.Root, "Area 1", tree.Path("levels/bob/areas/1/collision.inc.c"), 1, new MacroObjectParser());
         Assert.DoesNotContain(objects, o => o.PresetName == "macro_unknown");
     }
+    // J10: the actor behind a model id loads with its joints and default clip, and a clip frame
+    // turns the joint's vertices.
+    [Fact]
+    public void ActorPreviewLoadsTheActorAndAnimatesItsJoint()
+    {
+        using var tree = new TestTree();
+        tree.Write("include/model_ids.h", "#define MODEL_GOOMBA 0xC0\n");
+        tree.Write("levels/scripts.c", "const LevelScript script_func_global_1[] = {\n    LOAD_MODEL_FROM_GEO(MODEL_GOOMBA, goomba_geo),\n    RETURN(),\n};\n");
+        tree.Write("actors/goomba/geo.inc.c", "const GeoLayout goomba_geo[] = {\n    GEO_NODE_START(),\n    GEO_OPEN_NODE(),\n        GEO_ANIMATED_PART(LAYER_OPAQUE, 0, 0, 0, goomba_dl),\n    GEO_CLOSE_NODE(),\n    GEO_END(),\n};\n");
+        tree.Write("actors/goomba/model.inc.c", "static const Vtx goomba_vertex[] = {\n    {{{ 0, 0, 0}, 0, {0, 0}, {0x00, 0x7f, 0x00, 0xff}}},\n    {{{ 100, 0, 0}, 0, {0, 0}, {0x00, 0x7f, 0x00, 0xff}}},\n    {{{ 0, 0, 100}, 0, {0, 0}, {0x00, 0x7f, 0x00, 0xff}}},\n};\nconst Gfx goomba_dl[] = {\n    gsSPVertex(goomba_vertex, 3, 0),\n    gsSP1Triangle(0, 2, 1, 0x0),\n    gsSPEndDisplayList(),\n};\n");
+        // Two frames: the joint's Y angle goes from 0 to a quarter turn (0x4000).
+        tree.Write("actors/goomba/anims/walk.inc.c", "static const s16 goomba_seg8_animvalue_walk[] = { 0x0000, 0x0000, 0x4000, };\nstatic const u16 goomba_seg8_animindex_walk[] = {\n    0x0001, 0x0000, 0x0001, 0x0000, 0x0001, 0x0000,\n    0x0001, 0x0000, 0x0002, 0x0001, 0x0001, 0x0000,\n};\nstatic const struct Animation goomba_seg8_anim_walk = {\n    0, 0, 0, 0, 0x02, ANIMINDEX_NUMPARTS(goomba_seg8_animindex_walk), goomba_seg8_animvalue_walk, goomba_seg8_animindex_walk, 0,\n};\n");
+
+        tree.Write("levels/bob/script.c", "");
+        var catalog = new LevelActorCatalog(tree.Root, tree.Path("levels/bob"));
+        var (mesh, animation) = catalog.Resolve("MODEL_GOOMBA")!.Value;
+        Assert.Equal(("goomba", 1), (catalog.GetActorName("MODEL_GOOMBA"), catalog.GetJointCount("MODEL_GOOMBA")));
+        Assert.Equal(("goomba_seg8_anim_walk", 2), (animation!.Symbol, animation.FrameCount));
+        Assert.Contains(mesh.Vertices, v => (v.X, v.Y, v.Z) == (100, 0, 0));
+        new AnimationParser().ApplyFrame(mesh, animation, 1);
+        // A quarter turn about Y takes +X to -Z and +Z to +X.
+        Assert.Equal([(0, 0, 0), (0, 0, -100), (100, 0, 0)], mesh.Vertices.Select(v => (v.X, v.Y, v.Z)));
+    }
 }
