@@ -104,14 +104,15 @@ public class LevelEditingTests
         Assert.Contains("COL_TRI_INIT(SURFACE_SLIPPERY, 1),", tree.Read("levels/bob/areas/1/collision.inc.c"));
     }
 
-    // J5: a primitive and an OBJ mesh are appended as model, geo and collision source.
+    // J5: a primitive and an imported OBJ mesh are appended as model, geo and collision source.
     [Fact]
     public void PrimitiveAndObjAppendModelGeoAndCollision()
     {
         using var tree = Level();
         string model = tree.Path("levels/bob/areas/1/model.inc.c"), geo = tree.Path("levels/bob/areas/1/geo.inc.c"), collision = tree.Path("levels/bob/areas/1/collision.inc.c");
         string box = LevelMeshCreation.Append(model, geo, collision, LevelMeshCreation.Primitive(new(0, 0, 0), 200, true), true, tree.Root);
-        string obj = LevelMeshCreation.Append(model, geo, collision, LevelMeshCreation.ReadObj("v 0 0 0\nv 10 0 0\nv 0 0 10\nf 1 3 2\n", new(500, 0, 500)), false, tree.Root);
+        var imported = ModelImportService.Load(tree.Write("import/tri.obj", "v 0 0 0\nv 10 0 0\nv 0 0 10\nf 1 3 2\n"));
+        string obj = LevelMeshCreation.Append(model, geo, collision, ModelImportService.Transform(imported, new(500, 0, 500), OpenTK.Mathematics.Vector3.One, OpenTK.Mathematics.Vector3.Zero), false, tree.Root);
         Assert.Contains($"/* Imported collision: {box} 3 8 */", tree.Read("levels/bob/areas/1/model.inc.c"));
         Assert.Contains($"/* Imported collision: {obj} none */", tree.Read("levels/bob/areas/1/model.inc.c"));
         Assert.Contains($"GEO_DISPLAY_LIST(LAYER_OPAQUE, {box}_m0),", tree.Read("levels/bob/areas/1/geo.inc.c"));
