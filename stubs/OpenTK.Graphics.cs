@@ -25,7 +25,7 @@ namespace OpenTK.Graphics.OpenGL4
     public enum PixelFormat { Rgba = 0x1908 }
     public enum PixelType { UnsignedByte = 0x1401 }
     public enum TextureParameterName { TextureMagFilter = 0x2800, TextureMinFilter = 0x2801, TextureWrapS = 0x2802, TextureWrapT = 0x2803 }
-    public enum TextureMinFilter { Nearest = 0x2600, Linear = 0x2601 }
+    public enum TextureMinFilter { Linear = 0x2601 }
     public enum TextureWrapMode { Repeat = 0x2901 }
 
     public static class GL
@@ -65,7 +65,6 @@ namespace OpenTK.Graphics.OpenGL4
         public static void ActiveTexture(TextureUnit unit) { }
         public static void BindTexture(TextureTarget target, int texture) { }
         public static int GenTexture() => NextHandle();
-        public static void DeleteTexture(int texture) { }
         public static void TexImage2D<T>(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int border, PixelFormat format, PixelType type, T[] pixels) where T : struct { }
         public static void TexParameter(TextureTarget target, TextureParameterName name, int value) { }
 
@@ -120,7 +119,7 @@ namespace OpenTK.Windowing.Common
 namespace OpenTK.Windowing.GraphicsLibraryFramework
 {
     public enum MouseButton { Left = 0, Right = 1, Middle = 2 }
-    public enum Keys { Space = 32, A = 65, D = 68, E = 69, Q = 81, S = 83, W = 87, LeftShift = 340, LeftControl = 341 }
+    public enum Keys { A = 65, D = 68, E = 69, Q = 81, S = 83, W = 87, LeftShift = 340, LeftControl = 341 }
 
     /// <summary>No keyboard exists here, so no key is ever down.</summary>
     public sealed class KeyboardState
@@ -150,33 +149,25 @@ namespace OpenTK.Windowing.Desktop
     }
 
     /// <summary>
-    /// A window that never opens: Run returns at once and no frame events are raised, though a
-    /// subclass may still call the On* methods itself.
+    /// A window that never opens: no frame events are raised, though a subclass may still call the
+    /// On* methods itself.
     /// </summary>
     public class GameWindow : IDisposable
     {
         public GameWindow(GameWindowSettings gameWindowSettings, NativeWindowSettings nativeWindowSettings)
         {
-            Title = nativeWindowSettings.Title;
             ClientSize = nativeWindowSettings.ClientSize;
         }
 
-        public string Title { get; set; }
         public Vector2i ClientSize { get; set; }
-        public Vector2i Size { get => ClientSize; set => ClientSize = value; }
         public bool IsVisible { get; set; }
         /// <summary>Native window handle for reparenting; there is no native window, so zero.</summary>
         public IntPtr Handle => IntPtr.Zero;
 
-        public event Action? Load;
-        public event Action<FrameEventArgs>? RenderFrame;
-        public event Action<FrameEventArgs>? UpdateFrame;
-        public event Action<ResizeEventArgs>? Resize;
-
-        protected virtual void OnLoad() => Load?.Invoke();
-        protected virtual void OnRenderFrame(FrameEventArgs args) => RenderFrame?.Invoke(args);
-        protected virtual void OnUpdateFrame(FrameEventArgs args) => UpdateFrame?.Invoke(args);
-        protected virtual void OnResize(ResizeEventArgs args) => Resize?.Invoke(args);
+        protected virtual void OnLoad() { }
+        protected virtual void OnRenderFrame(FrameEventArgs args) { }
+        protected virtual void OnUpdateFrame(FrameEventArgs args) { }
+        protected virtual void OnResize(ResizeEventArgs args) { }
         protected virtual void OnMouseDown(MouseButtonEventArgs args) { }
         protected virtual void OnMouseMove(MouseMoveEventArgs args) { }
         protected virtual void OnMouseWheel(MouseWheelEventArgs args) { }
@@ -184,8 +175,6 @@ namespace OpenTK.Windowing.Desktop
         public OpenTK.Windowing.GraphicsLibraryFramework.KeyboardState KeyboardState { get; } = new();
         public OpenTK.Windowing.GraphicsLibraryFramework.MouseState MouseState { get; } = new();
 
-        public void Run() { }
-        public void Close() { }
         public void MakeCurrent() { }
         public void SwapBuffers() { }
         public virtual void Dispose() { }

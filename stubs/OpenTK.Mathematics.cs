@@ -23,17 +23,15 @@ public struct Vector2 : IEquatable<Vector2>
 
     public readonly float Length => MathF.Sqrt(X * X + Y * Y);
 
+
     public static Vector2 ComponentMin(Vector2 a, Vector2 b) => new(MathF.Min(a.X, b.X), MathF.Min(a.Y, b.Y));
     public static Vector2 ComponentMax(Vector2 a, Vector2 b) => new(MathF.Max(a.X, b.X), MathF.Max(a.Y, b.Y));
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2 operator *(Vector2 v, float f) => new(v.X * f, v.Y * f);
-    public static Vector2 operator *(float f, Vector2 v) => v * f;
     public static Vector2 operator /(Vector2 v, float f) => new(v.X / f, v.Y / f);
     public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
-    public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
-    public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
 
     public readonly bool Equals(Vector2 other) => X == other.X && Y == other.Y;
     public override readonly bool Equals(object? obj) => obj is Vector2 other && Equals(other);
@@ -54,20 +52,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static readonly Vector3 UnitY = new(0, 1, 0);
     public static readonly Vector3 UnitZ = new(0, 0, 1);
 
-    public float this[int index]
-    {
-        readonly get => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new IndexOutOfRangeException() };
-        set
-        {
-            switch (index)
-            {
-                case 0: X = value; break;
-                case 1: Y = value; break;
-                case 2: Z = value; break;
-                default: throw new IndexOutOfRangeException();
-            }
-        }
-    }
+    public readonly float this[int index] => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new IndexOutOfRangeException() };
 
     public readonly float LengthSquared => X * X + Y * Y + Z * Z;
     public readonly float Length => MathF.Sqrt(LengthSquared);
@@ -134,7 +119,6 @@ public struct Vector4 : IEquatable<Vector4>
         MathF.Min(MathF.Max(v.Z, min.Z), max.Z), MathF.Min(MathF.Max(v.W, min.W), max.W));
 
     public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
     public static Vector4 operator *(Vector4 a, Vector4 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z, a.W * b.W);
     public static Vector4 operator *(Vector4 v, float f) => new(v.X * f, v.Y * f, v.Z * f, v.W * f);
     public static Vector4 operator *(float f, Vector4 v) => v * f;
@@ -149,18 +133,11 @@ public struct Vector4 : IEquatable<Vector4>
 }
 
 /// <summary>Integer size, used by the window stand-in for ClientSize and Size.</summary>
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int X, Y;
 
     public Vector2i(int x, int y) { X = x; Y = y; }
-
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-    public readonly bool Equals(Vector2i other) => X == other.X && Y == other.Y;
-    public override readonly bool Equals(object? obj) => obj is Vector2i other && Equals(other);
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-    public override readonly string ToString() => $"({X}, {Y})";
 }
 
 /// <summary>
