@@ -296,8 +296,8 @@ public sealed class ModelImportPreviewWindow : Window
                 imported = ModelImportService.Transform(source, adjusted, Read(scale), Read(rotation));
             }
             Render(imported);
-            // The header is written to a temporary file only to prove the writer accepts this
-            // model. An exception here is shown as status and keeps confirm disabled.
+            // The source is built for a temporary path, never written, only to prove the writer
+            // accepts this model. An exception here is shown as status and keeps confirm disabled.
             LevelMeshCreation.Validate(imported); ImportedMeshWriter.Build(Path.Combine(Path.GetTempPath(), "preview.inc.c"), Path.GetTempPath(), imported, "preview");
             Result = imported; confirm.IsEnabled = true;
             var min = imported.Vertices.Aggregate(Vector3.ComponentMin);

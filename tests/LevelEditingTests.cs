@@ -194,11 +194,14 @@ public class LevelEditingTests
     public void CollisionDiagnosticsReportsGapAndDuplicate()
     {
         var mesh = new CollisionMesh();
-        foreach (var (x, z) in new[] { (0, 0), (100, 0), (0, 100) }) mesh.Vertices.Add(new CollisionVertex(x, 0, z));
+        foreach (var (x, z) in new[] { (0, 0), (100, 0), (0, 100), (100, 100) }) mesh.Vertices.Add(new CollisionVertex(x, 0, z));
         mesh.Triangles.Add(new CollisionTriangle(0, 2, 1, "SURFACE_DEFAULT", null));
         mesh.Triangles.Add(new CollisionTriangle(1, 0, 2, "SURFACE_DEFAULT", null));
-        var kinds = CollisionDiagnostics.Analyze(mesh, null, new CollisionDiagnosticSettings()).Select(f => f.Kind).ToList();
-        Assert.Contains("duplicate", kinds);
+        mesh.Triangles.Add(new CollisionTriangle(1, 2, 3, "SURFACE_DEFAULT", null));
+        var findings = CollisionDiagnostics.Analyze(mesh, null, new CollisionDiagnosticSettings());
+        Assert.Contains(findings, f => f.Kind == "duplicate");
+        // Only the third triangle's two outer edges are used once.
+        Assert.Equal([2, 2], findings.Where(f => f.Kind == "possible gap").Select(f => f.Triangle));
     }
 
     // J8: the spline session writes its points into camera.c and they read back unchanged.
