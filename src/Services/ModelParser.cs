@@ -36,7 +36,6 @@ public class ModelParser
                 vertex.X = (int)Math.Round(vertex.X * rootScale); vertex.Y = (int)Math.Round(vertex.Y * rootScale); vertex.Z = (int)Math.Round(vertex.Z * rootScale);
                 vertex.RestX = vertex.X; vertex.RestY = vertex.Y; vertex.RestZ = vertex.Z;
             }
-        if (!string.IsNullOrEmpty(texturesDir)) ParseActorTextureMapping(texturesDir, modelPath, mesh, texturesDir);
         return mesh;
     }
 

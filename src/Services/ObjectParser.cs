@@ -113,7 +113,7 @@ public class ObjectParser
 
     /// <summary>
     /// The text spans of an area: its AREA ... END_AREA body and, transitively, the bodies of the
-    /// script arrays it reaches through JUMP_LINK, JUMP or CALL.
+    /// script arrays it reaches through JUMP_LINK or JUMP.
     /// </summary>
     private static List<(int Start, int End)> ScriptSpans(string text, int area)
     {
