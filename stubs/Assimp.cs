@@ -13,7 +13,6 @@ namespace Assimp
     [Flags]
     public enum PostProcessSteps
     {
-        None = 0,
         Triangulate = 1 << 0,
         PreTransformVertices = 1 << 1,
         ValidateDataStructure = 1 << 2,
@@ -23,7 +22,7 @@ namespace Assimp
     }
 
     public enum FileIOMode { Read, Write }
-    public enum TextureType { None, Diffuse, BaseColor }
+    public enum TextureType { Diffuse, BaseColor }
     public enum TextureWrapMode { Wrap, Clamp, Decal, Mirror }
 
     public struct Vector3D
@@ -50,10 +49,8 @@ namespace Assimp
     /// <summary>A stream handed out by an <see cref="IOSystem"/>; the importer reads <see cref="Stream"/>.</summary>
     public class IOStream : IDisposable
     {
-        public IOStream(Stream stream, string pathToFile, FileIOMode mode) { Stream = stream; PathToFile = pathToFile; FileMode = mode; }
+        public IOStream(Stream stream) { Stream = stream; }
         public Stream Stream { get; }
-        public string PathToFile { get; }
-        public FileIOMode FileMode { get; }
         public void Dispose() => Stream.Dispose();
     }
 
@@ -67,7 +64,7 @@ namespace Assimp
     public class FileIOSystem : IOSystem
     {
         public override IOStream OpenFile(string pathToFile, FileIOMode mode) =>
-            new(mode == FileIOMode.Read ? File.OpenRead(pathToFile) : File.Create(pathToFile), pathToFile, mode);
+            new(mode == FileIOMode.Read ? File.OpenRead(pathToFile) : File.Create(pathToFile));
     }
 
     public sealed class EmbeddedTexture
