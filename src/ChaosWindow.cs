@@ -77,7 +77,8 @@ internal sealed class ChaosWindow : Window
         foreach (var field in typeof(ChaosOptions).GetProperties().Where(p => p.CanWrite && !HeaderFields.Contains(p.Name)))
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Tag = field.Name, Margin = new(2) };
-            Control input = field.PropertyType == typeof(bool) ? new CheckBox { Content = field.Name } : new TextBox { Width = 240, Text = field.PropertyType == typeof(int) ? "0" : "" };
+            // A blank box leaves an optional field at its own default (GameLogicCycleFrames 300).
+            Control input = field.PropertyType == typeof(bool) ? new CheckBox { Content = field.Name } : new TextBox { Width = 240, Text = field.PropertyType == typeof(int) && Required(field) ? "0" : "" };
             if (input is TextBox) row.Children.Add(new TextBlock { Text = field.Name, Width = 190, VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(input);
             fields.Add((field, input));
@@ -99,17 +100,19 @@ internal sealed class ChaosWindow : Window
         foreach (var (field, input) in fields)
         {
             string text = (input as TextBox)?.Text.Trim() ?? "";
+            if (input is TextBox && text.Length == 0 && !Required(field)) continue;
             string[] items = text.Split(field.PropertyType == typeof(List<string>) || field.PropertyType == typeof(List<ChaosReplacement>) ? ';' : ',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             values[field.Name] = input is CheckBox box ? box.IsChecked == true
                 : field.PropertyType == typeof(int) ? int.Parse(text)
                 : field.PropertyType == typeof(string) ? text
                 : field.PropertyType == typeof(List<string>) ? JsonSerializer.SerializeToNode(items)
                 : field.PropertyType == typeof(List<ChaosReplacement>) ? JsonSerializer.SerializeToNode(items.Select(rule => rule.Split('=', 2)).Select(pair => new ChaosReplacement(pair[0].Trim(), pair.Length > 1 ? pair[1].Trim() : "")).ToList())
-                : items.Length == 0 && field.GetCustomAttribute<System.Runtime.CompilerServices.RequiredMemberAttribute>() is null ? null
                 : JsonSerializer.SerializeToNode(items.Select(int.Parse).ToList());
         }
         return values.Deserialize<ChaosOptions>()!;
     }
+
+    private static bool Required(PropertyInfo field) => field.GetCustomAttribute<System.Runtime.CompilerServices.RequiredMemberAttribute>() is not null;
 
     private void ShowOptions(ChaosOptions options)
     {
@@ -134,7 +137,9 @@ internal sealed class ChaosWindow : Window
     /// </summary>
     private async Task Run(List<ChaosOptions> entries)
     {
-        if (queue.IsRunning) throw new InvalidOperationException("A chaos run is already in progress.");
+        // Run is awaited by an async button handler, so a failure is shown here: thrown, it would
+        // escape the toolbar's message box and end the program.
+        if (queue.IsRunning) { MessageBox.Show(this, "A chaos run is already in progress.", "Chaos"); return; }
         var engine = new ChaosEngine(root, queue);
         queue.IsRunning = true;
         queue.IsAccumulating = accumulate.IsChecked == true;
@@ -158,6 +163,7 @@ internal sealed class ChaosWindow : Window
                 }
             }
         }
+        catch (Exception ex) { MessageBox.Show(this, ex.Message, "Chaos"); }
         finally { queue.IsRunning = false; }
     }
 
@@ -189,7 +195,7 @@ internal sealed class ChaosWindow : Window
         var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Sequences (*.m64)|*.m64", InitialDirectory = Path.Combine(root, "sound", "sequences") };
         if (dialog.ShowDialog(this) != true) return;
         string region = Path.GetFileName(Path.GetDirectoryName(dialog.FileName)!);
-        var preview = M64ModePreview.Create(File.ReadAllBytes(dialog.FileName), region, [options.M64Modes[0]], options.IntensityFor("M64"), options.Seed, options.MusicSettings, HarmonyBuilder.Apply);
+        var preview = M64ModePreview.Create(File.ReadAllBytes(dialog.FileName), region, [options.M64Modes[0]], Math.Clamp(options.IntensityFor("M64"), 0, 100), options.Seed, options.MusicSettings, HarmonyBuilder.Apply);
         status.Text = $"{preview.ChangedBytes} bytes changed." + (preview.ModesWithoutTargets.Length > 0 ? " This sequence has nothing for that mode to change." : "");
         var service = new M64Service();
         var tracks = service.LoadPreview(dialog.FileName, preview.Data);

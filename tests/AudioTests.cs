@@ -92,13 +92,13 @@ public class AudioTests
     }
 
     [Fact]
-    public void StructuredCorruptionChangesNotesAndKeepsSequenceValid()
+    public void MusicModePreviewChangesNotesAndKeepsSequenceValid()
     {
         using var tree = new TestTree();
-        var path = tree.Write("sound/sequences/us/x.m64", Sequence());
-        new M64Corruptor(new Random(1)).CorruptFile(path, [6], 100, alienate: false, accumulate: false);
-        var bytes = File.ReadAllBytes(path);
-        Assert.NotEqual(Sequence(), bytes);
+        var preview = M64ModePreview.Create(Sequence(), "us", [6], 100, 1, new M64MutationSettings(), HarmonyBuilder.Apply);
+        var bytes = preview.Data;
+        Assert.Equal((2, 0), (preview.ChangedBytes, preview.ModesWithoutTargets.Length));
+        tree.Write("sound/sequences/us/x.m64", bytes);
         M64Integrity.ValidateBuildInputs(tree.Root, "us");
         var values = M64CommandScanner.Scan(bytes, "us");
         Assert.Contains(values, v => v.Kind == M64ValueKind.NoteDuration && v.Offset == 0x1D && v.Large);

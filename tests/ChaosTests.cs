@@ -123,7 +123,7 @@ public class ChaosTests
         tree.Write("src/game/mario.c", "#include <PR/ultratypes.h>\n#include \"mario.h\"\n\nstatic void set_mario_y_vel_based_on_fspeed(struct MarioState *m, f32 initialVelY, f32 multiplier) {\n    m->vel[1] = initialVelY + m->forwardVel * multiplier;\n}\n\nstatic u32 set_mario_action_airborne(struct MarioState *m, u32 action, u32 actionArg) {\n    f32 forwardVel;\n    return 1;\n}\n");
         tree.Write("src/audio/seqplayer.c", "#include \"seqplayer.h\"\n\nvoid f(struct SequenceChannelLayer *layer) {\n        if (!layer->stopSomething && layer->delay <= layer->duration) {\n            seq_channel_layer_note_decay(layer);\n            layer->stopSomething = TRUE;\n        }\n}\n");
         var options = Options(new { JumpWeird = true, JumpDeath = true, AudioDistortion = true, AlienSound = true, Seed = 3 });
-        var queue = new ChaosQueueState();
+        var queue = new ChaosQueueState { IsRunning = true };
         queue.Macros["CHAOS_OLD_RUN"] = "1";
         new ChaosSourcePatchService(tree.Root, new Random(3), queue).Apply(options, default);
 
@@ -141,6 +141,8 @@ public class ChaosTests
         Assert.Contains("level_trigger_warp(m, WARP_OP_DEATH);\n#endif\n    return chaos_original_set_mario_action_airborne(m, action, actionArg);\n}", mario);
         Assert.Contains("#ifdef CHAOS_LONG_NOTES_DISTORTION", tree.Read("src/audio/seqplayer.c"));
         Assert.True(File.Exists(tree.Path("src/game/mario.c.bak")));
+        // Every patched file is listed for a later restore from its .bak.
+        Assert.Equal(new[] { "src/audio/seqplayer.c", "src/game/mario.c" }, queue.FilesModified.Select(f => Path.GetRelativePath(tree.Root, f).Replace('\\', '/')).Order());
 
         // A second run over the patched source wraps nothing twice.
         new ChaosSourcePatchService(tree.Root, new Random(3), new ChaosQueueState()).Apply(options, default);

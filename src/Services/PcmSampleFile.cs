@@ -183,7 +183,7 @@ public static class PcmSampleFile
     public static byte[] Corrupt(byte[] original, double intensity, int mode, Random random)
     {
         if (!double.IsFinite(intensity) || intensity < 0 || intensity > 500 || mode is < 0 or > 5)
-            throw new ArgumentOutOfRangeException(nameof(intensity));
+            throw new ArgumentOutOfRangeException(mode is < 0 or > 5 ? nameof(mode) : nameof(intensity));
         var range = AudioRange(original);
         var output = (byte[])original.Clone();
         // Touches about 0.05% of PCM bytes per percent of intensity, e.g. 4000 bytes at 100 yield

@@ -195,7 +195,7 @@ internal static class SampleUsageSource
                 source = ForRegion(source, region, false);
                 // Blanking directives and strings leaves the newlines intact, so the line count
                 // below stays correct.
-                source = Regex.Replace(source, @"(?m)^\s*#.*$|""(?:\\.|[^""\\])*""", "");
+                source = Regex.Replace(source, @"(?m)^[ \t]*#.*$|""(?:\\.|[^""\\])*""", "");
                 Stack<string> calleeStack = new();
                 string previous = "";
                 foreach (Match token in Regex.Matches(source, @"[A-Za-z_]\w*|[(){};]"))

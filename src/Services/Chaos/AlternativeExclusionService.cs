@@ -105,9 +105,9 @@ internal static class AlternativeExclusionService
             if (!File.Exists(file + ".bak")) File.Copy(file, file + ".bak");
             File.WriteAllText(file, after);
             files++;
-            // This counts every marker now in the file, not just the ones added by this call. A
-            // file edited twice, such as the renderer, counts its earlier markers again.
-            edits += Regex.Matches(after, "LANNERIX_ALT_EXCLUSION").Count;
+            // Only the markers this call added are counted, so a file edited twice, such as the
+            // renderer, does not count its earlier markers again.
+            edits += Regex.Matches(after, "LANNERIX_ALT_EXCLUSION").Count - Regex.Matches(before, "LANNERIX_ALT_EXCLUSION").Count;
         }
 
         if (preset >= 1)

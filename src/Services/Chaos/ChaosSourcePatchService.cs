@@ -50,6 +50,9 @@ internal sealed class ChaosSourcePatchService
             // playback patches.
             if ((mask & 0x40) != 0) { macros["CHAOS_LONG_NOTES_DISTORTION"] = "1"; LongNoteChaosPatch.Apply(_projectRoot); }
             if ((mask & ~0x40) != 0) AudioDistortionChaosPatch.Apply(_projectRoot);
+            // The audio patches keep their own .bak files; the queue lists the files so a restore
+            // puts them back too.
+            if (_queue.IsRunning) _queue.FilesModified.UnionWith(new[] { "src/audio/seqplayer.c", "src/audio/playback.c", "src/audio/copt/seq_channel_layer_process_script_copt.inc.c" }.Select(f => Path.Combine(_projectRoot, f)).Where(f => File.Exists(f + ".bak")));
         }
         foreach (var (selected, name) in new[] { (options.WackierSounds, "CHAOS_WACKIER_SOUNDS"), (options.WackyInstruments, "CHAOS_WACKY_INSTRUMENTS"), (options.AdsrScrambler, "CHAOS_ADSR_SCRAMBLER"), (options.VibratoPitch, "CHAOS_VIBRATO_PITCH"), (options.DmaBitcrusher, "CHAOS_DMA_BITCRUSHER") })
             if (selected) macros[name] = "1";

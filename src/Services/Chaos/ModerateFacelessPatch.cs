@@ -62,11 +62,11 @@ internal static class ModerateFacelessPatch
         {
             string path = Path.Combine(root, relative);
             string original = File.ReadAllText(path);
-            // Text is compared to the original with LF line endings, so a CRLF file always counts
-            // as changed and is saved with LF endings.
+            // Text is compared with LF line endings, so a CRLF file the patch leaves alone is not
+            // rewritten; a changed file is saved with LF endings.
             string normalized = original.Replace("\r\n", "\n");
             string modified = transform(normalized);
-            if (modified == original) return;
+            if (modified == normalized) return;
             // The first backup is kept, so restoring gives the state before any patch.
             if (!File.Exists(path + ".bak")) File.Copy(path, path + ".bak");
             File.WriteAllText(path, modified); queue.FilesModified.Add(path);
