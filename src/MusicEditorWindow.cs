@@ -88,9 +88,6 @@ public sealed class MusicEditorWindow : Window
         };
     }
 
-    /// <summary>
-    /// A button whose action shows any exception in a message box titled with the button text.
-    /// </summary>
     private M64Track SelectedTrack => (channels.SelectedItem as ListBoxItem)?.Tag as M64Track ?? throw new InvalidOperationException("Select a channel first.");
 
     private void Load()

@@ -13,7 +13,7 @@ namespace Sm64DecompLevelViewer.Services;
 /// </summary>
 internal sealed class SampleUsageScript
 {
-    internal sealed record Line(string Op, IReadOnlyList<string> Args, int Number);
+    internal sealed record Line(string Op, IReadOnlyList<string> Args);
 
     private readonly List<Line> _lines = new();
     private readonly Dictionary<string, int> _labels = new(StringComparer.Ordinal);
@@ -24,10 +24,8 @@ internal sealed class SampleUsageScript
     public SampleUsageScript(string sourceText, string region)
     {
         var text = SampleUsageSource.ForRegion(sourceText, region, false, true);
-        var number = 0;
         foreach (var raw in text.Split('\n'))
         {
-            number++;
             var line = raw.Trim();
             // Any label ahead of the instruction ("name:" or ".name:") marks the next line kept.
             Match label;
@@ -42,7 +40,7 @@ internal sealed class SampleUsageScript
             var split = Regex.Match(line, @"^(\w+)\s*(.*)$");
             if (!split.Success) continue;
             var args = split.Groups[2].Value.Trim();
-            _lines.Add(new(split.Groups[1].Value, args.Length == 0 ? Array.Empty<string>() : args.Split(',').Select(a => a.Trim()).ToArray(), number));
+            _lines.Add(new(split.Groups[1].Value, args.Length == 0 ? Array.Empty<string>() : args.Split(',').Select(a => a.Trim()).ToArray()));
         }
     }
 
