@@ -194,13 +194,13 @@ internal sealed class ChaosWindow : Window
         if (options.M64Modes.Length == 0) throw new InvalidOperationException("Enter a music mode in M64Modes.");
         var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Sequences (*.m64)|*.m64", InitialDirectory = Path.Combine(root, "sound", "sequences") };
         if (dialog.ShowDialog(this) != true) return;
-        string region = Path.GetFileName(Path.GetDirectoryName(dialog.FileName)!);
+        string region = Sm64SoundBank.GetVersionForSequence(dialog.FileName);
         var preview = M64ModePreview.Create(File.ReadAllBytes(dialog.FileName), region, [options.M64Modes[0]], Math.Clamp(options.IntensityFor("M64"), 0, 100), options.Seed, options.MusicSettings, HarmonyBuilder.Apply);
         status.Text = $"{preview.ChangedBytes} bytes changed." + (preview.ModesWithoutTargets.Length > 0 ? " This sequence has nothing for that mode to change." : "");
         var service = new M64Service();
         var tracks = service.LoadPreview(dialog.FileName, preview.Data);
         int end = M64PreviewSchedule.GetTransportEndTick(tracks, service.SequenceEndTick, service.HasSequenceLoop);
-        byte[] wav = new M64PreviewRenderer(root).RenderWav(tracks, service.TempoMap, SequenceBankInspection.Banks(root, dialog.FileName), Sm64SoundBank.GetVersionForSequence(dialog.FileName), 0, end);
+        byte[] wav = new M64PreviewRenderer(root).RenderWav(tracks, service.TempoMap, SequenceBankInspection.Banks(root, dialog.FileName), region, 0, end);
         string file = Path.Combine(Path.GetTempPath(), "chaos-music-preview.wav");
         player.Close();
         File.WriteAllBytes(file, wav);

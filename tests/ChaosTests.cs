@@ -27,7 +27,7 @@ public class ChaosTests
     // stage), with the options that select the corruptor.
     public static TheoryData<string, string, object> Corruptors => new()
     {
-        { "sound/sequences/us/x.m64", "m64", new { TargetMusic = true, M64KeepStructure = true, M64Modes = new[] { 6 }, Intensity = 100.0 } },
+        { "sound/sequences/x.m64", "m64", new { TargetMusic = true, M64KeepStructure = true, M64Modes = new[] { 6 }, Intensity = 100.0 } },
         { "levels/bob/areas/1/collision.inc.c", "COL_VERTEX(1, 2, 3),\nCOL_VERTEX(400, 500, 600),\nCOL_TRI_INIT(SURFACE_DEFAULT, 1),\n", new { RandomizeCollision = true, CollisionMode = 7, Intensity = 100.0 } },
         { "text/us/dialogs.h", "DEFINE_DIALOG(DIALOG_000, 1, 6, 30, 200, _(\"WELCOME TO THE CASTLE\"))\n", new { RandomizeText = true, TextMode = 0 } },
         { "src/goddard/dynlists/dynlist_test.c", "{ 10, 20, 30 },\n{ -40, 50, 60 },\n", new { TargetGoddard = true, GoddardMode = 0, Intensity = 500.0 } },

@@ -158,7 +158,7 @@ internal sealed class M64Corruptor
         // The file that is actually read as the source must pass the non-zero check, which is the
         // backup when one is used.
         M64Integrity.RequireNonZero(path, current); M64Integrity.RequireNonZero(File.Exists(backup) && !accumulate ? backup : path, source);
-        string region = Path.GetFileName(Path.GetDirectoryName(path)).ToLowerInvariant(); var localDiagnostics = diagnostics == null ? null : new List<string>(); var bytes = Mutate(source, region, modes, intensity, alienate, settings, localDiagnostics); if (localDiagnostics != null) diagnostics!.AddRange(localDiagnostics.Select(message => Path.GetFileName(path) + ": " + message)); M64Integrity.RequireNonZero(path, bytes);
+        string region = Sm64SoundBank.GetVersionForSequence(path); var localDiagnostics = diagnostics == null ? null : new List<string>(); var bytes = Mutate(source, region, modes, intensity, alienate, settings, localDiagnostics); if (localDiagnostics != null) diagnostics!.AddRange(localDiagnostics.Select(message => Path.GetFileName(path) + ": " + message)); M64Integrity.RequireNonZero(path, bytes);
         var temp = path + ".chaos-" + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
