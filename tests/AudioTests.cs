@@ -46,6 +46,41 @@ public class AudioTests
         Assert.True(File.Exists(path + ".bak"));
     }
 
+    // Two channels restarted by a song loop, with a tempo change at tick 96. Channel 0 plays large
+    // notes on two layers: every note form, a layer delay, a layer transpose and instrument; channel
+    // 1 plays short notes whose form 1 takes the 0xC3 default delay and form 2 the last one read.
+    static byte[] LoopedSequence() =>
+    [
+        0xD3, 0x80, 0xD7, 0x00, 0x03, 0xDD, 120, 0x90, 0x00, 0x17, 0x91, 0x00, 0x2A,
+        0xFD, 0x60, 0xDD, 100, 0xFD, 0x60, 0xFB, 0x00, 0x07, 0xFF,
+        0xC4, 0xC6, 0x00, 0xC1, 0x05, 0xDF, 0x70, 0xDD, 0x40, 0x90, 0x00, 0x33, 0x91, 0x00, 0x40, 0xFD, 0x81, 0x40, 0xFF,
+        0xC1, 0x03, 0x90, 0x00, 0x4D, 0xFD, 0x81, 0x40, 0xFF,
+        0x27, 0x30, 0x50, 0x40, 0xAB, 0x50, 0x00, 0xC0, 0x30, 0x69, 0x30, 0x60, 0xFF,
+        0xC2, 0x0C, 0x27, 0x60, 0x50, 0x00, 0xC6, 0x02, 0x27, 0x60, 0x50, 0x00, 0xFF,
+        0xC1, 0x64, 0xC9, 0x20, 0xC3, 0x18, 0x27, 0x30, 0x69, 0xAB, 0xFF
+    ];
+
+    [Fact]
+    public void LoopedSequenceReadsEveryNoteFormAndSavesUnchanged()
+    {
+        using var tree = new TestTree();
+        var path = tree.Write("sound/sequences/us/x.m64", LoopedSequence());
+        var service = new M64Service();
+        var tracks = service.LoadM64(path);
+        Assert.Empty(service.LoadWarnings);
+        Assert.Equal(new[] { (0, 48, 39, 80, 64, 0, 5, 0), (0, 96, 51, 80, 0, 0, 5, 1), (48, 48, 43, 80, 0, 2, 5, 0), (96, 96, 51, 80, 0, 0, 2, 1), (144, 48, 41, 96, 0, 1, 5, 0) },
+            tracks[0].Notes.Select(n => (n.StartTick, n.DurationTicks, (int)n.Pitch, (int)n.Velocity, (int)n.Gate, (int)n.CommandType, (int)n.Instrument, n.LayerIndex)));
+        Assert.Equal(new[] { (0, 48, 39, 100, 32), (48, 24, 41, 100, 32), (72, 48, 43, 100, 32) },
+            tracks[1].Notes.Select(n => (n.StartTick, n.DurationTicks, (int)n.Pitch, (int)n.Velocity, (int)n.Gate)));
+        Assert.Equal((112, 64), (tracks[0].Notes[0].ChannelVolume, tracks[0].Notes[0].ChannelPan));
+        Assert.Equal((2, 1), (service.GetChannelLayerCount(0), service.GetChannelLayerCount(1)));
+        Assert.Equal(new[] { (0, 120.0), (96, 100.0) }, service.TempoMap.Changes.Select(c => (c.Tick, c.Bpm)));
+        Assert.Equal((true, 0, 192), (service.HasSequenceLoop, service.LoopStartTick, service.SequenceEndTick));
+
+        Assert.True(service.SaveM64(path, tracks).Success);
+        Assert.Equal(LoopedSequence(), File.ReadAllBytes(path));
+    }
+
     [Fact]
     public void SaveRefusesFileChangedOnDisk()
     {

@@ -267,7 +267,7 @@ internal class M64SequenceParser
     {
         var stack = new Stack<(int Address, int Remaining)>();
         var visited = new HashSet<string>();
-        int transpose = 0, lastDelay = 0, instrument = -1;
+        int transpose = 0, lastDelay = 0, instrument = -1, defaultDelay = 0;
         byte shortVelocity = 0, shortGate = 0;
         for (var count = 0; tick < limit; count++)
         {
@@ -287,7 +287,7 @@ internal class M64SequenceParser
                 }
                 else
                 {
-                    delay = format == 0 ? Variable(ref pos) : lastDelay;
+                    delay = format == 0 ? Variable(ref pos) : format == 1 ? defaultDelay : lastDelay;
                     velocity = shortVelocity;
                     gate = shortGate;
                 }
@@ -335,9 +335,10 @@ internal class M64SequenceParser
             else if (cmd == 0xC0) tick += Variable(ref pos);
             else if (cmd == 0xC1) shortVelocity = Byte(ref pos);
             else if (cmd == 0xC2) transpose = (sbyte)Byte(ref pos);
+            else if (cmd == 0xC3) defaultDelay = Variable(ref pos);
             else if (cmd == 0xC6) { var value = Byte(ref pos); if (value != 0xFF) instrument = value; }
             else if (cmd == 0xC9) shortGate = Byte(ref pos);
-            else pos += M64CommandReader.GetLayerCmdSize(cmd, _data, ref pos);
+            else { var size = M64CommandReader.GetLayerCmdSize(cmd, _data, ref pos); pos += size; }
         }
     }
 
