@@ -5,7 +5,7 @@ namespace Sm64DecompLevelViewer.Services.Audio;
 /// read so M64SequenceSaver can patch the same file, and imports Standard MIDI files. The sequence
 /// script is walked first; then each channel start is walked in sequence order with the state its
 /// channel kept from earlier starts, and every layer it sets is read up to the channel's next
-/// start or the sequence end.
+/// start, its end, the sequence end or where the channel sets that layer again.
 /// </summary>
 internal class M64SequenceParser
 {
@@ -207,7 +207,8 @@ internal class M64SequenceParser
             var cmd = Byte(ref pos);
             if (cmd == 0xFF || cmd == 0xF3)
             {
-                if (cmd == 0xF3 || stack.Count == 0) break;
+                // The channel's end frees its layers; a hang stops only its own script.
+                if (cmd == 0xF3 || stack.Count == 0) { if (cmd == 0xFF) limit = tick; break; }
                 var frame = stack.Pop();
                 if (frame.Remaining != -1) throw new InvalidDataException($"Channel {start.Channel} ends inside a loop at 0x{at:X}.");
                 pos = frame.Address;
@@ -259,8 +260,10 @@ internal class M64SequenceParser
         _layerCounts[start.Channel] = Math.Max(_layerCounts.GetValueOrDefault(start.Channel), layers.Count);
         if (large && !ownLarge && layerStarts.Count > 0 && !_allowInheritedLarge)
             Warn($"Channel {start.Channel} at 0x{start.Offset:X} plays large notes switched on by an earlier start; it cannot be saved on its own.");
-        foreach (var layer in layerStarts)
-            ReadLayer(channel, layer.Slot, layer.Offset, layer.Tick, limit, large);
+        // Setting a slot again restarts that layer from the new script.
+        for (var i = 0; i < layerStarts.Count; i++)
+            ReadLayer(channel, layerStarts[i].Slot, layerStarts[i].Offset, layerStarts[i].Tick,
+                layerStarts.Skip(i + 1).Where(l => l.Slot == layerStarts[i].Slot).Select(l => l.Tick).DefaultIfEmpty(limit).First(), large);
     }
 
     private void ReadLayer(ChannelRead channel, int slot, int pos, int tick, int limit, bool large)
