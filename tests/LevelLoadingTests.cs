@@ -26,6 +26,8 @@ public class LevelLoadingTests
             AREA(2, bob_geo_area_2),
                 OBJECT(MODEL_STAR, 7, 7, 7, 0, 0, 0, 0, bhvStar),
             END_AREA(),
+            FREE_LEVEL_POOL(),
+            MARIO_POS(/*area*/ 1, /*yaw*/ 135, /*pos*/ -6558, 0, 6464),
         };
         """;
 
@@ -127,14 +129,16 @@ public class LevelLoadingTests
         var scene = LevelSceneLoader.Load(tree.Root, level.LevelPath, 1);
         var objects = LevelEditorLaunchData.LoadObjects(level, tree.Root, "Area 1", collision, 1, new MacroObjectParser());
 
-        // Script objects come first (the area's own, then those it jumps to), then macros, then specials.
-        Assert.Equal(["MODEL_STAR", "MODEL_NONE", "MODEL_BOB_TREE", "MODEL_YELLOW_COIN", "MODEL_NONE"], objects.Select(o => o.ModelName));
+        // Script objects come first (the area's own, then those it jumps to, then the Mario start
+        // that stands after END_AREA), then macros, then specials.
+        Assert.Equal(["MODEL_STAR", "MODEL_NONE", "MODEL_BOB_TREE", "MODEL_MARIO", "MODEL_YELLOW_COIN", "MODEL_NONE"], objects.Select(o => o.ModelName));
         var treeObject = objects[2];
         Assert.Equal((100, 200, -300, 90, 0x01000000u, "bhvTree", ObjectSourceType.Normal), (treeObject.X, treeObject.Y, treeObject.Z, treeObject.RY, treeObject.Params, treeObject.Behavior, treeObject.SourceType));
         Assert.Equal("ACT_1 | ACT_2", objects[0].RawActs);
-        Assert.Equal((1, 2, 3, ObjectSourceType.Macro, "bhvYellowCoin"), (objects[3].X, objects[3].Y, objects[3].Z, objects[3].SourceType, objects[3].Behavior));
+        Assert.Equal((-6558, 0, 6464, 135, ObjectSourceType.Mario), (objects[3].X, objects[3].Y, objects[3].Z, objects[3].RY, objects[3].SourceType));
+        Assert.Equal((1, 2, 3, ObjectSourceType.Macro, "bhvYellowCoin"), (objects[4].X, objects[4].Y, objects[4].Z, objects[4].SourceType, objects[4].Behavior));
         // Yaw 64 is a quarter turn.
-        var special = objects[4];
+        var special = objects[5];
         Assert.Equal((1, 2, 3, 90, 1, ObjectSourceType.Special), (special.X, special.Y, special.Z, special.RY, special.AreaIndex, special.SourceType));
         Assert.StartsWith("SPECIAL_OBJECT_WITH_YAW(special_null_start", File.ReadAllText(collision)[special.SourceIndex..]);
         Assert.StartsWith("OBJECT(/*model*/ MODEL_BOB_TREE", File.ReadAllText(treeObject.SourceFile)[treeObject.SourceIndex..]);

@@ -13,8 +13,8 @@ public class ObjectParser
     private static readonly Regex ScriptArrayPattern = new(@"\bLevelScript\s+(\w+)\s*\[\s*\]\s*=\s*\{", RegexOptions.Compiled);
 
     /// <summary>
-    /// Objects of one area: OBJECT, OBJECT_WITH_ACTS and MARIO_POS between AREA(area, ...) and
-    /// END_AREA(), plus those in script arrays that the area jumps to.
+    /// Objects of one area: OBJECT and OBJECT_WITH_ACTS between AREA(area, ...) and END_AREA(),
+    /// plus those in script arrays that the area jumps to, then the area's MARIO_POS.
     /// </summary>
     public List<LevelObject> ParseScriptFile(string scriptPath, int area)
     {
@@ -22,8 +22,11 @@ public class ObjectParser
         if (!File.Exists(scriptPath)) return objects;
         string text = ActorSourceReader.Read(scriptPath, null, true, false, false, File.ReadAllText(scriptPath));
         var calls = CSourceCalls.Read(text, n => n is "OBJECT" or "OBJECT_WITH_ACTS" or "MARIO_POS");
-        foreach (var (start, end) in ScriptSpans(text, area))
-            foreach (var call in calls.Where(c => c.Start >= start && c.End <= end))
+        // MARIO_POS names its own area and stands after END_AREA in a level script, so it is read
+        // from the whole file.
+        var wholeFile = (Start: 0, End: text.Length);
+        foreach (var (start, end) in ScriptSpans(text, area).Append(wholeFile))
+            foreach (var call in calls.Where(c => c.Start >= start && c.End <= end && (c.Name == "MARIO_POS") == ((start, end) == wholeFile)))
             {
                 string Arg(int i) => call.Argument(text, i);
                 if (call.Name == "MARIO_POS")
