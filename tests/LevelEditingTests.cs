@@ -73,6 +73,24 @@ public class LevelEditingTests
         Assert.Equal(Script + "// edited elsewhere\n", File.ReadAllText(changed));
     }
 
+    [Fact]
+    public void SaveAfterARefusedSaveWritesEachNewRecordOnce()
+    {
+        using var tree = Level();
+        var objects = Load(tree);
+        var saver = new LevelSaver();
+        saver.CaptureSources(objects);
+        var added = new LevelObject { SourceType = ObjectSourceType.Normal, ModelName = "MODEL_NONE", Behavior = "bhvC" };
+        var unknown = new LevelObject { SourceType = ObjectSourceType.Special, PresetName = "special_unknown" };
+        foreach (var o in new[] { added, unknown }) LevelObjectEditSession.Prepare(o, objects, 1, tree.Path("levels/bob"), tree.Path("levels/bob/areas/1/collision.inc.c"));
+        objects.AddRange([added, unknown]);
+        // script.c is prepared before the collision file refuses the unknown preset.
+        Assert.False(saver.SaveLevel(objects));
+        unknown.IsDeleted = true;
+        Assert.True(saver.SaveLevel(objects), saver.LastError);
+        Assert.Single(CSourceCalls.Read(tree.Read("levels/bob/script.c"), n => n == "OBJECT"), c => c.Text(tree.Read("levels/bob/script.c")).Contains("bhvC"));
+    }
+
     // J24: the star editor captures one placement, sets its star byte and acts, and saves it.
     [Fact]
     public void StarEditorWritesStarByteAndActs()

@@ -44,14 +44,14 @@ public sealed class LevelSaver
     /// <summary>Returns false with LastError set when nothing could be written; no file is then changed.</summary>
     public bool SaveLevel(List<LevelObject> objects)
     {
+        var saved = new List<(string Path, List<LevelObject> Objects, string Original)>();
         try
         {
             LastError = "";
             var placed = new Dictionary<LevelObject, (int Start, int Length)>(ReferenceEqualityComparer.Instance);
-            var saved = new List<(string Path, List<LevelObject> Objects)>();
             foreach (var file in objects.Where(o => !(IsNew(o) && o.IsDeleted)).GroupBy(o => o.SourceFile ?? throw new InvalidDataException("An object has no source file; choose its destination first."), StringComparer.OrdinalIgnoreCase))
             {
-                string path = file.Key, text = plan.Read(path);
+                string path = file.Key, text = plan.Read(path), original = text;
                 var list = file.ToList();
                 var spans = new Dictionary<LevelObject, (int Start, int Length)>(ReferenceEqualityComparer.Instance);
                 // Existing records are edited from the last one back, so the offsets of earlier
@@ -88,7 +88,7 @@ public sealed class LevelSaver
                     CollisionSourceValidation.Validate(ActorSourceReader.Read(path, null, true, false, false, text), path);
                 }
                 plan.Write(path, text);
-                saved.Add((path, list));
+                saved.Add((path, list, original));
                 foreach (var span in spans) placed[span.Key] = span.Value;
             }
             plan.Commit();
@@ -106,6 +106,8 @@ public sealed class LevelSaver
         catch (Exception exception)
         {
             LastError = exception.Message;
+            // The plan drops this attempt's texts, so a later save starts again from the captured sources.
+            foreach (var file in saved) plan.Write(file.Path, file.Original);
             return false;
         }
     }
