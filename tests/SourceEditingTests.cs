@@ -112,6 +112,18 @@ public class SourceEditingTests
     }
 
     [Fact]
+    public void FunctionAfterAMacroAndItsQualifiedLocalsAreRead()
+    {
+        const string source = "#define MAX(a, b) ((a) >= (b) ? (a) : (b))\nvoid f(void) {\n    s32 i;\n    UNUSED s32 pad;\n    i = 0;\n}\n";
+        // The '=' of a macro line before the function is not an initializer.
+        Assert.Equal("f", Assert.Single(SourceBlocks.Functions(source)).Name);
+        var session = new GameCodeEditSession(source, "f");
+        Assert.Equal(["declaration", "declaration", "assignment", "source"], session.Blocks.Select(b => b.Kind));
+        // So no statement may be put between the two declarations (C89).
+        Assert.Throws<InvalidDataException>(() => session.Insert(session.Blocks[0], [SourceCodeBlock.Create(SourceBlockKind.Set)], "after selected"));
+    }
+
+    [Fact]
     public void BuiltInPatchIsStagedOnceAndThenSeenAsApplied()
     {
         using var tree = new TestTree();

@@ -216,7 +216,7 @@ public static class GameCodeBlocks
 
         string Classify(string word, string text)
         {
-            if (DeclarationWords.Contains(word) || Regex.IsMatch(text, @"^[A-Za-z_]\w*(?:\s+|\s*\*+\s*)[A-Za-z_]\w*\s*(?:=|;|\[|,)") && !Keywords.Contains(word))
+            if (DeclarationWords.Contains(word) || Regex.IsMatch(text, @"^(?:[A-Za-z_]\w*\s+)*[A-Za-z_]\w*(?:\s+|\s*\*+\s*)[A-Za-z_]\w*\s*(?:=|;|\[|,)") && !Keywords.Contains(word))
                 return "declaration";
             int depth = 0;
             for (int i = 0; i < text.Length; i++)

@@ -61,9 +61,9 @@ public static class SourceBlocks
             // The declaration begins after the last ';', '}' or '{' before the name, so return
             // types and qualifiers are kept in the signature text.
             int declStart = Math.Max(m.LastIndexOf(';', call.Start), Math.Max(m.LastIndexOf('}', call.Start), m.LastIndexOf('{', call.Start))) + 1;
-            // An '=' before the name marks an initializer, such as a function-pointer table,
-            // rather than a definition.
-            if (m[declStart..call.Start].Contains('=')) continue;
+            // An '=' before the name, outside directive lines, marks an initializer, such as a
+            // function-pointer table, rather than a definition.
+            if (Regex.Replace(m[declStart..call.Start], @"(?m)^\s*#(?:.*\\\r?\n)*.*", "").Contains('=')) continue;
             // Walks forward until the depth returns to zero; end then points just past the closing
             // brace.
             int end = p + 1; while (end < m.Length && depth[end] > 0) end++;
