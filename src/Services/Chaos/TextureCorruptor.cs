@@ -89,7 +89,7 @@ internal sealed class TextureCorruptor
 
     private static void Swap(byte[] data, int a, int b)
     {
-        for (int c = 0; c < 4; c++) (data[a + c], data[b + c]) = (data[b + c], data[a + c]);
+        for (int c = 0; c < 3; c++) (data[a + c], data[b + c]) = (data[b + c], data[a + c]);
     }
 
     /// <summary>
