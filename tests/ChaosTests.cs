@@ -37,6 +37,8 @@ public class ChaosTests
         { "levels/bob/areas/1/model.inc.c", Model, new { RandomizeDl = true, DlMode = 1, Intensity = 500.0 } },
         { "actors/goomba/anims/model.inc.c", Model, new { TargetModels = true, Mode = 4, Intensity = 500.0 } },
         { "textures/x.png", "tga", new { RandomizeTextures = true, TextureMode = 1, Intensity = 500.0 } },
+        // Pixels trade places in colour only, so a cut-out keeps its shape.
+        { "actors/x/skin.png", "tga", new { RandomizeTextures = true, TextureMode = 5, Intensity = 500.0 } },
     };
 
     static byte[] Input(string kind) => kind switch
@@ -78,6 +80,16 @@ public class ChaosTests
             Assert.Equal((4, 2), (png.Width, png.Height));
             Assert.Equal(Input(kind)[18..].Where((_, i) => i % 4 == 3), png.Data.Where((_, i) => i % 4 == 3));
         }
+    }
+
+    [Fact]
+    public void DisplayListCallsOnlyTakeTargetsDeclaredAboveThem()
+    {
+        // b_part is declared below a_dl, so a_dl calling it would not compile.
+        const string lists = "static const Gfx a_part[] = {\n    gsSPEndDisplayList(),\n};\nconst Gfx a_dl[] = {\n    gsSPDisplayList(a_part),\n    gsSPEndDisplayList(),\n};\nstatic const Gfx b_part[] = {\n    gsSPEndDisplayList(),\n};\nconst Gfx b_dl[] = {\n    gsSPDisplayList(b_part),\n    gsSPEndDisplayList(),\n};\n";
+        var texts = Enumerable.Range(0, 8).Select(seed => System.Text.Encoding.UTF8.GetString(Corrupt("levels/bob/areas/1/model.inc.c", lists, new { RandomizeDl = true, DlMode = 9, Intensity = 500.0 }, seed))).ToArray();
+        Assert.All(texts, text => Assert.Contains("a_dl[] = {\n    gsSPDisplayList(a_part),", text));
+        Assert.Contains(texts, text => text.Contains("b_dl[] = {\n    gsSPDisplayList(a_part),"));
     }
 
     [Fact]

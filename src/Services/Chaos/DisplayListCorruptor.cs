@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -93,8 +94,14 @@ internal sealed class DisplayListCorruptor
                     content = Edit(@"\bgsDPSetPrimColor\(\s*([^,()]+),\s*([^,()]+),[^()]*\)", m => $"gsDPSetPrimColor({m.Groups[1].Value}, {m.Groups[2].Value}, {Byte()}, {Byte()}, {Byte()}, 255)");
                     break;
                 case 9:
-                    var targets = Regex.Matches(content, @"\bgsSPDisplayList\(\s*(\w+)\s*\)").Select(m => m.Groups[1].Value).Distinct().ToArray();
-                    if (targets.Length > 1) content = Edit(@"\bgsSPDisplayList\(\s*\w+\s*\)", _ => $"gsSPDisplayList({targets[_random.Next(targets.Length)]})");
+                    // A call takes only a target named at or above it, so the target is declared
+                    // where it is used.
+                    var targets = new List<string>();
+                    content = Regex.Replace(content, @"\bgsSPDisplayList\(\s*(\w+)\s*\)", m =>
+                    {
+                        if (!targets.Contains(m.Groups[1].Value)) targets.Add(m.Groups[1].Value);
+                        return Hit() ? $"gsSPDisplayList({targets[_random.Next(targets.Count)]})" : m.Value;
+                    });
                     break;
                 case 10:
                     content = Edit(@"\bgsSP(?:1Triangle|2Triangles)\([^()]*\)", _ => "gsSPEndDisplayList()");
