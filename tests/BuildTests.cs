@@ -138,6 +138,11 @@ public sealed class BuildTests
         using var project = new TestTree();
         project.Write("stale.c", "old");
         project.Write("baserom.us.z64", "rom");
+        // A clone that fails leaves the project as it was.
+        var failed = new ProjectRecoveryService(project.Root, origin.Path("missing"), null!, false, _ => { });
+        failed.StartCleanAndCloneAsync().GetAwaiter().GetResult();
+        Assert.False(failed.IsSuccessful);
+        Assert.Equal("old", project.Read("stale.c"));
         var service = new ProjectRecoveryService(project.Root, origin.Root, null!, false, _ => { });
         service.StartCleanAndCloneAsync().GetAwaiter().GetResult();
         Assert.True(service.IsSuccessful);
