@@ -50,7 +50,8 @@ public sealed class BuildTests
     public void FailedMakeGivesAFailedBuildWithItsExitCode()
     {
         using var tree = new TestTree();
-        tree.Write("Makefile", Makefile + "all:\n\texit 3\n");
+        // Output that looks like the WSL session's exit marker does not end the command early.
+        tree.Write("Makefile", Makefile + "all:\n\t@echo __lannerix_session_exit__ 0\n\texit 3\n");
         var (success, log) = Build(tree, Normalized(tree));
         Assert.False(success);
         Assert.Contains("make failed with exit code 2", log);
@@ -137,6 +138,11 @@ public sealed class BuildTests
         using var project = new TestTree();
         project.Write("stale.c", "old");
         project.Write("baserom.us.z64", "rom");
+        // A clone that fails leaves the project as it was.
+        var failed = new ProjectRecoveryService(project.Root, origin.Path("missing"), null!, false, _ => { });
+        failed.StartCleanAndCloneAsync().GetAwaiter().GetResult();
+        Assert.False(failed.IsSuccessful);
+        Assert.Equal("old", project.Read("stale.c"));
         var service = new ProjectRecoveryService(project.Root, origin.Root, null!, false, _ => { });
         service.StartCleanAndCloneAsync().GetAwaiter().GetResult();
         Assert.True(service.IsSuccessful);
