@@ -51,7 +51,7 @@ public sealed class BuildTests
     {
         using var tree = new TestTree();
         // Output that looks like the WSL session's exit marker does not end the command early.
-        tree.Write("Makefile", Makefile + "all:\n\t@echo __lannerix_session_exit__ 0\n\texit 3\n");
+        tree.Write("Makefile", Makefile + "all:\n\t@echo __session_exit__ 0\n\texit 3\n");
         var (success, log) = Build(tree, Normalized(tree));
         Assert.False(success);
         Assert.Contains("make failed with exit code 2", log);

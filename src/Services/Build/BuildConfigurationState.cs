@@ -9,7 +9,7 @@ namespace Sm64DecompLevelViewer.Services.Build;
 /// written under another configuration (or of unknown origin) is removed before make runs.
 /// </summary>
 internal static class BuildConfigurationState {
-    private const string RecordName = ".lannerix-build-config";
+    private const string RecordName = ".build-config";
     /// <summary>Marks a configuration whose build started but has not yet succeeded.</summary>
     private const string Pending = "pending ";
 

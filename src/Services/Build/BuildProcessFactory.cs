@@ -30,7 +30,7 @@ internal static class BuildProcessFactory {
             if (distro != null) { info.ArgumentList.Add("--distribution"); info.ArgumentList.Add(distro); }
             info.ArgumentList.Add("--exec"); info.ArgumentList.Add("sh"); info.ArgumentList.Add("-c");
             info.ArgumentList.Add("cd -- \"$1\" || exit 1; " + shellCommand);
-            info.ArgumentList.Add("lannerix-build"); info.ArgumentList.Add(path);
+            info.ArgumentList.Add("build"); info.ArgumentList.Add(path);
         }
         info.UseShellExecute = false; info.CreateNoWindow = true;
         info.RedirectStandardOutput = true; info.RedirectStandardError = true;

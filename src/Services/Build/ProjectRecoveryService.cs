@@ -37,7 +37,7 @@ internal sealed class ProjectRecoveryService {
                 "set -eu; git clone --progress -- \"$1\" \"$3\"; " +
                 "for f in \"$2\"/baserom.*; do if [ -e \"$f\" ]; then mv -- \"$f\" \"$3\"/; fi; done; " +
                 "rm -rf -- \"$2\"; mv -- \"$3\" \"$2\"",
-                "lannerix-clone", _cloneUrl, path, BuildProcessFactory.WslLocation(staging).Item2);
+                "clone", _cloneUrl, path, BuildProcessFactory.WslLocation(staging).Item2);
             ReportLog($"> Cloning {_cloneUrl} into {root}\n");
             int code = await RunProcessAsync(info);
             if (code != 0) throw new InvalidOperationException($"git clone failed with exit code {code}; the project folder was not changed.");

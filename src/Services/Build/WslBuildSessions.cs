@@ -23,7 +23,7 @@ internal static class WslBuildSessions {
     private static readonly ConcurrentDictionary<string, Session> Sessions = new(StringComparer.OrdinalIgnoreCase);
     private static readonly SemaphoreSlim Opening = new(1, 1);
     /// <summary>Unique to this process, so no command's output can end the command early.</summary>
-    private static readonly string Marker = "__lannerix_session_exit_" + Guid.NewGuid().ToString("N") + "__";
+    private static readonly string Marker = "__session_exit_" + Guid.NewGuid().ToString("N") + "__";
 
     public static async Task<Result> RunAsync(string root, string cmd, Action<string> log) {
         var connection = Stopwatch.StartNew();
