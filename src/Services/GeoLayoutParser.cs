@@ -30,7 +30,8 @@ public class GeoLayoutParser
     /// Walks layoutName (or the file's last layout that no other layout branches to) and returns
     /// each display list's world matrix. otherGeoFiles supply layouts reached by GEO_BRANCH.
     /// switchSelections picks a GEO_SWITCH_CASE child by its function name; without one the first
-    /// child is drawn, except area room switches (geo_switch_area), which draw every room.
+    /// child is drawn, except area room switches (geo_switch_area), which draw every room. Of
+    /// GEO_RENDER_RANGE detail levels, only the close-range one is drawn.
     /// </summary>
     public Dictionary<string, Matrix4> ParseActorGeoLayout(string path, string? layoutName = null,
         IEnumerable<string>? otherGeoFiles = null, IReadOnlyDictionary<string, int>? switchSelections = null)
@@ -160,6 +161,10 @@ public class GeoLayoutParser
                 if (_switchSelections != null && _switchSelections.TryGetValue(function, out int chosen)) selection = chosen;
                 else if (function == "geo_switch_area") all = true;
                 else selection = 0;
+                break;
+            case "GEO_RENDER_RANGE":
+                // Detail levels: only the one drawn at close range (min <= 0 < max) is walked.
+                if (F(0) > 0 || F(1) <= 0) selection = -1;
                 break;
         }
         Matrix4 world = local * parent.World;
