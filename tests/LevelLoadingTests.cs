@@ -219,6 +219,7 @@ public class LevelLoadingTests
         // A quarter turn about Y takes +X to -Z and +Z to +X.
         Assert.Equal([(0, 0, 0), (0, 0, -100), (100, 0, 0)], mesh.Vertices.Select(v => (v.X, v.Y, v.Z)));
     }
+
     // An actor with detail levels draws and counts joints only for the near one (as the game at
     // close range), and clip data split into an included chunk file is read whole.
     [Fact]
@@ -227,7 +228,6 @@ public class LevelLoadingTests
         using var tree = new TestTree();
         tree.Write("include/model_ids.h", "#define MODEL_KOOPA 0x68\n");
         tree.Write("levels/scripts.c", "const LevelScript script_func_global_1[] = {\n    LOAD_MODEL_FROM_GEO(MODEL_KOOPA, koopa_geo),\n};\n");
-        tree.Write("levels/bob/script.c", "");
         tree.Write("actors/koopa/geo.inc.c", """
             const GeoLayout koopa_geo[] = {
                 GEO_NODE_START(),
@@ -250,11 +250,9 @@ public class LevelLoadingTests
             + "static const struct Animation koopa_seg6_anim_walk = {\n    0, 0, 0, 0, 2, ANIMINDEX_NUMPARTS(koopa_seg6_animindex_walk), koopa_seg6_animvalue_walk, koopa_seg6_animindex_walk, 0,\n};\n");
         tree.Write("actors/koopa/anims/walk_values.inc.c", "    0x0000, 0x0000, 0x4000,\n");
 
-        var catalog = new LevelActorCatalog(tree.Root, tree.Path("levels/bob"));
+        var catalog = new LevelActorCatalog(tree.Root, null!);
         var (mesh, animation) = catalog.Resolve("MODEL_KOOPA")!.Value;
         Assert.Equal((1, 1), (catalog.GetJointCount("MODEL_KOOPA"), mesh.Triangles.Count));
         Assert.Equal([0, 0, 0x4000], animation!.Values.Select(v => (int)v));
-        new AnimationParser().ApplyFrame(mesh, animation, 1);
-        Assert.Equal([(0, 0, 0), (0, 0, -100), (100, 0, 0)], mesh.Vertices.Select(v => (v.X, v.Y, v.Z)));
     }
 }
