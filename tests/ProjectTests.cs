@@ -65,7 +65,7 @@ public class ProjectTests
 
         var reloaded = DialogTextDocument.Parse(File.ReadAllText(path));
         Assert.Equal(new[] { "Hi\n[[macro:0]]there", "Bye" }, reloaded.Select(e => e.Text));
-        Assert.Equal("COLOR", reloaded[0].Macros[0].Trim());
+        Assert.Equal(entry.Macros[0], reloaded[0].Macros[0]);
         Assert.Throws<InvalidOperationException>(() => DialogTextDocument.Encode(reloaded[0], "Hi there"));
     }
 }

@@ -112,6 +112,17 @@ public class SourceEditingTests
     }
 
     [Fact]
+    public void SwitchWithADefaultCaseIsEditableAndALabelIsNot()
+    {
+        const string source = "void f(int a) {\n    switch (a) {\n        case 1: a = 2; break;\n        default: a = 3;\n    }\n    if (a) {\n    done:\n        a = 0;\n    }\n}\n";
+        var session = new GameCodeEditSession(source, "f");
+        var blocks = session.Blocks.Where(b => b.Kind != "source").ToList();
+        Assert.Equal(["switch", "if"], blocks.Select(b => b.Kind));
+        Assert.Equal(source.Replace("switch (a)", "switch (a + 1)"), session.Update(blocks[0], "a + 1", "", ""));
+        Assert.Null(session.Fields(blocks[1]));
+    }
+
+    [Fact]
     public void FunctionAfterAMacroAndItsQualifiedLocalsAreRead()
     {
         const string source = "#define MAX(a, b) ((a) >= (b) ? (a) : (b))\nvoid f(void) {\n    s32 i;\n    UNUSED s32 pad;\n    i = 0;\n}\n";

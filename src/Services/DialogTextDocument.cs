@@ -168,9 +168,9 @@ public static class DialogTextDocument
         string expression = "";
         for (int i = 0; i < markers.Count; i++)
         {
-            // Text "Hi[[macro:0]]there" with Macros ["COLOR"] gives "Hi" COLOR "there"; an empty
-            // segment still emits an empty literal "".
-            expression += Encode(text[position..markers[i].Index]) + " " + entry.Macros[i] + " ";
+            // Text "Hi[[macro:0]]there" with Macros [" COLOR "] gives "Hi" COLOR "there"; the macro
+            // keeps the spacing it was read with, and an empty segment still emits an empty literal "".
+            expression += Encode(text[position..markers[i].Index]) + entry.Macros[i];
             position = markers[i].Index + markers[i].Length;
         }
         return expression + Encode(text[position..]);
