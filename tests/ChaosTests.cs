@@ -162,6 +162,26 @@ public class ChaosTests
     }
 
     [Fact]
+    public void SkyboxShuffleOutlivesTheFileStageAndStartsFromTheBackups()
+    {
+        using var tree = new TestTree();
+        string[] originals = ["water", "cloud_floor", "ccm", "water"];
+        var scripts = originals.Select((name, i) => tree.Write($"levels/l{i}/script.c", $"LOAD_MIO0(0x0A, _{name}_skybox_mio0SegmentRomStart, _{name}_skybox_mio0SegmentRomEnd),\n")).ToList();
+        var options = Options(new { RandomizeSkybox = true, RandomizeDl = true, DlMode = 1 });
+        // One run as the engine joins the stages; the second runs over the first one's output.
+        string[] Run()
+        {
+            var (random, queue) = (new Random(1), new ChaosQueueState { IsRunning = true });
+            new ChaosSourcePatchService(tree.Root, random, queue).Apply(options, default);
+            new ChaosFileProcessor(tree.Root, random, queue).Apply(scripts, options, new Progress<ChaosProgress>());
+            return scripts.Select(f => File.ReadAllText(f).Split(", _")[1].Split("_skybox")[0]).ToArray();
+        }
+        var first = Run();
+        Assert.NotEqual(originals, first);
+        Assert.Equal(first, Run());
+    }
+
+    [Fact]
     public void PresetSavesAndLoadsTheSameOptionsAndSeedsResolve()
     {
         using var tree = new TestTree();

@@ -194,6 +194,8 @@ internal sealed class ChaosSourcePatchService
         var skybox = new Regex(@"_(\w+?)_skybox_mio0SegmentRom(?:Start|End)");
         var scripts = new[] { "levels", Path.Combine("leveleditor", "levels") }.Select(d => Path.Combine(_projectRoot, d)).Where(Directory.Exists)
             .SelectMany(d => Directory.GetFiles(d, "script.c", SearchOption.AllDirectories)).Order(StringComparer.Ordinal).ToArray();
+        // Each script starts from its .bak, unless an accumulating queue already changed it.
+        foreach (var file in scripts) if (File.Exists(file + ".bak") && !(_queue.IsRunning && _queue.IsAccumulating && _queue.FilesModified.Contains(file))) File.Copy(file + ".bak", file, true);
         var names = scripts.SelectMany(f => skybox.Matches(File.ReadAllText(f)).Select(m => m.Groups[1].Value)).Distinct().Order(StringComparer.Ordinal).ToArray();
         if (names.Length < 2) throw new InvalidDataException("skybox randomizer needs level scripts that load at least two skyboxes");
         var shuffled = names.ToArray();
@@ -206,7 +208,7 @@ internal sealed class ChaosSourcePatchService
             foreach (var line in File.ReadAllText(file).Replace("\r\n", "\n").Split('\n').Where(l => skybox.IsMatch(l)).Distinct().ToArray())
             {
                 string changed = skybox.Replace(line, m => $"_{map[m.Groups[1].Value]}_skybox_mio0SegmentRom{(m.Value.EndsWith("Start") ? "Start" : "End")}");
-                if (changed != line) { _patcher.PatchSourceFile(relative, line, changed); if (_queue.IsRunning) _queue.FilesModified.Add(file); }
+                if (changed != line) { _patcher.PatchSourceFile(relative, line, changed); _queue.PreparedAssets.Add(file); if (_queue.IsRunning) _queue.FilesModified.Add(file); }
             }
         }
     }
