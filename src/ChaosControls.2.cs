@@ -42,6 +42,12 @@ internal static partial class ChaosControls
       header.Children.Add(new TextBlock{Text="Maximum pitch displacement, semitones (blank = unlimited)",Margin=new(0,6,0,0)});
       header.Children.Add(_limit);
     }
+    internal void Show(M64MutationSettings settings)
+    {
+      for(var c=0;c<16;c++)_channels[c].IsChecked=settings.Channels.Contains(c);
+      _percussion.IsChecked=settings.ProtectPercussion;_sequence.IsChecked=settings.IncludeSequenceControls;_volumeFloor.IsChecked=settings.PreventVolumeLoss;
+      _limit.Text=settings.MaxPitchDisplacement?.ToString()??"";
+    }
     internal M64MutationSettings Read()
     {
       // Blank text means no pitch limit; it is not read as zero.

@@ -46,7 +46,8 @@ internal sealed class ChaosWindow : Window
         var actions = new WrapPanel();
         header.Children.Add(actions);
         ProjectToolsUi.Button(actions, "Per-tool intensity", () => intensities = ChaosControls.EditIntensities(this, intensities) ?? intensities);
-        ProjectToolsUi.Button(actions, "Run", async () => await Run([ReadOptions()]));
+        // The options are read outside the run's task, so the button shows a bad number.
+        ProjectToolsUi.Button(actions, "Run", () => Run([ReadOptions()]));
         ProjectToolsUi.Button(actions, "Add to queue", () => runs.Items.Add(new QueuedRun(ReadOptions())));
         ProjectToolsUi.Button(actions, "Run queue", async () => await Run(runs.Items.OfType<QueuedRun>().Select(r => r.Options).ToList()));
         ProjectToolsUi.Button(actions, "Clear queue", runs.Items.Clear);
@@ -121,6 +122,7 @@ internal sealed class ChaosWindow : Window
         intensity.Text = options.Intensity.ToString(System.Globalization.CultureInfo.InvariantCulture);
         level.Text = options.SelectedLevel == "All Levels" ? "" : options.SelectedLevel;
         intensities = new(options.IntensityOverrides);
+        music.Show(options.MusicSettings);
         foreach (var (field, input) in fields)
         {
             var value = values[field.Name];
