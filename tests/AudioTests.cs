@@ -230,4 +230,17 @@ public class AudioTests
         Assert.Equal("used (game script trace)", index.Describe(tree.Path("sound/samples/bank_a/used_sample.aiff")).Label);
         Assert.Equal("unused (no game note path)", index.Describe(tree.Path("sound/samples/bank_a/unused_sample.aiff")).Label);
     }
+
+    [Fact]
+    public void UntraceableSequenceMarksOnlyItsBanks()
+    {
+        using var tree = SoundProject();
+        // The channel sets instrument 1 16 ticks in, while its first note still sounds.
+        var sequence = Sequence();
+        new byte[] { 0xC4, 0xC6, 0x00, 0xC1, 0x00, 0x90, 0x00, 0x1C, 0xFD, 0x10, 0xC1, 0x01, 0xFF }.CopyTo(sequence, 15);
+        tree.Write("sound/sequences/us/01_test.m64", sequence);
+        var found = SoundSampleUsageIndex.Build(tree.Root, "us").Describe(tree.Path("sound/samples/bank_a/used_sample.aiff"));
+        Assert.Equal("unconfirmed", found.Label);
+        Assert.Contains("01_test: instrument changes while layers may be active", found.Details);
+    }
 }

@@ -197,5 +197,5 @@ namespace Sm64DecompLevelViewer.Services;
         /// sequence marks only its banks, while others end the whole scan as a global problem, and
         /// the rest propagate.
         /// </summary>
-        private static bool Expected(Exception ex) => ex is IOException || ex is UnauthorizedAccessException || ex is JsonException || ex is InvalidOperationException || ex is KeyNotFoundException || ex is ArgumentException || ex is FormatException || ex is OverflowException;
+        private static bool Expected(Exception ex) => ex is IOException || ex is UnauthorizedAccessException || ex is JsonException || ex is InvalidOperationException || ex is KeyNotFoundException || ex is ArgumentException || ex is FormatException || ex is OverflowException || ex is InvalidDataException;
     }
