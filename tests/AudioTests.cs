@@ -33,6 +33,8 @@ public class AudioTests
 
         tracks[0].Notes[0].Pitch = 41;
         service.Tempo = 100;
+        // A refused tempo leaves the one set before.
+        Assert.Throws<ArgumentOutOfRangeException>(() => service.Tempo = 0);
         var result = service.SaveM64(path, tracks);
         Assert.True(result.Success, result.Error);
 

@@ -21,7 +21,7 @@ internal class M64SequenceParser
     private byte[] _data = [];
     private bool _allowInheritedLarge;
 
-    public byte Tempo { get => _tempo; set { _tempo = value; TempoMap.SetTempo(0, value); } }
+    public byte Tempo { get => _tempo; set { TempoMap.SetTempo(0, value); _tempo = value; } }
     public M64TempoMap TempoMap { get; } = new();
     public int LoopStartTick { get; set; }
     public bool HasSequenceLoop { get; private set; }
