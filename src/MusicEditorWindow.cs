@@ -134,7 +134,7 @@ public sealed class MusicEditorWindow : Window
         byte channel = byte.Parse(target.Text);
         if (channel > 15 || tracks.Any(t => t.ChannelIndex == channel)) throw new InvalidOperationException("Choose an unused channel from 0 to 15.");
         M64Track copy = M64SequenceSaver.Snapshot(SelectedTrack); copy.ChannelIndex = channel;
-        tracks.Add(copy); notesModified = true; ShowTracks();
+        tracks.Add(copy); service.SetChannelOrigin(channel, SelectedTrack.ChannelIndex); notesModified = true; ShowTracks();
     }
 
     private void Save()

@@ -101,6 +101,35 @@ public class AudioTests
         Assert.Equal(new[] { (0, 39), (24, 39), (48, 43), (72, 43) }, track.Notes.Select(n => (n.StartTick, (int)n.Pitch)));
     }
 
+    // An intro on channel 0 (pan 88), then a loop from tick 96 that restarts channels 0 and 1.
+    static byte[] IntroSequence() =>
+    [
+        0xD3, 0x80, 0xD7, 0x00, 0x03, 0xDD, 120, 0x90, 0x00, 0x18, 0xFD, 0x60,
+        0x90, 0x00, 0x18, 0x91, 0x00, 0x25, 0xFD, 0x60, 0xFB, 0x00, 0x0C, 0xFF,
+        0xC4, 0xC6, 0x00, 0xC1, 0x00, 0xDD, 88, 0x90, 0x00, 0x30, 0xFD, 0x60, 0xFF,
+        0xC4, 0xC6, 0x00, 0xC1, 0x00, 0x90, 0x00, 0x39, 0xFD, 0x60, 0xFF,
+        0x27, 0x30, 0x50, 0x40, 0x2B, 0x30, 0x50, 0x40, 0xFF, 0x2E, 0x60, 0x50, 0x40, 0xFF
+    ];
+
+    [Fact]
+    public void DuplicatedChannelRestartsWithItsSourceAndKeepsItsPan()
+    {
+        using var tree = new TestTree();
+        var path = tree.Write("sound/sequences/us/x.m64", IntroSequence());
+        var service = new M64Service();
+        var tracks = service.LoadM64(path);
+        Assert.Equal((true, 96, 192), (service.HasSequenceLoop, service.LoopStartTick, service.SequenceEndTick));
+        var copy = M64SequenceSaver.Snapshot(tracks[0]); copy.ChannelIndex = 5;
+        tracks.Add(copy); service.SetChannelOrigin(5, 0);
+        Assert.True(service.SaveM64(path, tracks).Success);
+
+        var saved = File.ReadAllBytes(path);
+        var loaded = new M64Service().LoadM64(path).Single(t => t.ChannelIndex == 5);
+        Assert.Equal(new[] { (0, 88), (48, 88), (96, 88), (144, 88) }, loaded.Notes.Select(n => (n.StartTick, (int)n.ChannelPan)));
+        // Channel 5 is started at tick 0 and again where the loop restarts channel 0.
+        Assert.Equal(2, saved.Count(b => b == 0x95));
+    }
+
     [Fact]
     public void SaveRefusesFileChangedOnDisk()
     {

@@ -150,6 +150,16 @@ internal sealed class M64SequenceSaver
         return output;
     }
 
+    /// <summary>
+    /// Records source as the origin of an added channel copied from it, as an overflow channel's
+    /// is recorded, so it is started with every restart of the source's script.
+    /// </summary>
+    internal void SetOrigin(byte channel, byte source)
+    {
+        if (_source != null && (_baseline.Any(t => t.ChannelIndex == source) || _overflowOrigins.ContainsKey(source)))
+            _overflowOrigins[channel] = _overflowOrigins.GetValueOrDefault(source, source);
+    }
+
     public M64SaveResult Save(string path, List<M64Track> tracks, byte tempo, M64TempoMap tempoMap)
     {
         return SaveCore(path, tracks, tempo, tempoMap, out _, false);

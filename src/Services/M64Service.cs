@@ -35,6 +35,11 @@ public class M64Service
     public M64SaveResult SaveM64(string filePath, List<M64Track> tracks, bool isNotesModified = true) =>
         _parser.SaveM64(filePath, tracks, isNotesModified);
 
+    /// <summary>
+    /// Makes an added channel copied from source restart with it and keep its script settings.
+    /// </summary>
+    public void SetChannelOrigin(byte channel, byte source) => _parser.SetChannelOrigin(channel, source);
+
     public List<M64Track> ImportMidi(string filePath) =>
         _parser.ImportMidi(filePath);
 }

@@ -97,6 +97,8 @@ internal class M64SequenceParser
         return _saver.Save(path, isNotesModified ? tracks : _saver.Baseline.Select(M64SequenceSaver.Snapshot).ToList(), Tempo, TempoMap);
     }
 
+    public void SetChannelOrigin(byte channel, byte source) => _saver.SetOrigin(channel, source);
+
     public M64SaveResult EncodeM64(List<M64Track> tracks, out byte[]? bytes, bool allowInheritedLarge)
     {
         _saver.LoopStartTick = LoopStartTick;
