@@ -56,6 +56,8 @@ public sealed class MusicEditorWindow : Window
         duration = ProjectToolsUi.Input(edit, "Duration", "", 50);
         velocity = ProjectToolsUi.Input(edit, "Velocity", "", 45);
         ProjectToolsUi.Button(edit, "Apply to note", ApplyNote);
+        ProjectToolsUi.Button(edit, "Add note", AddNote);
+        ProjectToolsUi.Button(edit, "Delete note", DeleteNote);
         transpose = ProjectToolsUi.Input(edit, "Semitones", "12", 40);
         ProjectToolsUi.Button(edit, "Transpose channel", Transpose);
         target = ProjectToolsUi.Input(edit, "To channel", "", 40);
@@ -117,8 +119,29 @@ public sealed class MusicEditorWindow : Window
     private void ApplyNote()
     {
         if (notes.SelectedItem is not M64Note note) throw new InvalidOperationException("Select a note first.");
-        note.Pitch = byte.Parse(pitch.Text); note.StartTick = int.Parse(start.Text); note.DurationTicks = int.Parse(duration.Text); note.Velocity = byte.Parse(velocity.Text);
+        SetNote(note);
         notesModified = true; ShowTracks();
+    }
+
+    private void SetNote(M64Note note)
+    {
+        note.Pitch = byte.Parse(pitch.Text); note.StartTick = int.Parse(start.Text); note.DurationTicks = int.Parse(duration.Text); note.Velocity = byte.Parse(velocity.Text);
+    }
+
+    private void AddNote()
+    {
+        M64Track track = SelectedTrack;
+        // The new note takes its instrument, gate and form from the selected note, else the channel's last one.
+        M64Note note = (notes.SelectedItem as M64Note ?? track.Notes.LastOrDefault())?.Clone() ?? new M64Note { Instrument = track.Instrument, ChannelVolume = track.Volume, ChannelPan = 64 };
+        SetNote(note);
+        track.Notes.Add(note); notesModified = true; ShowTracks();
+        notes.SelectedItem = note;
+    }
+
+    private void DeleteNote()
+    {
+        if (notes.SelectedItem is not M64Note note) throw new InvalidOperationException("Select a note first.");
+        SelectedTrack.Notes.Remove(note); notesModified = true; ShowTracks();
     }
 
     private void Transpose()
