@@ -21,7 +21,7 @@ internal class M64SequenceParser
     private byte[] _data = [];
     private bool _allowInheritedLarge;
 
-    public byte Tempo { get => _tempo; set { _tempo = value; TempoMap.SetTempo(0, value); } }
+    public byte Tempo { get => _tempo; set { TempoMap.SetTempo(0, value); _tempo = value; } }
     public M64TempoMap TempoMap { get; } = new();
     public int LoopStartTick { get; set; }
     public bool HasSequenceLoop { get; private set; }
@@ -96,6 +96,8 @@ internal class M64SequenceParser
         // Without note edits only tempo and loop changes are written, from the notes as loaded.
         return _saver.Save(path, isNotesModified ? tracks : _saver.Baseline.Select(M64SequenceSaver.Snapshot).ToList(), Tempo, TempoMap);
     }
+
+    public void SetChannelOrigin(byte channel, byte source) => _saver.SetOrigin(channel, source);
 
     public M64SaveResult EncodeM64(List<M64Track> tracks, out byte[]? bytes, bool allowInheritedLarge)
     {
