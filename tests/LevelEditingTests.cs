@@ -91,6 +91,17 @@ public class LevelEditingTests
         Assert.Single(CSourceCalls.Read(tree.Read("levels/bob/script.c"), n => n == "OBJECT"), c => c.Text(tree.Read("levels/bob/script.c")).Contains("bhvC"));
     }
 
+    // J2: a macro or special placement takes its model from its preset, so a model change is refused
+    // with that reason rather than accepted and lost on save.
+    [Fact]
+    public void PresetPlacementsRefuseAModelChange()
+    {
+        using var tree = Level();
+        var rules = new LevelObjectModelRules(tree.Root, ["MODEL_GOOMBA"], tree.Path("levels/bob"));
+        var reasons = Load(tree).Where(o => o.SourceType is ObjectSourceType.Macro or ObjectSourceType.Special).Select(o => rules.Rejection(o, "MODEL_GOOMBA"));
+        Assert.Equal(2, reasons.Count(r => r?.StartsWith("This model is defined by its preset") == true));
+    }
+
     // J24: the star editor captures one placement, sets its star byte and acts, and saves it.
     [Fact]
     public void StarEditorWritesStarByteAndActs()

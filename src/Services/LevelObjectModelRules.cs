@@ -24,7 +24,7 @@ public sealed class LevelObjectModelRules
     /// <summary>Reason the import record alone controls this model, or null when another model is
     /// compatibility-permitted for the object.</summary>
     public static string? RecordRestriction(LevelObject obj) => obj.SourceType is
-            ObjectSourceType.NativeSpecial or ObjectSourceType.Secret
+            ObjectSourceType.Macro or ObjectSourceType.Special or ObjectSourceType.NativeSpecial or ObjectSourceType.Secret
         ? "This model is defined by its preset; change the preset or convert to a standard object"
         : obj.SourceType == ObjectSourceType.Mario
             ? "Mario uses the level Mario definition; the spawn record cannot change its model or behavior"
