@@ -2,6 +2,7 @@ using Xunit;
 using OpenTK.Mathematics;
 using Sm64DecompLevelViewer.Models;
 using Sm64DecompLevelViewer.Rendering;
+using Sm64DecompLevelViewer.Services;
 
 namespace Sm64DecompLevelViewer.Tests;
 
@@ -38,5 +39,16 @@ public class LevelWindowTests
 
         goomba.Y = -500;
         Assert.Null(view.Pick(middle).Object);
+    }
+
+    // J8: "Play" converts the spline position only; the view's world-space target stays the focus.
+    [Fact]
+    public void SplinePlaybackKeepsTheWorldFocus()
+    {
+        var spline = Enumerable.Range(0, 4).Select(i => new SplinePoint { Index = i, Speed = 30 }).ToList();
+        var target = new Vector3(100, 520, -100);
+        var pose = CameraSplinePlayback.WorldPose("sIntroStartToPipePosition", new CameraSplinePlayback().Advance(spline), target);
+        Assert.Equal(new Vector3(-1328, 260, 4664), pose.Position);
+        Assert.True((pose.Focus - target).Length < 1);
     }
 }

@@ -14,10 +14,10 @@ public sealed class CameraSplinePlayback(float initialProgress = 0)
             ? new Vector3(-point.X - 1328, point.Y + 260, -point.Z + 4664)
             : point;
     }
+    /// <summary>The spline position in world space, looking at a world-space focus.</summary>
     public static (Vector3 Position, Vector3 Focus) WorldPose(string name, Vector3 position, Vector3 focus)
     {
         position = ToWorld(name, position);
-        focus = ToWorld(name, focus);
         if (name.StartsWith("sIntroStartToPipe", StringComparison.Ordinal))
         {
             var direction = focus - position;
