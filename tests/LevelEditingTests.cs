@@ -153,6 +153,19 @@ public class LevelEditingTests
         Assert.Equal(4, new CollisionParser().ParseCollisionFile(collision)!.Vertices.Count(v => v.Y == 300));
     }
 
+    // J5, J6: on the usual layout (areas/1/1/model.inc.c) a primitive goes to the area's model
+    // file, and the area's model files list it for a move.
+    [Fact]
+    public void PrimitiveGoesToTheAreaModelOfTheUsualLayout()
+    {
+        using var tree = Level();
+        string level = tree.Path("levels/bob"), model = tree.Path("levels/bob/areas/1/1/model.inc.c");
+        File.Move(tree.Path("levels/bob/areas/1/model.inc.c"), tree.Write("levels/bob/areas/1/1/model.inc.c", ""), true);
+        string symbol = LevelMeshCreation.Append(LevelSceneLoader.AreaModelFile(level, 1), tree.Path("levels/bob/areas/1/geo.inc.c"), tree.Path("levels/bob/areas/1/collision.inc.c"), LevelMeshCreation.Primitive(new(0, 0, 0), 100, false), true, tree.Root);
+        Assert.Equal(new ImportedModelEntry(symbol, model), Assert.Single(ImportedModelPlacement.Find(LevelSceneLoader.GetModelSourceFiles(tree.Path("levels/bob/areas/1")))));
+        Assert.Equal(3, LevelSceneLoader.Load(tree.Root, level, 1).Triangles.Count);
+    }
+
     // J9: Peach's intro position is written as distance and angles, and reads back the same.
     [Fact]
     public void IntroPeachPositionSaved()

@@ -44,6 +44,16 @@ public static class LevelSceneLoader
         return mesh;
     }
 
+    /// <summary>
+    /// The model.inc.c new area geometry goes to: areas/N/model.inc.c where it exists, else the
+    /// first under the area's folder (areas/N/1/model.inc.c in the usual layout).
+    /// </summary>
+    public static string AreaModelFile(string levelPath, int area)
+    {
+        string areaDirectory = Path.Combine(levelPath, "areas", area.ToString()), own = Path.Combine(areaDirectory, "model.inc.c");
+        return File.Exists(own) ? own : GetModelSourceFiles(areaDirectory).FirstOrDefault() ?? own;
+    }
+
     /// <summary>Every model.inc.c under a level directory, in path order.</summary>
     public static IEnumerable<string> GetModelSourceFiles(string levelDirectory) =>
         Directory.Exists(levelDirectory)
