@@ -139,8 +139,8 @@ internal sealed class ChaosWindow : Window
     /// </summary>
     private async Task Run(List<ChaosOptions> entries)
     {
-        // Run is awaited by an async button handler, so a failure is shown here: thrown, it would
-        // escape the toolbar's message box and end the program.
+        // The toolbar's guard does not wait for Run's task, so a failure is shown here: thrown, it
+        // would escape the toolbar's message box and end the program.
         if (queue.IsRunning) { MessageBox.Show(this, "A chaos run is already in progress.", "Chaos"); return; }
         var engine = new ChaosEngine(root, queue);
         queue.IsRunning = true;
