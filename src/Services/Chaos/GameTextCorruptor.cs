@@ -35,7 +35,8 @@ namespace Sm64DecompLevelViewer.Services.Chaos
 
                     while (i < content.Length)
                     {
-                        if (inString && content[i] == '"' && i + 1 < content.Length && content[i + 1] == ')')
+                        // A closing quote is one not escaped by an odd run of backslashes.
+                        if (inString && content[i] == '"' && i + 1 < content.Length && content[i + 1] == ')' && (i - content.AsSpan(0, i).TrimEnd('\\').Length) % 2 == 0)
                         {
                             result.Append(CorruptTextString(currentString.ToString(), textMode));
                             result.Append("\")");
@@ -172,6 +173,7 @@ namespace Sm64DecompLevelViewer.Services.Chaos
                     for (int i = 0; i < str.Length; i++)
                     {
                         // Tags and escapes end a word so they are never merged into one.
+                        if ((str[i] == '[' || str[i] == '\\') && currentWordStart != -1) words.Add(str.Substring(currentWordStart, i - currentWordStart));
                         if (str[i] == '[') { currentWordStart = -1; while (i < str.Length && str[i] != ']') i++; }
                         else if (str[i] == '\\')
                         {
