@@ -151,7 +151,7 @@ namespace Sm64DecompLevelViewer.Services.Chaos
                             int idx = _random.Next(0, parsedValues.Count);
                             // Only values above 1000 in magnitude are perturbed, so small channel
                             // values stay as they were.
-                            if (Math.Abs(parsedValues[idx]) > 1000)
+                            if (Math.Abs((int)parsedValues[idx]) > 1000)
                             {
                                 int noise = _random.Next(-4000, 4001);
                                 parsedValues[idx] = (short)Math.Clamp(parsedValues[idx] + noise, -32768, 32767);
