@@ -109,10 +109,11 @@ internal sealed class M64CommandScanner
 
     private void Walk(State state)
     {
-        // Channel scripts get a fresh seen-set per walk, because each StartChannel may re-enter
-        // the same channel code with a different bank, instrument or layer set; sequence and layer
-        // states share _visited so a state already walked is never walked twice.
-        HashSet<State> seen = state.Script == Script.Channel ? [] : _visited;
+        // A walk begun by StartChannel gets a fresh seen-set, because each start may re-enter the
+        // same channel code with a different bank, instrument or layer set; queued states (branch
+        // targets, loop starts, layers) and the sequence share _visited so a state already walked
+        // is never walked twice.
+        HashSet<State> seen = _channelDepth > 0 ? [] : _visited;
         while (seen.Add(state)) {
             if (++_instructions > 200_000)
                 throw new InvalidDataException("M64 scan limit reached; script left unchanged.");
