@@ -282,8 +282,9 @@ internal static class AlternativeExclusionService
         var builder = new StringBuilder(body);
         // Insertions go from last to first so the offsets of the earlier return statements stay
         // valid. The offsets come from the masked body, which must match the raw body in length.
+        // Each return is braced with its rewind, so a braceless if or else still guards both.
         foreach (Match ret in Regex.Matches(bodyCode, @"\breturn\b[^;]*;").Cast<Match>().Reverse())
-            builder.Insert(ret.Index, "gDisplayListHead = lannerixOverlayStart;\n    ");
+            builder.Insert(ret.Index + ret.Length, " }").Insert(ret.Index, "{ gDisplayListHead = lannerixOverlayStart; ");
         // Every exit path rewinds gDisplayListHead to its value on entry, so the overlay's
         // graphics are dropped while its logic still runs.
         string replacement = source[declaration.Index..(open + 1)] +
