@@ -33,6 +33,8 @@ public class ChaosTests
         { "src/goddard/dynlists/dynlist_test.c", "{ 10, 20, 30 },\n{ -40, 50, 60 },\n", new { TargetGoddard = true, GoddardMode = 0, Intensity = 500.0 } },
         { "actors/mario/model.inc.c", "static const Lights1 mario_blue_lights_group = gdSPDefLights1(\n    0x00, 0x00, 0x7f,\n    0x00, 0x00, 0xff, 0x28, 0x28, 0x28);\n", new { RandomizeMarioColors = true } },
         { "assets/anims/walk.inc.c", "static const s16 anim_walk_values[] = {\n    0x0001, 0x0002, 0x0003,\n};\nstatic const s16 anim_run_values[] = {\n    0x0009, 0x0008,\n};\n", new { GlitchAnimations = true, AnimMode = 4, Intensity = 500.0 } },
+        // Values of -32768 are common in animation tables and must not stop the jitter mode.
+        { "assets/anims/jump.inc.c", "static const s16 anim_jump_values[] = {\n    0x8000, 0x8000,\n};\n", new { GlitchAnimations = true, AnimMode = 7, Intensity = 500.0 } },
         { "src/game/hud.c", "#define HUD_TOP_Y 209\n", new { GlitchHud = true, HudMode = 0 } },
         { "levels/bob/areas/1/model.inc.c", Model, new { RandomizeDl = true, DlMode = 1, Intensity = 500.0 } },
         { "actors/goomba/anims/model.inc.c", Model, new { TargetModels = true, Mode = 4, Intensity = 500.0 } },
@@ -90,6 +92,24 @@ public class ChaosTests
         var texts = Enumerable.Range(0, 8).Select(seed => System.Text.Encoding.UTF8.GetString(Corrupt("levels/bob/areas/1/model.inc.c", lists, new { RandomizeDl = true, DlMode = 9, Intensity = 500.0 }, seed))).ToArray();
         Assert.All(texts, text => Assert.Contains("a_dl[] = {\n    gsSPDisplayList(a_part),", text));
         Assert.Contains(texts, text => text.Contains("b_dl[] = {\n    gsSPDisplayList(a_part),"));
+    }
+
+    [Fact]
+    public void TextCorruptionKeepsEveryWordAndEscapedQuotes()
+    {
+        var corruptor = new GameTextCorruptor(new Random(1));
+        // A word directly before an escape is shuffled along with the others, not dropped.
+        Assert.Equal(new[] { "ONE", "THREE", "TWO" }, corruptor.CorruptTextString("ONE\\nTWO THREE", 1).Split("\\n").SelectMany(w => w.Split(' ')).Order());
+        // An escaped quote before a parenthesis does not end the literal.
+        Assert.Equal("_(\"(SaY \\\"hI\\\") nOw\")", corruptor.RandomizeGameText("_(\"(SAY \\\"HI\\\") NOW\")", 4));
+    }
+
+    [Fact]
+    public void MusicScanEndsOnChannelLoopsAndBackwardBranches()
+    {
+        // A channel started at 6 sets its volume inside a loop, then inside a branch back to 6.
+        Assert.Equal(9, Assert.Single(M64CommandScanner.Scan([0x90, 0x00, 0x06, 0xFD, 0x60, 0xFF, 0xF8, 0x02, 0xDF, 0x7F, 0xFD, 0x10, 0xF7, 0xFF], "us")).Offset);
+        Assert.Equal(7, Assert.Single(M64CommandScanner.Scan([0x90, 0x00, 0x06, 0xFD, 0x60, 0xFF, 0xDF, 0x7F, 0xFD, 0x10, 0xF9, 0x00, 0x06, 0xFF], "us")).Offset);
     }
 
     [Fact]
@@ -233,13 +253,14 @@ public class ChaosTests
         tree.Write("include/PR/gbi.h", Gbi);
         tree.Write("src/game/hud.c", "void render_hud(void) {\n    s16 hudDisplayFlags = gHudDisplay.flags;\n    draw();\n}\n");
         tree.Write("src/game/ingame_menu.c", "s16 render_menus_and_dialogs(void) {\n    draw();\n    return 0;\n}\n");
-        tree.Write("src/game/print.c", "void render_text_labels(void) {\n    draw();\n}\n");
+        tree.Write("src/game/print.c", "void render_text_labels(void) {\n    if (sTextLabelsCount == 0) return;\n    draw();\n}\n");
 
         var (plan, result) = DisplayListExclusionService.Prepare(tree.Root, 5, 1, false, default, alternative: 1);
         CommitAndDiscardReport(plan);
         Assert.Equal(3, result.ChangedFiles);
         Assert.Contains("s16 hudDisplayFlags = gHudDisplay.flags;\n    return;", tree.Read("src/game/hud.c"));
-        Assert.Contains("gDisplayListHead = lannerixOverlayStart;\n    return 0;", tree.Read("src/game/ingame_menu.c"));
-        Assert.Contains("LANNERIX_ALT_EXCLUSION", tree.Read("src/game/print.c"));
+        Assert.Contains("{ gDisplayListHead = lannerixOverlayStart; return 0; }", tree.Read("src/game/ingame_menu.c"));
+        // A return guarded by a braceless if stays guarded.
+        Assert.Contains("if (sTextLabelsCount == 0) { gDisplayListHead = lannerixOverlayStart; return; }", tree.Read("src/game/print.c"));
     }
 }
