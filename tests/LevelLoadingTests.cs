@@ -220,6 +220,19 @@ public class LevelLoadingTests
         Assert.Equal([(0, 0, 0), (0, 0, -100), (100, 0, 0)], mesh.Vertices.Select(v => (v.X, v.Y, v.Z)));
     }
 
+    // J10: a posed flat sprite still turns about the base centre of its rest shape.
+    [Fact]
+    public void PosedSpriteTurnsAboutItsRestBase()
+    {
+        var mesh = new VisualMesh();
+        foreach (var (x, y) in new[] { (0, 0), (100, 0), (100, 100), (0, 100) })
+            mesh.Vertices.Add(new ModelVertex(x, y, 0, 0, 0, 0, 0, 127, 255) { X = x + 50 });
+        mesh.Triangles.Add(new ModelTriangle(0, 1, 2) { DecalTexture = true });
+        mesh.Triangles.Add(new ModelTriangle(0, 2, 3) { DecalTexture = true });
+        ActorSpritePreview.FaceCamera(mesh);
+        Assert.Equal([-50f, 50f, 50f, -50f], mesh.Vertices.Select(v => v.BillboardPosition.X));
+    }
+
     // An actor with detail levels draws and counts joints only for the near one (as the game at
     // close range), and clip data split into an included chunk file is read whole.
     [Fact]

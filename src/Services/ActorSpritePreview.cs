@@ -27,11 +27,11 @@ public static class ActorSpritePreview
         if (!IsFlatSprite(mesh))
             return;
 
-        // The pivot is the sprite's base center.
+        // The pivot is the base center of the sprite at rest, where its offsets are taken from.
         var pivot = new Vector3(
-            (mesh.Vertices.Min(v => v.X) + mesh.Vertices.Max(v => v.X)) / 2f,
-            mesh.Vertices.Min(v => v.Y),
-            mesh.Vertices[0].Z);
+            (mesh.Vertices.Min(v => v.RestX) + mesh.Vertices.Max(v => v.RestX)) / 2f,
+            mesh.Vertices.Min(v => v.RestY),
+            mesh.Vertices[0].RestZ);
         var transform = new GeoBillboard
         {
             RestWorldMatrix = Matrix4.CreateTranslation(pivot),
