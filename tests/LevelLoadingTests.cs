@@ -233,6 +233,26 @@ public class LevelLoadingTests
         Assert.Equal([-50f, 50f, 50f, -50f], mesh.Vertices.Select(v => v.BillboardPosition.X));
     }
 
+    // J1: a display list without vertex loads takes the movtex array named after it.
+    [Fact]
+    public void ListWithoutVerticesTakesItsOwnMovtexArray()
+    {
+        const string Movtex = """
+            static const Vtx bob_movtex_tris_NAME_data[] = {
+                {{{ 0, Y, 0}, 0, {0, 0}, {0x00, 0x7f, 0x00, 0xff}}},
+                {{{ 100, Y, 0}, 0, {0, 0}, {0x00, 0x7f, 0x00, 0xff}}},
+                {{{ 0, Y, 100}, 0, {0, 0}, {0x00, 0x7f, 0x00, 0xff}}},
+            };
+
+            """;
+        string source = Movtex.Replace("NAME", "lava").Replace("Y", "10") + Movtex.Replace("NAME", "water").Replace("Y", "20")
+            + "const Gfx bob_dl_water[] = {\n    gsSP1Triangle(0, 1, 2, 0x0),\n    gsSPEndDisplayList(),\n};\n";
+        var mesh = new ModelParser().ParseModelFile("model.inc.c", "", "", sourceText: source)!;
+        var triangle = Assert.Single(mesh.Triangles);
+        Assert.Equal("water_09000000", triangle.TextureName);
+        Assert.Equal([20, 20, 20], new[] { triangle.V1, triangle.V2, triangle.V3 }.Select(i => mesh.Vertices[i].Y));
+    }
+
     // An actor with detail levels draws and counts joints only for the near one (as the game at
     // close range), and clip data split into an included chunk file is read whole.
     [Fact]

@@ -697,7 +697,7 @@ internal sealed class DisplayListInterpreter
         {
             foreach (KeyValuePair<string, List<ModelVertex>> arrayEntry in vertexArrays)
             {
-                if (arrayEntry.Key.Contains("movtex") || dlName.Contains(arrayEntry.Key.Replace("movtex_tris_", "dl_").Replace("_data", "")))
+                if (arrayEntry.Key.Contains("movtex") && dlName.Contains(arrayEntry.Key.Replace("movtex_tris_", "dl_").Replace("_data", "")))
                 {
                     // The name-based default texture is applied only when no texture was
                     // inherited. Any other name leaves the texture null.
