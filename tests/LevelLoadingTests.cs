@@ -253,6 +253,18 @@ public class LevelLoadingTests
         Assert.Equal([20, 20, 20], new[] { triangle.V1, triangle.V2, triangle.V3 }.Select(i => mesh.Vertices[i].Y));
     }
 
+    // A chunk file expanded into its includer keeps its defines when they are asked for.
+    [Fact]
+    public void ExpandedChunkKeepsItsDefines()
+    {
+        using var tree = new TestTree();
+        string main = tree.Write("actors/koopa/anims/data.inc.c", "#define KOOPA_PARTS 1\n#include \"chunk.inc.c\"\n");
+        tree.Write("actors/koopa/anims/chunk.inc.c", "#define KOOPA_FRAMES 2\n");
+        string text = ActorSourceReader.Read(main, keepDefines: true);
+        Assert.Contains("#define KOOPA_PARTS 1", text);
+        Assert.Contains("#define KOOPA_FRAMES 2", text);
+    }
+
     // An actor with detail levels draws and counts joints only for the near one (as the game at
     // close range), and clip data split into an included chunk file is read whole.
     [Fact]

@@ -88,7 +88,7 @@ internal static class ActorSourceReader
                             var includePath = Path.Combine(
                                 Path.GetDirectoryName(path), include.Groups[1].Value);
                             if (File.Exists(includePath))
-                                builder.AppendLine(Read(includePath, visited));
+                                builder.AppendLine(Read(includePath, visited, preserveOffsets, keepIncludes, keepDefines));
                         }
                     }
                 }
