@@ -126,10 +126,13 @@ public class LevelEditingTests
         var scene = LevelSceneLoader.Load(tree.Root, level, 1);
         var edit = new MeshEditSession(scene, tree.Root, null, new CollisionParser().ParseCollisionFile(collisionPath), collisionPath);
         int corner = Enumerable.Range(0, edit.Vertices.Length).Single(i => edit.Vertices[i].X == 100);
+        // A collision-only move of the selected corner takes the collision point under it.
+        Assert.True(edit.PreviewMove(edit.BeginMove([corner], GeometryEditTarget.CollisionOnly), new OpenTK.Mathematics.Vector3(0, 10, 0)));
         Assert.True(edit.PreviewMove(edit.BeginMove([corner]), new OpenTK.Mathematics.Vector3(20, 0, 0)));
         Assert.True(edit.PaintCollisionSurface(0, "SURFACE_SLIPPERY", null));
         edit.Save();
         Assert.Contains("{{{   120,      0,      0}, 0,", tree.Read("levels/bob/areas/1/model.inc.c"));
+        Assert.Contains("COL_VERTEX(100, 10, 0),", tree.Read("levels/bob/areas/1/collision.inc.c"));
         Assert.Contains("COL_TRI_INIT(SURFACE_SLIPPERY, 1),", tree.Read("levels/bob/areas/1/collision.inc.c"));
     }
 

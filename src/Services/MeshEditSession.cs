@@ -241,7 +241,7 @@ public sealed class MeshEditSession
         {
             var visual = selected.ToArray();
             var points = visual.Select(i => VisualPosition(i)).ToHashSet();
-            int[] solids = target == default(GeometryEditTarget) && Collision != null
+            int[] solids = target != GeometryEditTarget.MeshOnly && Collision != null
                 ? Enumerable.Range(0, Collision.Vertices.Count).Where(i => points.Contains(CollisionPosition(i))).ToArray()
                 : [];
             // Moving mesh and collision together needs at least one collision vertex at the
