@@ -326,7 +326,8 @@ public sealed class ModelImportPreviewWindow : Window
             var material = group.Key.Item1 >= 0 ? mesh.Materials[group.Key.Item1] : new ImportedMaterial();
             int[] indices = group.SelectMany(i => new[] { mesh.Triangles[i].Item1, mesh.Triangles[i].Item2, mesh.Triangles[i].Item3 }).ToArray();
             double minU = 0, minV = 0, width = 1, height = 1;
-            if (material.Pixels != null)
+            // Without texture coordinates every UV is zero, as below, and the span stays 0..1.
+            if (material.Pixels != null && mesh.TextureCoordinates.Count > 0)
             {
                 minU = indices.Min(i => mesh.TextureCoordinates[i].X); double maxU = indices.Max(i => mesh.TextureCoordinates[i].X);
                 minV = indices.Min(i => mesh.TextureCoordinates[i].Y); double maxV = indices.Max(i => mesh.TextureCoordinates[i].Y);
