@@ -223,6 +223,23 @@ public class AudioTests
         Assert.Equal(new AiffLoop(2, 6, -1, false), AiffLoopReader.Read(replaced, range.Frames));
     }
 
+    [Fact]
+    public void EightBitSamplesChangeSignBetweenAiffAndWav()
+    {
+        var aiff = Aiff(4); aiff[27] = 8;
+        var wav = AiffWavTranscoder.ConvertAiffToWav(aiff);
+        Assert.Equal(Enumerable.Repeat((byte)0x80, 8), wav[^8..]);
+        Assert.Equal(aiff[^8..], AiffWavTranscoder.ConvertWavToAiff(wav)[^8..]);
+    }
+
+    [Fact]
+    public void WavToAiffSkipsThePadByteOfAnOddChunk()
+    {
+        var wav = AiffWavTranscoder.ConvertAiffToWav(Aiff(4));
+        var padded = wav[..36].Concat(Encoding.ASCII.GetBytes("LIST")).Concat(new byte[] { 3, 0, 0, 0, 1, 2, 3, 0 }).Concat(wav[36..]).ToArray();
+        Assert.Equal(AiffWavTranscoder.ConvertWavToAiff(wav), AiffWavTranscoder.ConvertWavToAiff(padded));
+    }
+
     // A us project: sequence 01_test (the sequence above) on bank b, requested by game code;
     // instrument 0 plays used_sample, instrument 1 names unused_sample, which no note reaches.
     static TestTree SoundProject()

@@ -149,13 +149,19 @@ namespace Sm64DecompLevelViewer.Services
                 if (bitsPerSample == 16)
                 {
                     // Swaps each byte pair from big- to little-endian in place; an odd trailing
-                    // byte is left as is. Other bit depths pass through unchanged.
+                    // byte is left as is. Depths other than 8 and 16 bits pass through unchanged.
                     for (int i = 0; i < audioData.Length - 1; i += 2)
                     {
                         byte temp = audioData[i];
                         audioData[i] = audioData[i + 1];
                         audioData[i + 1] = temp;
                     }
+                }
+                // 8-bit samples are signed in AIFF and unsigned in WAV.
+                else if (bitsPerSample == 8)
+                {
+                    for (int i = 0; i < audioData.Length; i++)
+                        audioData[i] ^= 0x80;
                 }
 
                 // Create the WAV file
@@ -235,8 +241,8 @@ namespace Sm64DecompLevelViewer.Services
                         numChannels = BitConverter.ToInt16(wavData, index + 2);
                         sampleRate = BitConverter.ToInt32(wavData, index + 4);
                         bitsPerSample = BitConverter.ToInt16(wavData, index + 14);
-                        // Unlike the AIFF reader, no pad byte is skipped after odd-sized chunks.
-                        index += chunkSize;
+                        // Chunks are padded to even length, as in the AIFF reader.
+                        index += (chunkSize + 1) & ~1;
                     }
                     else if (chunkId == "data")
                     {
@@ -245,12 +251,12 @@ namespace Sm64DecompLevelViewer.Services
                         // A data chunk larger than the remaining bytes makes Array.Copy throw,
                         // which ends in the empty result.
                         Array.Copy(wavData, index, audioData, 0, chunkSize);
-                        index += chunkSize;
+                        index += (chunkSize + 1) & ~1;
                     }
                     else
                     {
                         // Skip other chunks
-                        index += chunkSize;
+                        index += (chunkSize + 1) & ~1;
                     }
                 }
 
@@ -269,6 +275,12 @@ namespace Sm64DecompLevelViewer.Services
                         audioData[i] = audioData[i + 1];
                         audioData[i + 1] = temp;
                     }
+                }
+                // 8-bit samples are unsigned in WAV and signed in AIFF.
+                else if (bitsPerSample == 8)
+                {
+                    for (int i = 0; i < audioData.Length; i++)
+                        audioData[i] ^= 0x80;
                 }
 
                 // Create a minimal AIFF file structure
