@@ -280,6 +280,14 @@ public class AudioTests
     }
 
     [Fact]
+    public void RequestLineCountsConditionalLines()
+    {
+        using var tree = new TestTree();
+        tree.Write("src/game/music.c", "#ifdef VERSION_JP\nint x;\n#endif\nvoid f(void) { play_music(0, SEQ_TEST, 0); }");
+        Assert.Equal("src/game/music.c:4 / SEQ_TEST", SampleUsageSource.FindRequests(tree.Root, "us")["SEQ_TEST"]);
+    }
+
+    [Fact]
     public void UntraceableSequenceMarksOnlyItsBanks()
     {
         using var tree = SoundProject();

@@ -53,8 +53,10 @@ internal static class SampleUsageSource
         foreach (string line in source.Split('\n'))
         {
             Match match = Regex.Match(line.Trim(), @"^#\s*(if|ifdef|ifndef|elif|else|endif)\b(.*)");
-            // Directive lines themselves are never copied to the output.
-            if (!match.Success) { if (active) output.AppendLine(line); continue; }
+            // Directive lines and inactive lines are copied as blank lines, so line numbers still
+            // match the file.
+            if (!match.Success) { output.AppendLine(active ? line : ""); continue; }
+            output.AppendLine();
             string directive = match.Groups[1].Value;
             string expression = match.Groups[2].Value.Trim();
             if (directive is "if" or "ifdef" or "ifndef")
