@@ -156,6 +156,40 @@ public class AudioTests
     }
 
     [Fact]
+    public void DiagnosticsReturnFromCallsToTheCallSite()
+    {
+        // The sequence and its layer each call a subroutine twice, then go on to a channel start
+        // and a layer end.
+        byte[] sequence =
+        [
+            0xFC, 0x00, 0x0A, 0xFC, 0x00, 0x0A, 0x90, 0x00, 0x0D, 0xFF, 0xDD, 0x78, 0xFF,
+            0x90, 0x00, 0x11, 0xFF,
+            0xFC, 0x00, 0x18, 0xFC, 0x00, 0x18, 0xFF, 0x27, 0x30, 0x50, 0x40, 0xFF
+        ];
+        using var tree = new TestTree();
+        var logs = M64Diagnostics.DiagnoseM64(tree.Write("x.m64", sequence));
+        Assert.Contains("Info: Start Channel 0 pointing to offset 0xD at offset 0x6", logs);
+        Assert.Contains("Info: Layer End (0xFF) reached at offset 0x17", logs);
+        Assert.DoesNotContain(logs, l => l.StartsWith("WARNING"));
+    }
+
+    [Fact]
+    public void DiagnosticsWalkSharedChannelCodeAndFindZeroDelayLoop()
+    {
+        // Both channels jump to one block; its layer plays a note, then loops over an instrument
+        // change alone.
+        byte[] sequence =
+        [
+            0x90, 0x00, 0x07, 0x91, 0x00, 0x0A, 0xFF, 0xFB, 0x00, 0x0D, 0xFB, 0x00, 0x0D, 0x90, 0x00, 0x11, 0xFF,
+            0x27, 0x30, 0x50, 0x40, 0xC6, 0x00, 0xFB, 0x00, 0x15
+        ];
+        using var tree = new TestTree();
+        var logs = M64Diagnostics.DiagnoseM64(tree.Write("x.m64", sequence));
+        Assert.DoesNotContain(logs, l => l.StartsWith("WARNING: Infinite loop detected in Channel"));
+        Assert.Contains(logs, l => l.StartsWith("CRITICAL: Infinite loop with ZERO tick delay/notes detected at offset 0x15"));
+    }
+
+    [Fact]
     public void MidiImportGivesNotesAtSequenceTicks()
     {
         using var tree = new TestTree();

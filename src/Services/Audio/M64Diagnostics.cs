@@ -50,24 +50,34 @@ namespace Sm64DecompLevelViewer.Services.Audio
                 }
 
                 var channelOffsets = new System.Collections.Generic.List<int>();
-                var visitedOffsets = new System.Collections.Generic.HashSet<int>();
+                // Offsets are kept with the offset their call returns to (-1 outside calls), so a
+                // subroutine called from two places is walked from both.
+                var visitedOffsets = new System.Collections.Generic.HashSet<(int, int)>();
+                var returnOffsets = new System.Collections.Generic.Stack<int>();
 
                 bool seqEnd = false;
                 while (pos < data.Length && !seqEnd)
                 {
-                    // Any offset reached a second time, whether through a jump, call or
-                    // fall-through, ends the sequence pass.
-                    if (visitedOffsets.Contains(pos))
+                    // Any offset reached a second time with the same return offset, whether
+                    // through a jump, call or fall-through, ends the sequence pass.
+                    var state = (pos, returnOffsets.Count > 0 ? returnOffsets.Peek() : -1);
+                    if (visitedOffsets.Contains(state))
                     {
                         logs.Add($"WARNING: Infinite loop detected in sequence control structure at offset 0x{pos:X}");
                         break;
                     }
-                    visitedOffsets.Add(pos);
+                    visitedOffsets.Add(state);
 
                     byte cmd = data[pos++];
 
                     if (cmd == 0xFF)
                     {
+                        // 0xFF inside a call returns to the call site.
+                        if (returnOffsets.Count > 0)
+                        {
+                            pos = returnOffsets.Pop();
+                            continue;
+                        }
                         logs.Add($"Info: Sequence End command (0xFF) reached at offset 0x{pos - 1:X}");
                         break;
                     }
@@ -95,6 +105,7 @@ namespace Sm64DecompLevelViewer.Services.Audio
                             logs.Add($"CRITICAL: Sequence Call points to out-of-bounds offset 0x{callTarget:X}");
                             break;
                         }
+                        returnOffsets.Push(pos);
                         pos = callTarget;
                     }
                     else if (cmd >= 0x90 && cmd <= 0x9F)
@@ -139,12 +150,13 @@ namespace Sm64DecompLevelViewer.Services.Audio
                 // Keyed by layer index. The same offset listed under two indices is scanned once
                 // per index.
                 var layerOffsets = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<int>>();
-                // This set is shared by every channel. A channel that reaches bytes an earlier
-                // channel already walked stops there with the loop warning.
+                // This set is cleared for each channel, so channels may share bytes and only a
+                // channel that reaches its own bytes again stops with the loop warning.
                 var channelVisited = new System.Collections.Generic.HashSet<int>();
 
                 foreach (var startOffset in channelOffsets)
                 {
+                    channelVisited.Clear();
                     logs.Add($"--- Diagnosing Channel at offset 0x{startOffset:X} ---");
                     int cPos = startOffset;
                     bool chanEnd = false;
@@ -220,20 +232,24 @@ namespace Sm64DecompLevelViewer.Services.Audio
                         int lPos = startOffset;
                         bool layerEnd = false;
                         int callDepth = 0;
+                        var layerReturns = new System.Collections.Generic.Stack<int>();
                         int totalDelayTicks = 0;
                         int loopStartCount = 0;
                         int loopEndCount = 0;
-                        // This set is created anew for each layer start, unlike the channel set,
-                        // so two layers may walk the same bytes without tripping the loop check.
-                        var layerVisited = new System.Collections.Generic.HashSet<int>();
+                        // This map is created anew for each layer start, so two layers may walk
+                        // the same bytes without tripping the loop check. It keeps each offset,
+                        // with the offset its call returns to (-1 outside calls), and the count
+                        // below when first reached.
+                        var layerVisited = new System.Collections.Generic.Dictionary<(int, int), int>();
                         while (lPos < data.Length && !layerEnd)
                         {
-                            if (layerVisited.Contains(lPos))
+                            var state = (lPos, layerReturns.Count > 0 ? layerReturns.Peek() : -1);
+                            if (layerVisited.TryGetValue(state, out int delaysBefore))
                             {
-                                // This counts delay and note commands walked, not ticks. Zero
-                                // means the revisited code emitted no note or delay before coming
-                                // back.
-                                if (totalDelayTicks == 0)
+                                // This counts delay and note commands walked, not ticks. An
+                                // unchanged count means the revisited code emitted no note or
+                                // delay before coming back.
+                                if (totalDelayTicks == delaysBefore)
                                 {
                                     logs.Add($"CRITICAL: Infinite loop with ZERO tick delay/notes detected at offset 0x{lPos:X}! This WILL hang the N64 audio driver CPU thread!");
                                     break;
@@ -244,17 +260,18 @@ namespace Sm64DecompLevelViewer.Services.Audio
                                     break;
                                 }
                             }
-                            layerVisited.Add(lPos);
+                            layerVisited[state] = totalDelayTicks;
 
                             byte lCmd = data[lPos++];
                             if (lCmd == 0xFF)
                             {
-                                // 0xFF inside a call counts as a return and only ends the layer at
-                                // depth 0.
+                                // 0xFF inside a call returns to the call site and only ends the
+                                // layer at depth 0.
                                 if (callDepth > 0)
                                 {
                                     logs.Add($"Info: Layer return from call at offset 0x{lPos - 1:X}");
                                     callDepth--;
+                                    lPos = layerReturns.Pop();
                                     continue;
                                 }
                                 logs.Add($"Info: Layer End (0xFF) reached at offset 0x{lPos - 1:X}");
@@ -286,6 +303,7 @@ namespace Sm64DecompLevelViewer.Services.Audio
                                     logs.Add($"CRITICAL: Layer call points to out-of-bounds offset 0x{cTarget:X}");
                                     break;
                                 }
+                                layerReturns.Push(lPos);
                                 lPos = cTarget;
                             }
                             else if (lCmd == 0xF8) // Loop Start
