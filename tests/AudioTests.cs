@@ -156,6 +156,40 @@ public class AudioTests
     }
 
     [Fact]
+    public void DiagnosticsReturnFromCallsToTheCallSite()
+    {
+        // The sequence and its layer each call a subroutine twice, then go on to a channel start
+        // and a layer end.
+        byte[] sequence =
+        [
+            0xFC, 0x00, 0x0A, 0xFC, 0x00, 0x0A, 0x90, 0x00, 0x0D, 0xFF, 0xDD, 0x78, 0xFF,
+            0x90, 0x00, 0x11, 0xFF,
+            0xFC, 0x00, 0x18, 0xFC, 0x00, 0x18, 0xFF, 0x27, 0x30, 0x50, 0x40, 0xFF
+        ];
+        using var tree = new TestTree();
+        var logs = M64Diagnostics.DiagnoseM64(tree.Write("x.m64", sequence));
+        Assert.Contains("Info: Start Channel 0 pointing to offset 0xD at offset 0x6", logs);
+        Assert.Contains("Info: Layer End (0xFF) reached at offset 0x17", logs);
+        Assert.DoesNotContain(logs, l => l.StartsWith("WARNING"));
+    }
+
+    [Fact]
+    public void DiagnosticsWalkSharedChannelCodeAndFindZeroDelayLoop()
+    {
+        // Both channels jump to one block; its layer plays a note, then loops over an instrument
+        // change alone.
+        byte[] sequence =
+        [
+            0x90, 0x00, 0x07, 0x91, 0x00, 0x0A, 0xFF, 0xFB, 0x00, 0x0D, 0xFB, 0x00, 0x0D, 0x90, 0x00, 0x11, 0xFF,
+            0x27, 0x30, 0x50, 0x40, 0xC6, 0x00, 0xFB, 0x00, 0x15
+        ];
+        using var tree = new TestTree();
+        var logs = M64Diagnostics.DiagnoseM64(tree.Write("x.m64", sequence));
+        Assert.DoesNotContain(logs, l => l.StartsWith("WARNING: Infinite loop detected in Channel"));
+        Assert.Contains(logs, l => l.StartsWith("CRITICAL: Infinite loop with ZERO tick delay/notes detected at offset 0x15"));
+    }
+
+    [Fact]
     public void MidiImportGivesNotesAtSequenceTicks()
     {
         using var tree = new TestTree();
@@ -223,6 +257,23 @@ public class AudioTests
         Assert.Equal(new AiffLoop(2, 6, -1, false), AiffLoopReader.Read(replaced, range.Frames));
     }
 
+    [Fact]
+    public void EightBitSamplesChangeSignBetweenAiffAndWav()
+    {
+        var aiff = Aiff(4); aiff[27] = 8;
+        var wav = AiffWavTranscoder.ConvertAiffToWav(aiff);
+        Assert.Equal(Enumerable.Repeat((byte)0x80, 8), wav[^8..]);
+        Assert.Equal(aiff[^8..], AiffWavTranscoder.ConvertWavToAiff(wav)[^8..]);
+    }
+
+    [Fact]
+    public void WavToAiffSkipsThePadByteOfAnOddChunk()
+    {
+        var wav = AiffWavTranscoder.ConvertAiffToWav(Aiff(4));
+        var padded = wav[..36].Concat(Encoding.ASCII.GetBytes("LIST")).Concat(new byte[] { 3, 0, 0, 0, 1, 2, 3, 0 }).Concat(wav[36..]).ToArray();
+        Assert.Equal(AiffWavTranscoder.ConvertWavToAiff(wav), AiffWavTranscoder.ConvertWavToAiff(padded));
+    }
+
     // A us project: sequence 01_test (the sequence above) on bank b, requested by game code;
     // instrument 0 plays used_sample, instrument 1 names unused_sample, which no note reaches.
     static TestTree SoundProject()
@@ -260,6 +311,14 @@ public class AudioTests
         var index = SoundSampleUsageIndex.Build(tree.Root, "us");
         Assert.Equal("used (game script trace)", index.Describe(tree.Path("sound/samples/bank_a/used_sample.aiff")).Label);
         Assert.Equal("unused (no game note path)", index.Describe(tree.Path("sound/samples/bank_a/unused_sample.aiff")).Label);
+    }
+
+    [Fact]
+    public void RequestLineCountsConditionalLines()
+    {
+        using var tree = new TestTree();
+        tree.Write("src/game/music.c", "#ifdef VERSION_JP\nint x;\n#endif\nvoid f(void) { play_music(0, SEQ_TEST, 0); }");
+        Assert.Equal("src/game/music.c:4 / SEQ_TEST", SampleUsageSource.FindRequests(tree.Root, "us")["SEQ_TEST"]);
     }
 
     [Fact]
