@@ -72,6 +72,12 @@ public sealed class BuildTests
     }
 
     [Fact]
+    public void AnEmptyProjectPathGivesAProfileError()
+    {
+        Assert.StartsWith("Cannot inspect the project Makefile", RepositoryBuildProfile.Load("").Error);
+    }
+
+    [Fact]
     public void ChangedOptionsRemoveTheOutputsOfTheOldConfiguration()
     {
         using var tree = new TestTree();

@@ -38,7 +38,7 @@ internal sealed class RepositoryBuildProfile
 
     private RepositoryBuildProfile(string root, string source, string? error)
     {
-        Root = Path.GetFullPath(root);
+        Root = root;
         _source = source;
         // Every assigned variable name is collected, with any assignment operator and an optional
         // override or export prefix. This set decides which features Has reports.
@@ -82,7 +82,7 @@ internal sealed class RepositoryBuildProfile
             var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var dependencies = new List<SourceStamp>();
             var source = ReadMakefile(Path.Combine(fullRoot, "Makefile"), fullRoot, visited, dependencies);
-            var profile = new RepositoryBuildProfile(root, source,
+            var profile = new RepositoryBuildProfile(fullRoot, source,
                 source.Length == 0 ? "Cannot read the project Makefile. Check the project path and access permissions." : null)
             {
                 _dependencies = dependencies.ToArray()
