@@ -872,6 +872,10 @@ public sealed class SourceEditorWindow : Window
         document = loadedDocument;
         program = loaded;
         designDirty = false;
+        gameUndo.Clear();
+        gameRedo.Clear();
+        gameInspector = null;
+        gameDraft = false;
         loading = true;
         try
         {
