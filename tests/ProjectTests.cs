@@ -67,5 +67,8 @@ public class ProjectTests
         Assert.Equal(new[] { "Hi\n[[macro:0]]there", "Bye" }, reloaded.Select(e => e.Text));
         Assert.Equal(entry.Macros[0], reloaded[0].Macros[0]);
         Assert.Throws<InvalidOperationException>(() => DialogTextDocument.Encode(reloaded[0], "Hi there"));
+        // Escapes shown as written are saved as written; a backslash before a newline is still doubled.
+        var escaped = DialogTextDocument.Parse("DEFINE_DIALOG(DIALOG_002, 1, 2, 30, 200, _(\"Don\\'t go\\041\\\\\\n\"))\n")[0];
+        Assert.Equal("\"Don\\'t stop\\041\\\\\\n\"\n\"\"", DialogTextDocument.Encode(escaped, escaped.Text.Replace("go", "stop")));
     }
 }

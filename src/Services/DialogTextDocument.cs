@@ -196,12 +196,11 @@ public static class DialogTextDocument
 
     /// <summary>
     /// Backslashes are doubled before quotes are escaped, so backslashes added for quotes are not
-    /// doubled again; each newline ends the literal and opens a new one on the next line.
+    /// doubled again; a backslash that starts an escape Decode kept as written stays single. Each
+    /// newline ends the literal and opens a new one on the next line.
     /// </summary>
     public static string Encode(string text) =>
-        "\"" + text
-            .Replace("\r\n", "\n")
-            .Replace("\\", "\\\\")
+        "\"" + Regex.Replace(text.Replace("\r\n", "\n"), @"\\(?![^ntr\\""\t\r\n])", @"\\")
             .Replace("\"", "\\\"")
             .Replace("\t", "\\t")
             .Replace("\r", "\\r")
