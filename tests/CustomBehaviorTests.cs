@@ -30,5 +30,8 @@ public class CustomBehaviorTests
         // The same name again, under any of its spellings, is refused before anything is staged.
         Assert.Throws<InvalidDataException>(() => CustomBehaviorGenerator.Prepare(tree.Root, "bhvWalker", "MODEL_GOOMBA", "spin", "none"));
         Assert.Throws<InvalidDataException>(() => CustomBehaviorGenerator.Prepare(tree.Root, "Other", "MODEL_MISSING", "spin", "none"));
+        // Only ASCII identifiers pass, with nothing after them.
+        Assert.Throws<InvalidDataException>(() => CustomBehaviorGenerator.Name("Walker\n"));
+        Assert.Throws<InvalidDataException>(() => CustomBehaviorGenerator.Name("Wälker"));
     }
 }

@@ -12,7 +12,7 @@ public static class CustomBehaviorGenerator {
     public static string Name(string input) {
         // Only actual C identifier characters can be accepted. Path separators are not valid and cannot
         // influence the native source path built by the generator.
-        if (!Regex.IsMatch(input, @"^[A-Za-z_]\w*$")) {
+        if (!Regex.IsMatch(input, @"^[A-Za-z_][A-Za-z0-9_]*\z")) {
             throw new InvalidDataException("use a C identifier with letters, digits and underscores");
         }
 
