@@ -118,6 +118,7 @@ public sealed class DialogGlyphPreview : FrameworkElement
                 }
             }
             catch (Exception ex) when (ex is IOException
+                or FileFormatException
                 or NotSupportedException
                 or UnauthorizedAccessException)
             {
