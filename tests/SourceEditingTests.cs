@@ -58,6 +58,9 @@ public class SourceEditingTests
         Assert.Contains("m->vel[1] = 0;", inserted[call.End..]);
         // A declaration may not be placed after a statement (C89).
         Assert.Throws<InvalidDataException>(() => session.Insert(call, [SourceCodeBlock.Create(SourceBlockKind.Declare)], "after selected"));
+        // A hash inside a string literal does not protect the statement.
+        var hashed = new GameCodeEditSession(Mario.Replace("1, m->pos", "\"#1\""), "mario_tick");
+        Assert.NotNull(hashed.Fields(hashed.Blocks.Single(b => b.Kind == "call")));
     }
 
     [Fact]
